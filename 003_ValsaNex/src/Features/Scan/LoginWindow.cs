@@ -130,7 +130,7 @@ public sealed class LoginWindow : Window
         _cred.Children.Add(_pick.SecretField);
         right.Children.Add(_cred);
 
-        var last = ScanPick.Startup(hello, requireMatch: true);
+        var last = ScanPick.Startup(hello, ignoreSetting: true);
         if (last != null)
         {
             LastScanPath = J.S(last, "path");
@@ -171,8 +171,8 @@ public sealed class LoginWindow : Window
         if (mode == Mode.Normal) buttons.Children.Add(btnFile);
 
         var rightBtns = new StackPanel { Orientation = Orientation.Horizontal };
-        _btnLogin = ScanUi.Button(T("Anmelden"), primary: true, minWidth: 120);
-        var btnSkip = ScanUi.Button(mode == Mode.Unlock ? T("Abbrechen") : T("Ohne Anmeldung weiter"), primary: false, minWidth: 90);
+        _btnLogin = ScanUi.Button(T("Anmelden"), primary: true, width: 120);
+        var btnSkip = ScanUi.Button(mode == Mode.Unlock ? T("Abbrechen") : T("Ohne Anmeldung weiter"), primary: false, width: 90);
         rightBtns.Children.Add(_btnLogin);
         rightBtns.Children.Add(btnSkip);
         if (locked && mode == Mode.Normal) _chkLast.ToolTip = T("Wird nach der Anmeldung geladen (Profil ist bis dahin gesperrt).");

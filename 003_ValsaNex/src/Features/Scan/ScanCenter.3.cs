@@ -1,4 +1,3 @@
-using Windows.System;
 using ValsaNex.Core;
 using ValsaNex.Features.Vault;
 

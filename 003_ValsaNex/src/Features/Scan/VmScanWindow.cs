@@ -155,7 +155,7 @@ public sealed class VmScanWindow : Window
             // The password is cleared only after the engine accepted the request; on failure it
             // stays for a retry.
             _pw.Clear();
-            if (fromVault) _pick.MarkResult();
+            if (fromVault) _pick.MarkResult(true);
             Started = true; _run.Track("vm", true);
         }
         catch (Exception ex) { _run.Reset(); ScanUi.ShowError(_err, ex.Message); }
