@@ -49,7 +49,7 @@ public static class SearchQuery
             }
         }
         catch (Exception ex) { r.Error = ex.Message; r.Root = new QTerm(q ?? ""); }
-        r.Root.Terms(r.Terms);
+        r.Root.Terms(r.Terms, false);
         r.HasFilter = r.Root.HasFieldFilter;
         return r;
     }
@@ -198,7 +198,7 @@ public static class SearchQuery
                 else if (SearchGroups.All.Any(g => g.Key == part)) kinds.Add(part);
                 else bad = part;
             }
-            return new QType(kinds, bad);
+            return new QType(kinds, bad, null);
         }
         // Shortcut form "<type>:value" where the key is itself a type name: the value is a known
         // field filter, a severity or state word, or otherwise plain text.
