@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.Server.Kestrel.Https;
 using Microsoft.Extensions.Logging;
+using ALNOLIA.HealthAgent.Protocol;
 
 namespace ALNOLIA.HealthAgent.Bridge;
 

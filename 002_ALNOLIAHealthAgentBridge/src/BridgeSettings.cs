@@ -1,3 +1,5 @@
+using ALNOLIA.HealthAgent.Protocol;
+
 namespace ALNOLIA.HealthAgent.Bridge;
 
 public sealed record AgentTarget(
