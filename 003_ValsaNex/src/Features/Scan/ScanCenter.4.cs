@@ -100,16 +100,15 @@ internal static partial class ScanCenter
     /// <summary>Alle eingerichteten Firewalls (Cisco, Sophos, pfSense) nacheinander.</summary>
     public static Task RunFirewallsAsync() => RunGroupAsync(VendorGroups.Firewalls);
 
-    /// <summary>Die bereiten Bereiche einer Anbietergruppe über „Alles neu scannen“.</summary>
+    /// <summary>Die bereiten Bereiche einer Anbietergruppe nebeneinander; das Ergebnis landet in der Statuszeile.</summary>
     public static async Task RunGroupAsync(VendorGroup g)
     {
-        var keys = (await LoadAsync()).Where(a => g.Has(a.Key) && a.Ready && !IsRunning(a.Key)).Select(a => a.Key).ToList();
-        if (keys.Count == 0)
-        {
-            ScanStartup.Instance?.Shell?.SetStatus(Lang.F("{0}: nichts eingerichtet, das bereit ist.", g.Title));
-            return;
-        }
-        await RunAllAsync(keys);
+        if (CredentialVault.IsUnlocked) await VaultService.ApplyToEngineAsync();
+        var areas = (await LoadAsync()).Where(a => g.Has(a.Key) && a.Ready && !IsRunning(a.Key)).ToList();
+        var shell = ScanStartup.Instance?.Shell;
+        if (areas.Count == 0) { shell?.SetStatus(Lang.F("{0}: nichts eingerichtet, das bereit ist.", g.Title)); return; }
+        var rs = await Task.WhenAll(areas.Select(a => RunAsync(a)));
+        shell?.SetStatus(g.Title + ": " + string.Join("; ", rs.Select(r => Title(r.Key) + " " + (r.Ok ? "fertig" : r.Cancelled ? "abgebrochen" : Lang.T("Fehler")))));
     }
 
     /// <summary>Ein Bereich mit seinen Start-Einträgen (oder den mitgegebenen Angaben); das Ergebnis des Laufs.</summary>

@@ -400,7 +400,7 @@ row.MouseEnter+=(_,_)=>row.Background=Theme.Line;
 row.MouseLeave+=(_,_)=>row.Background=Brushes.Transparent;
 row.MouseLeftButtonUp+=(_,e)=>{
 // Der rechte Knopf führt selbst aus - die ganze Zeile darf nebenbei nichts auslösen.
-if(e.OriginalSource is DependencyObject d&&FindParent<ButtonBase>(d)!=null)return;
+if(e.OriginalSource is DependencyObject d&&Grids.FindParent<ButtonBase>(d)!=null)return;
 // Toggles the row: if the key was not present to remove, it is added instead.
 if(!_open.Remove(a.Key))_open.Add(a.Key);
 Build();
