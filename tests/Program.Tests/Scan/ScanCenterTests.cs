@@ -80,6 +80,23 @@ public sealed class ScanCenterTests
     }
 
     [Fact]
+    public async Task RunAllRefusesASecondRunAndAlwaysEndsInactive()
+    {
+        Task? second = null;
+        string during = "";
+        // Changed fires right after the run is flagged active, so this call lands in the running batch.
+        void Again() { if (second == null) { second = ScanCenter.RunAllAsync(["entra"]); during = ScanCenter.RunAllSummary; } }
+        ScanCenter.Changed += Again;
+        try { await ScanCenter.RunAllAsync(["vm", "net"]); }
+        finally { ScanCenter.Changed -= Again; }
+        Assert.True(second!.IsCompleted);
+        Assert.Equal("„Alles neu scannen“ läuft: Switches, VMware vSphere", during);
+        Assert.False(ScanCenter.RunAllActive);
+        Assert.False(ScanCenter.RunAllOk);
+        Assert.DoesNotContain(ScanCenter.LastResults, r => r.Ok || r.Key == "entra");
+    }
+
+    [Fact]
     public async Task CancelMarksTheNextStartCancelled()
     {
         await ScanCenter.CancelAllAsync();

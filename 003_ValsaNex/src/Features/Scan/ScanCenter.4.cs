@@ -53,7 +53,7 @@ internal static partial class ScanCenter
     public static string When(string s)
     {
         if (string.IsNullOrWhiteSpace(s)) return "";
-        if (!DateTime.TryParseExact(s, "dd.MM.yyyy HH:mm", null, DateTimeStyles.None, out var d)
+        if (!DateTime.TryParseExact(s, "dd.MM.yyyy HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
             && !DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out d)) return s;
         return d.Date == DateTime.Today ? Lang.F("heute {0}", d.ToString("HH:mm")) : d.ToString("dd.MM.yyyy HH:mm");
     }
