@@ -91,8 +91,8 @@ public sealed class RunStatePanel : Border
     {
         if (_kind == null) return;
         var j = Jobs.Get(_kind);
-        // An adopted run waits for its own job; an older finished one is no result of it.
-        if (j == null || (_adopt && j.Started < _since)) return;
+        // An adopted run waits for its own job (engine times may carry whole seconds only); an older one is no result of it.
+        if (j == null || (_adopt && j.Started < _since.AddTicks(-(_since.Ticks % TimeSpan.TicksPerSecond)))) return;
         if (j.Active) Set(State.Running, Lang.T("Läuft …"), j.Message);
         else if (j.Cancelled) Set(State.Canceled, Lang.T("Abgebrochen"), j.Message);
         else Set(j.Ok ? State.Done : State.Failed, j.Ok ? Lang.T("Fertig") : Lang.T("Fehlgeschlagen"), j.Message);

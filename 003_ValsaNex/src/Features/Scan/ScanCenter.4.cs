@@ -214,6 +214,8 @@ internal static partial class ScanCenter
     static async Task<Result> WaitJobAsync(string kind, DateTime since)
     {
         NotifyChanged();
+        // Engine start times may carry whole seconds only.
+        since = since.AddTicks(-(since.Ticks % TimeSpan.TicksPerSecond));
         for (int i = 0; ; i++)
         {
             var j = Jobs.Get(kind);
