@@ -155,11 +155,13 @@ internal static partial class ScanCenter
         NotifyChanged();
         try
         {
-            // Without a login the stored AD access logs in and then reads the AD itself.
+            // A new summary shows the read worked. Without a login the stored AD access logs in and then reads the AD itself.
+            var gen = AppState.Generation;
             if (st.LoggedIn) await st.LoadAdAsync();
             else if (!await st.LoginFromVaultAsync()) return new Result("ad", false, false, AdMessage = Lang.T("Anmeldung fehlgeschlagen."));
-            AdMessage = Lang.F("{0} Systeme", J.I(AppState.Summary, "servers"));
-            return new Result("ad", AppState.Summary != null, false, AdMessage);
+            bool ok = AppState.Generation != gen;
+            AdMessage = ok ? Lang.F("{0} Systeme", J.I(AppState.Summary, "servers")) : Lang.T("AD nicht gelesen (Details im Protokoll).");
+            return new Result("ad", ok, false, AdMessage);
         }
         finally { AdRunning = false; NotifyChanged(); }
     }
@@ -168,7 +170,9 @@ internal static partial class ScanCenter
     {
         var st = ScanStartup.Instance;
         if (st == null) return new Result("scan", false, false, Lang.T("Nicht bereit."));
-        if (Jobs.IsRunning("scan")) return await WaitJobAsync("scan", Jobs.Get("scan").Started);
+        if (Jobs.IsRunning("scan")) return await WaitJobAsync("scan", Jobs.Get("scan")!.Started);
+        // A stored AD access logs in first; without one only servers with their own login are scanned.
+        if (!st.LoggedIn && CredentialVault.IsUnlocked && CredentialVault.Get("ad") is { Password.Length: > 0 }) await st.LoginFromVaultAsync();
         var args = WinMode switch
         {
             "marked" => new JsonObject { ["names"] = new JsonArray(MarkedWindows().Select(n => (JsonNode)n).ToArray()) },
