@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 
 namespace ValsaNex.Core;
 
@@ -22,6 +23,9 @@ public static partial class BrandIcons
     /// </summary>
     private const string WinTiles =
         "M0 0h11.4v11.4H0zM12.6 0H24v11.4H12.6zM0 12.6h11.4V24H0zM12.6 12.6H24V24H12.6z";
+
+    /// <summary>Tile colours in reading order; declared before Extra, which copies them.</summary>
+    private static readonly string[] WinHex = { "#F25022", "#7FBA00", "#00A4EF", "#FFB900" };
 
     /// <summary>
     /// Built lazily on first use by ByKeyMap; the ??= is not guarded, so concurrent first calls may

@@ -222,7 +222,7 @@ public sealed class CommandPalette : Grid
             if (J.S(r, "kind") == "UniFi")
                 return new[] { item }.Concat(ValsaNex.Features.UniFi.UniFiPage.Areas.Select(a => new PaletteItem
                 {
-                    Glyph = a.Glyph, Title = name + " · " + a.Title, Group = "UniFi",
+                    Glyph = a.Icon, Title = name + " · " + a.Title, Group = "UniFi",
                     Sub = Lang.F("UniFi-Seite: {0}", a.Title),
                     Run = () => Nav.Go("unifi", name + "|" + a.Key)
                 }));
@@ -230,7 +230,7 @@ public sealed class CommandPalette : Grid
             if (J.S(r, "kind") != "Firewall") return new[] { item };
             return new[] { item }.Concat(ValsaNex.Features.Scc.FirewallsPage.Areas.Select(a => new PaletteItem
             {
-                Glyph = a.Glyph, Title = name + " · " + a.Title, Group = "Firewalls",
+                Glyph = a.Icon, Title = name + " · " + a.Title, Group = "Firewalls",
                 Sub = Lang.F("Firewall-Seite: {0}", a.Title),
                 Run = () => Nav.Go("firewalls", name + "|" + a.Key)
             }));

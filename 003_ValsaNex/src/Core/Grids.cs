@@ -251,7 +251,7 @@ public static partial class Grids
     /// Rotation_Tage …) als Leerzeichen.</summary>
     public static string HeaderText(string name) => Lang.D(name).Replace('_', ' ');
 
-    public static System.Windows.Controls.DataGrid Create(UiSection s, double maxHeight = double.NaN, bool wrapText = false)
+    public static System.Windows.Controls.DataGrid Create(UiSection s, double maxHeight = double.NaN, bool wrapText = false, bool sortable = true)
     {
         using var _step = Prof.Step($"Grids.Create {s.Title} ({s.Rows.Count}×{s.Columns.Length})");
         var g = new System.Windows.Controls.DataGrid
@@ -268,6 +268,7 @@ public static partial class Grids
             ClipboardCopyMode = DataGridClipboardCopyMode.IncludeHeader,
             Tag = s,
             MinHeight = 60,
+            CanUserSortColumns = sortable,
         };
         System.Windows.Controls.VirtualizingPanel.SetIsVirtualizing(g, true);
         System.Windows.Controls.VirtualizingPanel.SetVirtualizationMode(g, System.Windows.Controls.VirtualizationMode.Recycling);

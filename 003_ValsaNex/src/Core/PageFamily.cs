@@ -31,7 +31,7 @@ public static class PageFamily {
         // Compact mode keeps the tab strip lower than a full section bar, so pages built here
         // match the height of the others.
         var sw = new SectionNav { Compact = true, Margin = new System.Windows.Thickness(0, 4, 0, 4) }; // kompakt: der Kategorie-Reiter braucht nicht die volle Sektionsleisten-Höhe (sonst sind die Ihr-System-Seiten ein paar px höher als die anderen)
-        sw.Group();
+        sw.Group(null);
         foreach (var v in views) sw.Add(v.Key, v.Title, v.Glyph, v.Description);
         // Selecting without notification marks the current tab without raising Selected, so
         // building the header does not navigate.

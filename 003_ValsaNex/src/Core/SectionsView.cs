@@ -64,7 +64,7 @@ public class SectionsView : ContentControl
                 _host.Content = Build(t);
             }
         };
-        _pills.SelectionChanged += k =>
+        _pills.Selected += k =>
         {
             if (_pillTabs.TryGetValue(k, out var t))
             {
@@ -206,7 +206,7 @@ public class SectionsView : ContentControl
                     _pills.Group(null);
                 }
 
-                _pills.Add(k, Lang.D(t.Title), Icons.For(t.Title));
+                _pills.Add(k, Lang.D(t.Title), Icons.For(t.Title), null);
                 markItem = k;
             }
             if (preferred is null && keepTab is not null

@@ -12,7 +12,7 @@ namespace ValsaNex.Core;
 /// <summary>JSON-Abkürzungen für locker typisierte Helferdaten.</summary>
 public static class J
 {
-    public static string S(JsonNode? n, string key, string def = "") => n?[key] is { } v
+    public static string S(this JsonNode? n, string key, string def = "") => n?[key] is { } v
         ? v.GetValueKind() switch
         {
             System.Text.Json.JsonValueKind.String => v.GetValue<string>(),
@@ -44,7 +44,7 @@ public static class J
         return v.GetValue<double>();
     }
 
-    public static int I(JsonNode? n, string key, int def = 0) => n?[key] is { } v
+    public static int I(this JsonNode? n, string key, int def = 0) => n?[key] is { } v
         ? v.GetValueKind() == System.Text.Json.JsonValueKind.String
             ? int.TryParse(v.GetValue<string>(), out var i) ? i : def
             : v.GetValueKind() == System.Text.Json.JsonValueKind.Number ? (int)Num(v) : def
@@ -89,6 +89,44 @@ public static class J
     /// gives 3L, 3.5 stays double.
     /// </summary>
     private static object WholeOrDouble(double d) => d == Math.Floor(d) && Math.Abs(d) < 9e15 ? (object)(long)d : d;
+}
+
+/// <summary>Oberflächen-Helfer: gespeicherte Einstellungen aus ui.json und verkettetes Füllen von Panels.</summary>
+public static class Ui
+{
+    /// <summary>Wert einer Einstellung aus ui.json im Datenverzeichnis, sonst null.</summary>
+    public static string? Pref(string key)
+    {
+        try
+        {
+            var f = System.IO.Path.Combine(Profiles.DataDir, "ui.json");
+            return File.Exists(f) && JsonNode.Parse(File.ReadAllText(f))?[key] is JsonValue v
+                && v.GetValueKind() == System.Text.Json.JsonValueKind.String ? v.GetValue<string>() : null;
+        }
+        catch (Exception ex) { Log.Write("Einstellung lesen: " + ex.Message); return null; }
+    }
+
+    /// <summary>Hängt <paramref name="c"/> an und gibt das Panel zum Weiterverketten zurück.</summary>
+    public static TPanel Child<TPanel>(this TPanel p, UIElement c, Action<UIElement>? set = null) where TPanel : Panel
+    {
+        set?.Invoke(c);
+        p.Children.Add(c);
+        return p;
+    }
+
+    /// <summary>Hängt <paramref name="c"/> in Spalte <paramref name="col"/> an.</summary>
+    public static Grid Child(this Grid g, UIElement c, int col)
+    {
+        Grid.SetColumn(c, col);
+        g.Children.Add(c);
+        return g;
+    }
+
+    public static Grid Col(this Grid g, ColumnDefinition d)
+    {
+        g.ColumnDefinitions.Add(d);
+        return g;
+    }
 }
 
 /// <summary>
