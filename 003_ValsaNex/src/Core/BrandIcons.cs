@@ -36,9 +36,9 @@ public static partial class BrandIcons
     /// <summary>Brands the Simple Icons data does not provide.</summary>
     private static readonly Brand[] Extra =
     {
-        new Brand { Key = "windows", Title = "Windows", Hex = "0078D4", Path = WinTiles, Tiles = (string[])WinHex.Clone() },
-        new() { Key = "hpe",    Title = "Hewlett Packard Enterprise", Hex = "01A982", GlyphKeyword = "HP" },
-        new() { Key = "printix", Title = "Printix", Hex = "2563EB", GlyphKeyword = "Printer", Path = "M6 2h12v5H6zM3 9h18v8h-3v5H6v-5H3z" },
+        new Brand { Key = "windows", Title = "Windows", Hex = "#0078D4", Path = WinTiles, Tiles = (string[])WinHex.Clone() },
+        new() { Key = "hpe",    Title = "Hewlett Packard Enterprise", Hex = "#01A982", GlyphKeyword = "HP" },
+        new() { Key = "printix", Title = "Printix", Hex = "#2563EB", GlyphKeyword = "Printer", Path = "M6 2h12v5H6zM3 9h18v8h-3v5H6v-5H3z" },
     };
 
     private static Dictionary<string, Brand> ByKeyMap => _byKey ??= BuildMap();
