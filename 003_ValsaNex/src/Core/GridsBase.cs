@@ -51,6 +51,7 @@ public static class GridsBase
         border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
         // TextBoxBase puts its text into the element named PART_ContentHost.
         var host = new FrameworkElementFactory(typeof(ScrollViewer), "PART_ContentHost");
+        host.SetValue(UIElement.FocusableProperty, false);
         border.AppendChild(host);
         return new ControlTemplate(typeof(TextBoxBase)) { VisualTree = border };
     }
