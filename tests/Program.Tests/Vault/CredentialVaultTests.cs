@@ -89,7 +89,7 @@ public sealed class CredentialVaultTests : IDisposable
         CredentialVault.Upsert(E("vm", "ro", "x", "vc2"));                   // other target: own entry
         Assert.Equal(2, CredentialVault.OfKind("ssh").Count);
         Assert.Equal(new[] { "neu", "x" }, CredentialVault.OfKind("vm").Select(e => e.Password).Order());
-        Assert.Equal(["ssh", "unifi", "linuxkey", "printix-ws"],
+        Assert.Equal(new[] { "ssh", "unifi", "linuxkey", "printix-ws" },
             new[] { k2, "unifi:https://u", "linuxkey~beef01", "printix-ws:t1" }.Select(CredentialVault.KindOf));
 
         // A profile's entry is found for that profile only and stays out of the list.
