@@ -171,23 +171,6 @@ public static class CredentialVault
         Changed?.Invoke();
     }
 
-    /// <summary>Neues Master-Passwort; das bisherige muss stimmen.</summary>
-    public static async Task ChangeMasterAsync(string old, string master)
-    {
-        var o = Read();
-        byte[] kek = await Task.Run(() => Rfc2898DeriveBytes.Pbkdf2(old, B(o, "salt"), J.I(o, "iter"), HashAlgorithmName.SHA256, 32));
-        byte[] dek;
-        try { dek = Open(kek, B(o, "pw")); }
-        catch (CryptographicException) { throw new VaultException(Lang.T("Das bisherige Master-Passwort stimmt nicht.")); }
-        byte[] salt = RandomNumberGenerator.GetBytes(16);
-        kek = await Task.Run(() => Rfc2898DeriveBytes.Pbkdf2(master, salt, Iter, HashAlgorithmName.SHA256, 32));
-        o["salt"] = Convert.ToBase64String(salt); o["iter"] = Iter;
-        o["pw"] = Convert.ToBase64String(Seal(kek, dek));
-        CryptographicOperations.ZeroMemory(kek); CryptographicOperations.ZeroMemory(dek);
-        Write(o);
-        Log.Write("Tresor: Master-Passwort geändert.");
-    }
-
     // ------------------------------------------------------------- Windows Hello
 
     public static async Task<bool> HelloSupportedAsync()

@@ -4,8 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using ValsaNex.Core;
-using ValsaNex.Features.Settings;
-using ValsaNex.Features.Switches;
 
 namespace ValsaNex.Features.Vault;
 

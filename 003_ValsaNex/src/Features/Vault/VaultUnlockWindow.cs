@@ -21,7 +21,7 @@ public sealed class VaultUnlockWindow : Window
     readonly ProgressBar _busy = new() { IsIndeterminate = true, Height = 3, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 10) };
     TextBlock? _helloOr;
 
-    public VaultUnlockWindow(bool atStartup)
+    public VaultUnlockWindow(bool startup)
     {
         {
             ScanUi.Theme(this);
@@ -58,7 +58,7 @@ public sealed class VaultUnlockWindow : Window
         var right = new StackPanel { Orientation = Orientation.Horizontal };
         // At startup, cancelling means continuing without the vault; in both cases the dialog
         // result is false.
-        Button cancel = ScanUi.Button(atStartup ? T("Ohne Tresor weiter") : T("Abbrechen"), false, 140);
+        Button cancel = ScanUi.Button(startup ? T("Ohne Tresor weiter") : T("Abbrechen"), false, 140);
         right.Children.Add(_unlock);
         right.Children.Add(cancel);
         DockPanel.SetDock(right, Dock.Right);
