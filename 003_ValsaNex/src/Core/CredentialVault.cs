@@ -144,6 +144,8 @@ public static class CredentialVault
 
     static void SetKey(byte[] dek, List<VaultEntry> list, string by)
     {
+        // A confirmation while unlocked unlocks again; the previous key copy is wiped.
+        if (_key is not null) CryptographicOperations.ZeroMemory(_key);
         _key = dek; _all = list;
         UnlockedBy = by; UnlockedAt = DateTime.Now;
         Log.Write($"Tresor entsperrt ({by}).");
