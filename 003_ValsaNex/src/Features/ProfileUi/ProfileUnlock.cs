@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using ValsaNex.Core;
 using ValsaNex.Features.Vault;
