@@ -200,7 +200,7 @@ public static class VaultKinds
             // keep using it.
             var cur = CredentialVault.Get("vm");
             if (cur is not null && !string.Equals(cur.Key, e.Key, StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(cur.Password))
-                await AppState.TryCall("vaultPut", new JsonObject { ["key"] = "vm", ["user"] = cur.User, ["password"] = cur.Password }, silent: false);
+                await AppState.TryCall("vaultPut", new JsonObject { ["key"] = "vm", ["user"] = cur.User, ["password"] = cur.Password });
         }
     }
 
