@@ -512,16 +512,19 @@ public static partial class Lang
             => Binding.DoNothing;
     }
 
-    private static readonly DependencyProperty WatchedProperty =
+    // Created on first use, not in the type initializer, so T/F/D also run without WPF loaded.
+    private static DependencyProperty? _watched, _applied, _unloadHooked;
+    private static DependencyPropertyDescriptor? _text, _content, _header, _tip;
+    private static DependencyProperty WatchedProperty => _watched ??=
         DependencyProperty.RegisterAttached("LangWatched", typeof(bool), typeof(Lang), new PropertyMetadata(false));
-    private static readonly DependencyPropertyDescriptor _dText = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
-    private static readonly DependencyPropertyDescriptor _dContent = DependencyPropertyDescriptor.FromProperty(ContentControl.ContentProperty, typeof(ContentControl));
-    private static readonly DependencyPropertyDescriptor _dHeader = DependencyPropertyDescriptor.FromProperty(HeaderedContentControl.HeaderProperty, typeof(HeaderedContentControl));
-    private static readonly DependencyPropertyDescriptor _dTip = DependencyPropertyDescriptor.FromProperty(FrameworkElement.ToolTipProperty, typeof(FrameworkElement));
+    private static DependencyPropertyDescriptor _dText => _text ??= DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
+    private static DependencyPropertyDescriptor _dContent => _content ??= DependencyPropertyDescriptor.FromProperty(ContentControl.ContentProperty, typeof(ContentControl));
+    private static DependencyPropertyDescriptor _dHeader => _header ??= DependencyPropertyDescriptor.FromProperty(HeaderedContentControl.HeaderProperty, typeof(HeaderedContentControl));
+    private static DependencyPropertyDescriptor _dTip => _tip ??= DependencyPropertyDescriptor.FromProperty(FrameworkElement.ToolTipProperty, typeof(FrameworkElement));
 
 
-    private static readonly DependencyProperty AppliedProperty =
+    private static DependencyProperty AppliedProperty => _applied ??=
         DependencyProperty.RegisterAttached("LangApplied", typeof(bool), typeof(Lang), new PropertyMetadata(false));
-    private static readonly DependencyProperty UnloadHookedProperty =
+    private static DependencyProperty UnloadHookedProperty => _unloadHooked ??=
         DependencyProperty.RegisterAttached("LangUnloadHooked", typeof(bool), typeof(Lang), new PropertyMetadata(false));
 }
