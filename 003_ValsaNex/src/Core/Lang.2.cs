@@ -501,17 +501,6 @@ public static partial class Lang
         return false;
     }
 
-    /// <summary>Binding converter that routes string values through <c>D</c>; other
-    /// values pass through unchanged. Converting back does nothing.</summary>
-    public sealed class DisplayConverter : IValueConverter
-    {
-        public static readonly DisplayConverter Instance = new();
-        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
-            => value is string s ? D(s) : value;
-        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
-            => Binding.DoNothing;
-    }
-
     // Created on first use, not in the type initializer, so T/F/D also run without WPF loaded.
     private static DependencyProperty? _watched, _applied, _unloadHooked;
     private static DependencyPropertyDescriptor? _text, _content, _header, _tip;
@@ -527,4 +516,16 @@ public static partial class Lang
         DependencyProperty.RegisterAttached("LangApplied", typeof(bool), typeof(Lang), new PropertyMetadata(false));
     private static DependencyProperty UnloadHookedProperty => _unloadHooked ??=
         DependencyProperty.RegisterAttached("LangUnloadHooked", typeof(bool), typeof(Lang), new PropertyMetadata(false));
+}
+
+// Outside Lang, so Lang's nested tables can be listed without loading WPF.
+/// <summary>Binding converter that routes string values through <c>D</c>; other
+/// values pass through unchanged. Converting back does nothing.</summary>
+public sealed class DisplayConverter : IValueConverter
+{
+    public static readonly DisplayConverter Instance = new();
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        => value is string s ? Lang.D(s) : value;
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        => Binding.DoNothing;
 }
