@@ -1,4 +1,5 @@
 using ValsaNex.Crypto;
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
