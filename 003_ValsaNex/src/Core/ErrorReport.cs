@@ -1,5 +1,3 @@
-using System.IO;
-using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;

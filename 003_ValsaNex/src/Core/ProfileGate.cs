@@ -1,5 +1,4 @@
 using ValsaNex.Crypto;
-using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
@@ -66,7 +65,7 @@ public static class LicenseCore
     private static string _key = "", _mail = "";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
-    public static string Server => Environment.GetEnvironmentVariable("VALSANEX_LICENSE_SERVER") ?? AppBrand.LicenseServer;
+    private static string Server => Environment.GetEnvironmentVariable("VALSANEX_LICENSE_SERVER") ?? AppBrand.LicenseServer;
     public static string DeviceName => Environment.MachineName;
     // Anonymous: only a hash of the machine name leaves the device.
     private static string DeviceId => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(AppBrand.LicenseProduct + "/" + DeviceName)))[..32];
