@@ -10,8 +10,11 @@ namespace ValsaNex.Core;
 /// <summary>Symbole aus der Windows-Symbolschrift (Segoe Fluent Icons, ersatzweise MDL2) und die Bausteine mit ihnen.</summary>
 public static class Icons
 {
-    public static readonly FontFamily Font = new("Segoe Fluent Icons, Segoe MDL2 Assets");
-    public static readonly Typeface Face = new(Font, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+    // Made on first use, so the glyph tables below stay usable where WPF is not loaded (search index).
+    private static FontFamily? _font;
+    private static Typeface? _face;
+    public static FontFamily Font => _font ??= new("Segoe Fluent Icons, Segoe MDL2 Assets");
+    public static Typeface Face => _face ??= new(Font, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
 
     /// <summary>Stichwort (deutsch oder englisch, im Titel enthalten) → Symbol; der erste Treffer gilt.</summary>
     private static readonly (Regex Re, string Glyph)[] Words = new (string, string)[]

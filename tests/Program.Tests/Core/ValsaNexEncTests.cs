@@ -21,7 +21,7 @@ public sealed class ValsaNexEncTests : IDisposable
         Assert.True(ValsaNexEnc.EncryptFileInPlace(key, f, true));
         Assert.False(ValsaNexEnc.EncryptFileInPlace(key, f, true));
         Assert.True(ValsaNexEnc.IsEncrypted(f));
-        Assert.DoesNotContain((byte)'{', File.ReadAllBytes(f));
+        Assert.DoesNotContain("\"a\":1", Encoding.Latin1.GetString(File.ReadAllBytes(f)));
         Assert.Equal(text, ValsaNexEnc.ReadAllBytes(key, f));
         Assert.Equal(["{\"a\":1}", "{\"b\":2}"], ValsaNexEnc.ReadAllLines(key, f));
         Assert.Throws<ValsaNexLockedException>(() => ValsaNexEnc.ReadAllBytes(null, f));
