@@ -17,10 +17,15 @@ internal static class ScanSelfTest
         el.UpdateLayout();
         var target = el is Window { Content: FrameworkElement c } ? c : el;
         var rt = new RenderTargetBitmap(Math.Max(1, (int)target.ActualWidth), Math.Max(1, (int)target.ActualHeight), 96, 96, PixelFormats.Pbgra32);
-        var bg = new DrawingVisual();
-        using (var dc = bg.RenderOpen()) dc.DrawRectangle(Theme.Back, null, new Rect(0, 0, rt.Width, rt.Height));
-        rt.Render(bg);
-        rt.Render(target);
+        // Drawn through a brush so the element's offset inside the window does not shift the picture.
+        var dv = new DrawingVisual();
+        using (var dc = dv.RenderOpen())
+        {
+            var r = new Rect(0, 0, rt.Width, rt.Height);
+            dc.DrawRectangle(Theme.Back, null, r);
+            dc.DrawRectangle(new VisualBrush(target), null, r);
+        }
+        rt.Render(dv);
         var enc = new PngBitmapEncoder();
         enc.Frames.Add(BitmapFrame.Create(rt));
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
