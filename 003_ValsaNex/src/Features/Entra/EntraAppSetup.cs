@@ -268,7 +268,7 @@ internal static class EntraAppSetup
             else
             {
                 var sp = await Retry(() => Send(c, HttpMethod.Post, "v1.0/servicePrincipals",
-                    new JsonObject { ["appId"] = appId, ["notes"] = AppNote }, ct), status, Lang.T(""), ct);
+                    new JsonObject { ["appId"] = appId, ["notes"] = AppNote }, ct), status, Lang.T("Dienstprinzipal"), ct);
                 spId = S(sp, "id");
             }
 
@@ -344,6 +344,14 @@ internal static class EntraAppSetup
             Log.Write("Entra-App-Test: nach Löschen " + got?.ToJsonString());
         }
         catch (Exception e) { Log.Write("Entra-App-Test FEHLER: " + e); }
+    }
+
+    /// <summary>Trägt die App im Tenant das Stichwort-Tag des Tools und gehört sie zur gespeicherten AppId (und Objekt-Id)?</summary>
+    public static async Task<bool> IsOwnAsync(string token, string appId, string objectId, CancellationToken ct)
+    {
+        using var c = Client(token);
+        var found = (await Send(c, HttpMethod.Get, $"v1.0/applications?$filter=tags/any(t:t eq '{AppTag}')&$select=id,appId", null, ct))?["value"]?.AsArray();
+        return found?.Any(a => S(a, "appId") == appId && (string.IsNullOrEmpty(objectId) || S(a, "id") == objectId)) == true;
     }
 
     /// <summary>Löscht die App-Registrierung komplett (mit ihrem Dienstprinzipal) – Rücknahme des Abrufs. Der
