@@ -21,6 +21,7 @@ public sealed class SccScanWindow : Window
     readonly StackPanel _inputs = new();
     readonly JsonNode? _info;
     string _tested = "";
+    public bool Started { get; private set; }
 
     public SccScanWindow(JsonNode? info)
     {
@@ -90,10 +91,14 @@ public sealed class SccScanWindow : Window
         try
         {
             await AppState.Engine.Call("sccScan", new JsonObject { ["url"] = _tested, ["domains"] = new JsonArray(doms) });
+            Started = true;
             _run.Track("scc", true);
         }
         catch (Exception ex) { _run.Reset(); ScanUi.ShowError(_err, ScanUi.EngineError(ex)); }
     }
+
+    /// <summary>Zeigt einen bereits laufenden Scan an.</summary>
+    public void AttachRunning() { Started = true; _run.Track("scc", false); }
 
     /// <summary>Selbsttest: Konsole testen und zählen, wie viele der angebotenen Domänen vorausgewählt sind.</summary>
     internal async Task<(int Chosen, int Total)> TestRememberedAsync(string url)
