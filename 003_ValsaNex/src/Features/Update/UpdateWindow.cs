@@ -60,7 +60,7 @@ public sealed class UpdateWindow : Window
         // because a licence change can alter whether updates are covered.
         licBtn.Click += (_, _) =>
         {
-            new License.LicenseWindow(firstStart: false) { Owner = this }.ShowDialog();
+            new License.LicenseWindow(gate: false) { Owner = this }.ShowDialog();
             licText.Text = Lang.F("Lizenz: {0}", License.LicenseCore.Current.Text);
             License.LicenseWindow.FillMaintenance(licMaint, License.LicenseCore.Current);
         };
