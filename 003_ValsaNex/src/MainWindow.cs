@@ -205,7 +205,7 @@ public sealed class MainWindow : Window, IShell
             AppState.Engine = new EngineClient();
             AppState.Engine.Start();
             await AppState.Engine.Ready;
-            AppState.Hello = await AppState.Engine.Call("hello");
+            AppState.Hello = await AppState.Engine.Call("hello") as JsonObject;
             SetStatus(Lang.T("Bereit. Anmelden und scannen oder einen gespeicherten Scan öffnen."));
         }
         catch (Exception ex)
