@@ -202,7 +202,6 @@ public sealed class MainWindow : Window, IShell
         SetStatus(Lang.T("Engine wird gestartet …"));
         try
         {
-            AppState.Engine = new EngineClient();
             AppState.Engine.Start();
             await AppState.Engine.Ready;
             AppState.Hello = await AppState.Engine.Call("hello") as JsonObject;
@@ -211,7 +210,7 @@ public sealed class MainWindow : Window, IShell
         catch (Exception ex)
         {
             Log.Write("Engine: " + ex);
-            var tail = AppState.Engine?.ErrorTail;
+            var tail = AppState.Engine.ErrorTail;
             SetStatus(ex.Message);
             if (App.SmokeDir == null)
                 MessageBox.Show(this, Lang.F("Die Engine konnte nicht gestartet werden:\n{0}{1}\n\nProtokoll: {2}", ex.Message,
@@ -293,15 +292,16 @@ public sealed class MainWindow : Window, IShell
         var sw = Stopwatch.StartNew();
         SetStatus(Lang.T("Scan wird geladen …"));
         SetProgress(-1, Lang.T("Scan wird geladen …"));
+        AppState.ScanLoading = true;
         try
         {
-            if (await AppState.TryCall("load", new JsonObject { ["path"] = path }, true) is JsonObject s)
+            if (await AppState.TryCall("load", new JsonObject { ["path"] = path }, false) is JsonObject s)
             {
                 AppState.SetSummary(s);
                 SetStatus(Lang.F("Scan geladen: {0} Systeme, {1} Probleme ({2:0.0} s).", J.I(s, "servers"), J.I(s, "findings"), sw.Elapsed.TotalSeconds));
             }
         }
-        finally { SetProgress(null); }
+        finally { AppState.ScanLoading = false; SetProgress(null); }
     }
 
     public void ShowNotice(string text, string button, Func<Task> action)
