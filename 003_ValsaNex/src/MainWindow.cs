@@ -142,7 +142,7 @@ public sealed class MainWindow : Window, IShell
             if (e.Key == Key.K && Keyboard.Modifiers == ModifierKeys.Control) { _palette.Open(); e.Handled = true; }
         };
         // Pages hold no reference to the window; navigation and badges arrive through Nav.
-        Nav.Requested += (p, a) => Dispatcher.BeginInvoke(() => Navigate(p, a!));
+        Nav.Requested += (p, a) => Dispatcher.BeginInvoke(() => Navigate(p, a));
         Nav.BadgeRequested += (p, n, sev) => Dispatcher.BeginInvoke(() => SetBadge(p, n, sev));
         AppState.SummaryChanged += () => Dispatcher.BeginInvoke(() =>
         {
