@@ -148,11 +148,6 @@ public sealed class MainWindow : Window, IShell
         {
             if (J.I(AppState.Summary, "servers") > 0) _empty.Visibility = Visibility.Collapsed;
         });
-        AddToolbarButton("Info", "\uE946", () =>
-        {
-            new Features.Update.UpdateWindow { Owner = this }.ShowDialog();
-            return Task.CompletedTask;
-        }, "info", Lang.T("Version, Datenordner, Update-Quelle, nach Updates suchen"));
         Loaded += async (_, _) => await StartAsync();
     }
 
@@ -218,13 +213,20 @@ public sealed class MainWindow : Window, IShell
         }
         SearchIndexService.Init();
         if (_pages.Count > 0) Navigate(_pages[0].Attr.Key);
+        // Opened before the startups, so they find a loaded scan and do not load the last one.
+        if (App.OpenArg != null) await OpenScan(App.OpenArg);
         foreach (var s in PageRegistry.Startups())
         {
             // One failing startup must not keep the others from running.
             try { await s.InitAsync(this); }
             catch (Exception ex) { Log.Write($"Startup {s.GetType().Name}: {ex}"); }
         }
-        if (App.OpenArg != null) await OpenScan(App.OpenArg);
+        // Info comes last in the menu bar; the licence dialog opens from there.
+        AddToolbarButton("Info", "\uE946", () =>
+        {
+            new Features.Update.UpdateWindow { Owner = this }.ShowDialog();
+            return Task.CompletedTask;
+        }, "info", Lang.T("Version, Datenordner, Update-Quelle, nach Updates suchen"));
         if (App.SmokeDir != null) await SmokeAsync(App.SmokeDir);
     }
 
