@@ -1,43 +1,28 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
+using Program.Tests.Core;
 using ValsaNex.Features.License;
 using Xunit;
 
 namespace Program.Tests.Start;
 
-// The licence server URL is a process-wide setting; tests that point it elsewhere share this collection.
-[Collection("VALSANEX_LICENSE_SERVER")]
+[Collection("core")]
 public class LicenseGateTests
 {
-    [Fact]
-    public async Task Gate_RefusedActivation_ShowsServerReasonAndKeepsScansLocked()
+    // The gate's activate and trial buttons with a malformed entry: refused before the licence server is asked.
+    [Theory]
+    [InlineData("key", "ABCDE-12345", "Bitte den Lizenzschlüssel eingeben (5 Gruppen à 5 Zeichen).")]
+    [InlineData("mail", "it@firma", "Bitte eine gültige E-Mail-Adresse angeben – die Testversion ist einmal je Gerät und je E-Mail-Adresse möglich.")]
+    public async Task Gate_MalformedEntry_IsRefusedWithoutAskingTheServer(string field, string value, string error)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/");
-        http.Start();
-        var serve = Task.Run(async () =>
-        {
-            var ctx = await http.GetContextAsync();
-            ctx.Response.StatusCode = 403;
-            await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes("{\"error\":\"Schlüssel unbekannt\"}"));
-            ctx.Response.Close();
-            return ctx.Request.Url!.AbsolutePath;
-        });
-        var old = Environment.GetEnvironmentVariable("VALSANEX_LICENSE_SERVER");
-        Environment.SetEnvironmentVariable("VALSANEX_LICENSE_SERVER", $"http://127.0.0.1:{port}");
+        using var server = new Loopback(200, "{}");
+        Environment.SetEnvironmentVariable("VALSANEX_LICENSE_SERVER", server.Url);
         try
         {
-            // The gate's activate button runs this; its message becomes the dialog's error line.
-            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => LicenseCore.ActivateAsync("ABCDE-12345-FGHIJ-67890-KLMNO", true));
-            Assert.Equal("Schlüssel unbekannt", ex.Message);
-            Assert.Equal("/api/activate.php", await serve);
-            // Gate() opens the dialog instead of passing, and the engine keeps refusing scans.
-            Assert.False(LicenseCore.Current.Valid);
+            var ex = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                field == "key" ? LicenseCore.ActivateAsync(value, true) : LicenseCore.StartTrialAsync(value, true));
+            Assert.Equal(error, ex.Message);
+            Assert.Empty(server.Requests);
             Assert.True(LicenseCore.Restricted);
         }
-        finally { Environment.SetEnvironmentVariable("VALSANEX_LICENSE_SERVER", old); }
+        finally { Environment.SetEnvironmentVariable("VALSANEX_LICENSE_SERVER", null); }
     }
 }

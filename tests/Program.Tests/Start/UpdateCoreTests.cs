@@ -6,6 +6,8 @@ using Xunit;
 
 namespace Program.Tests.Start;
 
+// The source setting lives in the data folder, which other tests of this collection move.
+[Collection("core")]
 public class UpdateCoreTests
 {
     [Theory]
