@@ -1,6 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
+using Program.Tests.Core;
 using ValsaNex.Features.Update;
 using Xunit;
 
@@ -35,25 +33,12 @@ public class UpdateCoreTests
     [InlineData("1.4.9", false)]
     public async Task Check_ReadsOfferFromSourceUrl_NewerOnlyWhenHigher(string served, bool offered)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{port}/upd/");
-        http.Start();
-        var serve = Task.Run(async () =>
-        {
-            var ctx = await http.GetContextAsync();
-            var body = Encoding.UTF8.GetBytes(ctx.Request.Url!.AbsolutePath == "/upd/version.json"
-                ? $"{{\"version\":\"{served}\",\"date\":\"2026-01-15\",\"notes\":\"Neu\"}}" : "{}");
-            await ctx.Response.OutputStream.WriteAsync(body);
-            ctx.Response.Close();
-        });
+        using var server = new Loopback(200, $"{{\"version\":\"{served}\",\"date\":\"2026-01-15\",\"notes\":\"Neu\"}}");
         try
         {
-            UpdateCore.SaveSource($"http://127.0.0.1:{port}/upd");
+            UpdateCore.SaveSource(server.Url + "upd");
             var offer = await UpdateCore.CheckAsync(UpdateCore.Source);
-            await serve;
-            Assert.NotNull(offer);
+            Assert.Equal("/upd/version.json", Assert.Single(server.Requests).Path);
             Assert.Equal((served, "2026-01-15", "Neu"), (offer!.Version, offer.Date, offer.Notes));
             Assert.Equal(offered, UpdateCore.IsNewer(offer.Version, "1.5.0"));
         }
