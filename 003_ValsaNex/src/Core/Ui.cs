@@ -56,7 +56,7 @@ public static class J
             : v.GetValueKind() == System.Text.Json.JsonValueKind.Number ? Num(v) : def
         : def;
 
-    public static bool B(JsonNode? n, string key, bool def = false) => n?[key] is { } v
+    public static bool B(this JsonNode? n, string key, bool def = false) => n?[key] is { } v
         ? v.GetValueKind() switch
         {
             System.Text.Json.JsonValueKind.True => true,
@@ -66,7 +66,7 @@ public static class J
         }
         : def;
 
-    public static JsonArray A(JsonNode? n, string key) => n?[key] as JsonArray ?? [];
+    public static JsonArray A(this JsonNode? n, string key) => n?[key] as JsonArray ?? [];
 
     public static IEnumerable<string> Strings(JsonNode? n, string key) => A(n, key).Select(x => x == null ? "" : x.GetValueKind() == System.Text.Json.JsonValueKind.String ? x.GetValue<string>() : x.ToJsonString());
 
