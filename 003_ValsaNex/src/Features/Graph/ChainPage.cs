@@ -166,7 +166,7 @@ public sealed class ChainPage : UserControl, IPage, ISmokePage
             };
             // The hidden _Nav column makes a double-click on a row navigate to this page with the
             // device name as target.
-            foreach (var e in _ents) s.Rows.Add(e.Typ, e.Name, e.Ip, e.Mac, e.Quelle, "chain:" + e.Name);
+            foreach (var e in _ents) s.Rows.Add([e.Typ, e.Name, e.Ip, e.Mac, e.Quelle, "chain:" + e.Name]);
             var grid = Grids.Create(s, double.NaN, false);
             var filter = Grids.CreateFilterBox(grid, s, Lang.F("{0} Geräte filtern … (Doppelklick zeigt die Kette)", s.Rows.Count));
             var dock = new DockPanel();

@@ -1,6 +1,11 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using ValsaNex.Core;
 using ValsaNex.Features.Scan;
@@ -573,7 +578,7 @@ public sealed class DeviceImageWindow : Window
             var png = DeviceImageTests.Synthetic(blocks, false, out var truth);
             string impPng = Path.Combine(dir, "synth_JL256A_import.png");
             File.WriteAllBytes(impPng, png);
-            var win = new DeviceImageWindow(new[] { new DeviceTarget("JL256A", fixedModel.Name, blocks) }) { Owner = owner };
+            var win = new DeviceImageWindow(new[] { new DeviceTarget("JL256A", fixedModel.Name, blocks, "switch") }) { Owner = owner };
             win.Show();
             // The short delay gives the window time to lay out before snapshots are taken.
             await Task.Delay(200);

@@ -3,8 +3,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using Microsoft.Identity.Client;
-using ValsaNex.Features.IntuneWizard;
-using SwitchModels;
+using static ValsaNex.Features.Graph.SwitchModels;
 namespace ValsaNex.Features.Graph;
 
 /// <summary>

@@ -282,7 +282,7 @@ public sealed class NetPlanLayout
         // The key combines weight, size and text, so the same label measured at another size gets
         // its own entry. The cache is static and never shrinks.
         var key = (bold ? "b" : "n") + size.ToString() + "|" + (s ?? "");
-        if (!_mw.TryGetValue(key, out var v)) _mw[key] = v = GfxUi.Text(s ?? "", size, Brushes.Black, bold).Width;
+        if (!_mw.TryGetValue(key, out var v)) _mw[key] = v = GfxUi.Text(s ?? "", size, Brushes.Black, bold, 1).Width;
         return v;
     }
 

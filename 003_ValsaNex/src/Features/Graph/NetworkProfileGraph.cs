@@ -37,7 +37,7 @@ public sealed class NpNode {
     /// <summary>
     /// Each entry pairs a child with its row count for the stacked layout next to the trunk.
     /// </summary>
-    internal System.Collections.Generic.List<(NpNode kid, int rowCount)> Stack;
+    internal System.Collections.Generic.List<(NpNode node, int depth)> Stack;
     internal double StackLeft;
     public string PortSub = "";         // ports(1/0/3 · 1/0/4) — Endgeräte am Switch
     /// <summary>

@@ -4,6 +4,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using ValsaNex.Core;
 using ValsaNex.Features.Scan;
+using JSON = System.Text.Json.Nodes;
 
 namespace ValsaNex.Features.Graph;
 
