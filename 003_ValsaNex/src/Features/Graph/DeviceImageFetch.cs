@@ -25,7 +25,7 @@ public static class DeviceImageFetch
     static readonly string[] Hosts = ["www.visiocafe.com", "techspecs.ui.com", "cdn.ecomm.ui.com"];
     static readonly Regex HpeRx = new(@"\b(HPE?|Aruba|ProCurve|FlexFabric|Comware)\b", RegexOptions.IgnoreCase);
     static readonly Regex UiRx = new(@"\b(Ubiquiti|UniFi|USW|USL|UDM|UDR|UCG|UXG|UAP|U6|U7|EFG|ECS)\b", RegexOptions.IgnoreCase);
-    /// <summary>Pictures are rendered and stored at this width.</summary>
+    /// <summary>Breite, in der Schablonenbilder gerendert werden.</summary>
     const int RenderWidth = 3000;
 
     public static string[] HpePacks => VisioCafe.HpePacks;

@@ -9,7 +9,7 @@ namespace ValsaNex.Features.Graph;
 /// </summary>
 public static class PortDetector
 {
-    /// <summary>Minimum brightness distance from the body colour for a pixel to count as port.</summary>
+    /// <summary>Mindestabstand der Helligkeit zur Gehäusefarbe, ab dem ein Pixel als Port zählt.</summary>
     const int Contrast = 60;
 
     public static DeviceCalibration? Detect(BitmapSource bmp, IReadOnlyList<SwitchModels.PlanBlock> blocks, out string detail)

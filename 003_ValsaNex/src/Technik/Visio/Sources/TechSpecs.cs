@@ -6,7 +6,7 @@ namespace ValsaNex.Technik.Visio.Sources;
 /// <summary>techspecs.ui.com: UniFi-Produktseiten mit Bildergalerie (Next.js-Daten der Seite).</summary>
 public static class TechSpecs
 {
-    /// <summary>Page root; the test mode points it at a loopback server.</summary>
+    /// <summary>Seitenwurzel; im Testmodus ein lokaler Server.</summary>
     public static string Base => Environment.GetEnvironmentVariable("VALSANEX_DEVIMG_TECHSPECS_BASE") ?? "https://techspecs.ui.com/unifi/";
 
     /// <summary>Produktseite zum Slug, die Rubrik folgt dem Präfix.</summary>

@@ -5,7 +5,7 @@ namespace ValsaNex.Technik.Visio.Sources;
 /// <summary>VisioCafe: offizielle HPE/Aruba-Schablonenpakete (Zip mit VSSX).</summary>
 public static class VisioCafe
 {
-    /// <summary>Download folder; the test mode points it at a loopback server.</summary>
+    /// <summary>Download-Ordner; im Testmodus ein lokaler Server.</summary>
     public static string Base => Environment.GetEnvironmentVariable("VALSANEX_DEVIMG_VISIOCAFE_BASE") ?? "https://www.visiocafe.com/downloads/hp/";
 
     public static readonly string[] HpePacks = ["HPE-Aruba-Networking.zip", "HPE-Networking.zip"];
