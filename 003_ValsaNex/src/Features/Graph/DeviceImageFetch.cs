@@ -108,7 +108,7 @@ public static class DeviceImageFetch
                         _ => new Result(w.Key, false, "keine Bildquelle für diesen Hersteller", "")
                     };
                 }
-                catch (Exception e) when (e is not OperationCanceledException)
+                catch (Exception e) when (!ct.IsCancellationRequested)
                 {
                     r = new Result(w.Key, false, e.Message, "");
                 }
