@@ -148,7 +148,7 @@ public sealed class ChainPage : UserControl, IPage, ISmokePage
         // call retries.
         if (j == null) return;
         _pickDirty = false;
-        _ents = [.. j.A("rows").Select(r => (typ: J.S(r, "typ"), name: J.S(r, "name"), ip: J.S(r, "ip"), mac: J.S(r, "mac"), quelle: J.S(r, "quelle")))];
+        _ents = [.. J.A(j, "rows").Select(r => (typ: J.S(r, "typ"), name: J.S(r, "name"), ip: J.S(r, "ip"), mac: J.S(r, "mac"), quelle: J.S(r, "quelle")))];
     }
 
     async Task ShowPicker()
@@ -352,7 +352,7 @@ public sealed class ChainPage : UserControl, IPage, ISmokePage
         else _path.Content = null;
         // Legende
         _legend.Children.Clear();
-        foreach (var l in j.A("legend"))
+        foreach (var l in J.A(j, "legend"))
         {
             var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 12, 2) };
             bar.Children.Add(new Border { Width = 11, Height = 11, CornerRadius = new CornerRadius(3), Background = Theme.Brush(J.S(l, "color", "#90A4AE")), Margin = new Thickness(0, 0, 5, 0), VerticalAlignment = VerticalAlignment.Center });
