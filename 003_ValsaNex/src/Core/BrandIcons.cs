@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 
 namespace ValsaNex.Core;
 
@@ -23,6 +24,9 @@ public static partial class BrandIcons
     private const string WinTiles =
         "M0 0h11.4v11.4H0zM12.6 0H24v11.4H12.6zM0 12.6h11.4V24H0zM12.6 12.6H24V24H12.6z";
 
+    /// <summary>Tile colours in reading order; declared before Extra, which copies them.</summary>
+    private static readonly string[] WinHex = { "#F25022", "#7FBA00", "#00A4EF", "#FFB900" };
+
     /// <summary>
     /// Built lazily on first use by ByKeyMap; the ??= is not guarded, so concurrent first calls may
     /// each build a map, and the last assignment wins.
@@ -32,9 +36,9 @@ public static partial class BrandIcons
     /// <summary>Brands the Simple Icons data does not provide.</summary>
     private static readonly Brand[] Extra =
     {
-        new Brand { Key = "windows", Title = "Windows", Hex = "0078D4", Path = WinTiles, Tiles = (string[])WinHex.Clone() },
-        new() { Key = "hpe",    Title = "Hewlett Packard Enterprise", Hex = "01A982", GlyphKeyword = "HP" },
-        new() { Key = "printix", Title = "Printix", Hex = "2563EB", GlyphKeyword = "Printer", Path = "M6 2h12v5H6zM3 9h18v8h-3v5H6v-5H3z" },
+        new Brand { Key = "windows", Title = "Windows", Hex = "#0078D4", Path = WinTiles, Tiles = (string[])WinHex.Clone() },
+        new() { Key = "hpe",    Title = "Hewlett Packard Enterprise", Hex = "#01A982", GlyphKeyword = "HP" },
+        new() { Key = "printix", Title = "Printix", Hex = "#2563EB", GlyphKeyword = "Printer", Path = "M6 2h12v5H6zM3 9h18v8h-3v5H6v-5H3z" },
     };
 
     private static Dictionary<string, Brand> ByKeyMap => _byKey ??= BuildMap();
