@@ -227,7 +227,7 @@ public sealed class AiAgent(IAiProvider provider, EngineCall engine,
                                     : Lang.F("Runde {0}: {1} Ergebnis(se) an {2} gesendet{3}",
                                              round, resultCount, _p.Name, last ? Lang.T(" – letzte Runde, jetzt ohne weitere Werkzeuge antworten") : ""));
             var sw = Stopwatch.StartNew();
-            turn = await _p.SendAsync(system, history, _tools, offerTools: !last, ct);
+            turn = await _p.SendAsync(system, history, _tools, allowTools: !last, ct);
             Step("recv", Lang.F("Antwort nach {0:0.0} s · {1:N0} Tokens ein{2} · {3:N0} aus",
                                 sw.Elapsed.TotalSeconds, turn.InputTokens + turn.CacheReadTokens + turn.CacheWriteTokens,
                                 turn.CacheReadTokens > 0 ? Lang.F(" (davon {0:N0} aus dem Cache)", turn.CacheReadTokens) : "", turn.OutputTokens));

@@ -479,7 +479,7 @@ public sealed class MermaidGraph
         foreach (var rt in g.Routes)
         {
             var e = rt.Edge;
-            var path = new Path { Stroke = muted, StrokeThickness = e.Thick ? 2.4 : 1.4,
+            var path = new System.Windows.Shapes.Path { Stroke = muted, StrokeThickness = e.Thick ? 2.4 : 1.4,
                 Data = g.Geometry(rt), StrokeLineJoin = PenLineJoin.Round };
             if (e.Dashed) path.StrokeDashArray = new DoubleCollection { 4, 3 };
             canvas.Children.Add(path);

@@ -20,7 +20,7 @@ public sealed class OpenAiProvider : IAiProvider
     public string Name => "OpenAI";
     public string Model { get; }
     // ~USD per 1M tokens (input, output, cache-read). gpt-5 class default.
-    public (double Input, double Output, double CacheRead) Price => (2.50, 10.00, 2.50);
+    public (double In, double Out, double CacheRead) Price => (2.50, 10.00, 2.50);
 
     public OpenAiProvider(string apiKey, string? model, string? baseUrl)
     {
@@ -106,8 +106,8 @@ public sealed class OpenAiProvider : IAiProvider
             InputTokens = (long)(obj?["usage"]?["prompt_tokens"]?.GetValue<double>() ?? 0),
             OutputTokens = (long)(obj?["usage"]?["completion_tokens"]?.GetValue<double>() ?? 0),
         };
-        var text = choice?["message"]?["content"]?.ToString();
-        if (!string.IsNullOrEmpty(text)) result.Parts.Add(new AiPart { Kind = "text", Text = text });
+        var answer = choice?["message"]?["content"]?.ToString();
+        if (!string.IsNullOrEmpty(answer)) result.Parts.Add(new AiPart { Kind = "text", Text = answer });
         foreach (var call in (choice?["message"]?["tool_calls"] as JsonArray) ?? new JsonArray())
         {
             JsonObject args;
