@@ -593,7 +593,7 @@ public static class AiTools
         };
     }
 
-    private static JsonObject Obj(params (string name, string type, string desc, bool req)[] props)
+    internal static JsonObject Obj(params (string name, string type, string desc, bool req)[] props)
     {
         var p = new JsonObject();
         var req = new JsonArray();

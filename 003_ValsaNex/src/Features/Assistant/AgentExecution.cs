@@ -72,23 +72,23 @@ public static class AgentExecution
     [
         new() { Name = "list_agents", Title = Lang.T("Health Agents lesen"),
             Description = Lang.T("Gekoppelte Geräte mit ALNOLIA Health Agent: ID, Name, Interpreter, freigegebene Zugänge (Tresor-Referenzen) und Anmeldeziele, zuletzt gesehen, Betriebssystem."),
-            Schema = Obj() },
+            Schema = AiTools.Obj() },
         new() { Name = "propose_agent_job", Title = Lang.T("Auftrag vorschlagen"),
             Description = Lang.T("Schlägt ein Skript zur Ausführung auf einem Health Agent vor. Es läuft nur nach der Einzelfreigabe durch den Menschen; mit Zugang kommt keine Ausgabe zurück, nur der Status."),
-            Schema = Obj(("agentId", "string", "ID aus list_agents", true), ("interpreter", "string", "powershell | bash", true),
+            Schema = AiTools.Obj(("agentId", "string", "ID aus list_agents", true), ("interpreter", "string", "powershell | bash", true),
                          ("script", "string", "vollständiges Skript, ohne Geheimnisse", true), ("timeoutSeconds", "integer", "1–900 (Standard 300)", false),
                          ("credentialReference", "string", "optional: freigegebene Tresor-Referenz", false), ("credentialKind", "string", "password (Standard) | sshKey", false),
                          ("loginTarget", "string", "Anmeldeziel des Zugangs", false)) },
         new() { Name = "propose_agent_query", Title = Lang.T("Geprüfte Abfrage vorschlagen"),
             Description = Lang.T("Schlägt eine geprüfte, nur lesende Abfrage der App zur Freigabe vor; nur diese liefern auch mit Zugang ein Ergebnis. Abfragen: ") +
                 string.Join(" ", AgentQueries.All.Select(q => $"{q.Key} – {q.Description}")),
-            Schema = Obj(("agentId", "string", "ID aus list_agents", true), ("query", "string", string.Join(" | ", AgentQueries.All.Select(q => q.Key)), true),
+            Schema = AiTools.Obj(("agentId", "string", "ID aus list_agents", true), ("query", "string", string.Join(" | ", AgentQueries.All.Select(q => q.Key)), true),
                          ("name", "string", "Benutzer bzw. Gerät", true), ("loginTarget", "string", "AD: DC bzw. Domänenname", false),
                          ("credentialReference", "string", "AD: optional freigegebene Tresor-Referenz (leer = Konto des Dienstes)", false),
                          ("hours", "integer", "ad_user_logons: 1–720 (Standard 72)", false), ("days", "integer", "entra_*: 1–30 (Standard 14)", false)) },
         new() { Name = "get_agent_result", Title = Lang.T("Ergebnis lesen"),
             Description = Lang.T("Status bzw. Ergebnis eines freigegebenen Auftrags; wartet bis waitSeconds auf das Ergebnis."),
-            Schema = Obj(("jobId", "string", "Auftrags-ID", true), ("waitSeconds", "integer", "0–120 (Standard 30)", false)) },
+            Schema = AiTools.Obj(("jobId", "string", "Auftrags-ID", true), ("waitSeconds", "integer", "0–120 (Standard 30)", false)) },
     ];
 
     public static bool IsAgentTool(string? name) => Tools.Any(t => t.Name == name);
@@ -162,18 +162,4 @@ public static class AgentExecution
     }
 
     static string Json(JsonNode? n) => AiTools.Finish(n!);
-
-    static JsonObject Obj(params (string Name, string Type, string Desc, bool Req)[] props)
-    {
-        var p = new JsonObject();
-        var req = new JsonArray();
-        foreach (var (n, t, d, r) in props)
-        {
-            p[n] = new JsonObject { ["type"] = t, ["description"] = d };
-            if (r) req.Add(n);
-        }
-        var o = new JsonObject { ["type"] = "object", ["properties"] = p };
-        if (req.Count > 0) o["required"] = req;
-        return o;
-    }
 }
