@@ -7,6 +7,7 @@ using ALNOLIA.HealthAgent.Bridge;
 using ALNOLIA.HealthAgent.Protocol;
 using ValsaNex.Ai;
 using ValsaNex.Core;
+using ValsaNex.Features.Entra;
 
 namespace ValsaNex.Features.Assistant;
 
@@ -140,10 +141,13 @@ public static class AgentExecution
                     TimeSpan.FromSeconds(Math.Clamp(a["waitSeconds"]?.GetValue<int>() ?? 30, 0, 120)), ct), Wire.Json));
             var target = b.Targets.FirstOrDefault(t => t.Id.Equals(a["agentId"]?.ToString(), StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidDataException(Lang.T("Unbekannter Health Agent."));
-            // Graph queries run only against the tenant of this profile's Entra app.
-            var tenant = name == "propose_agent_query" ? J.S(await AppState.TryCall("entraAppGet"), "tenantId") : null;
-            var job = BuildJob(name, a, target.Id, tenant);
-            var stored = await b.ProposeAsync(job, conversation, Environment.UserName, p => Task.FromResult(HealthAgentWindow.Approve(p)), Resolve, ct);
+            // Graph queries run only against the tenant of this profile's Entra app, with a token of that app.
+            var app = name == "propose_agent_query" ? await AppState.TryCall("entraAppGet") : null;
+            var job = BuildJob(name, a, target.Id, J.S(app, "tenantId"));
+            var token = job.Credential?.Reference == AgentQueries.EntraReference
+                ? (await EntraAuth.SignInAsync(IntPtr.Zero, J.S(app, "tenantId"), J.S(app, "appId"), EntraAuth.DefaultScope, false, null, null, ct)).Token : null;
+            var stored = await b.ProposeAsync(job, conversation, Environment.UserName, p => Task.FromResult(HealthAgentWindow.Approve(p)),
+                r => token != null ? new SecretValue(null, token, null) : Resolve(r), ct);
             if (stored == null) return Json(new JsonObject { ["status"] = "denied", ["jobId"] = job.JobId.ToString() });
             // A short wait catches quick jobs; longer ones are read later with get_agent_result.
             return Json(JsonSerializer.SerializeToNode(await b.WaitAsync(job.JobId, conversation, TimeSpan.FromSeconds(20), ct), Wire.Json));
