@@ -311,7 +311,7 @@ public sealed class LinuxScanWindow : Window
             var user = J.S(first, "user", J.S(args, "defaultUser", ""));
             // The key is resolved from the target's own key, its host and the dialog's default, so
             // the test uses the same key the scan would use for that server.
-            var (_, kk) = LinuxKeys.Resolve(J.S(first, "key", ""), J.S(first, "host", ""), J.S(args, "keyKey", "linuxkey"));
+            var (_, kk, _) = LinuxKeys.Resolve(J.S(first, "key", ""), J.S(first, "host", ""), J.S(args, "keyKey", "linuxkey"));
             var r = await AppState.Engine.Call("linuxTest", new JsonObject
             {
                 ["host"] = J.S(first, "host", ""), ["port"] = J.I(first, "port", 22), ["user"] = user, ["keyKey"] = kk

@@ -86,14 +86,14 @@ namespace ValsaNex.Features.Linux
                     bool threw = false;
                     // The public key is well formed, so the ArgumentException can only come from
                     // the user name containing a space.
-                    try { LinuxCommands.ViaSudo("bad user", "ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIOMqqnkVzrm0SdG6UOoqKLsabgH5C9okWi0dh2l9GKJl x"); }
+                    try { LinuxCommands.ViaSudo("bad user", "ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIOMqqnkVzrm0SdG6UOoqKLsabgH5C9okWi0dh2l9GKJl x", ""); }
                     catch (ArgumentException) { threw = true; }
                     T("ungültiger Benutzer → kein sudo-Befehl", threw);
 
                     threw = false;
                     // The quote and shell metacharacters in the base64 part must give a
                     // FormatException before any command text is built.
-                    try { LinuxCommands.KeyLine("ssh-ed25519 AAAA'; rm -rf / #"); }
+                    try { LinuxCommands.KeyLine("ssh-ed25519 AAAA'; rm -rf / #", ""); }
                     catch (FormatException) { threw = true; }
                     T("manipulierter öffentlicher Schlüssel abgelehnt", threw);
 

@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ValsaNex.App;
 using ValsaNex.Core;
 using ValsaNex.Features.Scan;
 using ValsaNex.Features.Vault;
@@ -401,7 +400,7 @@ public sealed class LinuxTargetList : StackPanel
             var defUser = DefaultUser?.Invoke() ?? "";
             // Keys are counted by the name the lookup reports, ignoring case. Two rows that
             // resolve to the same key count once.
-            var keys = hosts.Select(r => LinuxKeys.Resolve(r.WantedKey, r.Host.Text.Trim(), DefaultKey?.Invoke()).via)
+            var keys = hosts.Select(r => LinuxKeys.Resolve(r.WantedKey, r.Host.Text.Trim(), DefaultKey?.Invoke()).key)
                 .Distinct(StringComparer.OrdinalIgnoreCase).Count();
             // Login names are compared with case sensitivity. Empty fields count as the default
             // account.

@@ -202,4 +202,39 @@ internal static class FwUi
             foreach (var s in TreeLines(n!["kids"], depth + 1)) yield return s;
         }
     }
+
+    /// <summary>
+    /// Tabelle einer Rubrik: Spalten mit „_“ (z. B. _Key) bleiben verborgen; <paramref name="filter"/> blendet
+    /// Zeilen ohne den Text aus. Zeilen sind <see cref="DataRowView"/>s, lesbar mit <see cref="Cell"/>.
+    /// </summary>
+    public static DataGrid Table(UiSection s, TextBox filter)
+    {
+        var t = new DataTable();
+        foreach (var c in s.Columns) t.Columns.Add(c);
+        foreach (var r in s.Rows) t.Rows.Add(s.Columns.Select((_, i) => (object)UiSection.CellText(i < r.Length ? r[i] : null)).ToArray());
+        var g = new DataGrid
+        {
+            ItemsSource = t.DefaultView, IsReadOnly = true, CanUserAddRows = false, SelectionMode = DataGridSelectionMode.Single,
+            HeadersVisibility = DataGridHeadersVisibility.Column, GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
+            Margin = new Thickness(0, 0, 0, 8), MaxHeight = 420
+        };
+        g.AutoGeneratingColumn += (_, e) => { if (e.PropertyName.StartsWith('_')) e.Cancel = true; };
+        filter.TextChanged += (_, _) =>
+        {
+            string f = filter.Text.Trim();
+            // DataView filters need escaped expressions; a plain predicate over the cells is simpler.
+            var view = System.Windows.Data.CollectionViewSource.GetDefaultView(g.ItemsSource);
+            view.Filter = f.Length == 0 ? null : o => o is DataRowView v && v.Row.ItemArray.Any(x => Convert.ToString(x)?.Contains(f, StringComparison.OrdinalIgnoreCase) == true);
+        };
+        return g;
+    }
+
+    /// <summary>Zeile mit dem Wert <paramref name="key"/> in der Spalte <paramref name="col"/> wählen und hinblättern.</summary>
+    public static bool SelectRow(DataGrid g, UiSection s, string col, string key)
+    {
+        var v = g.Items.OfType<DataRowView>().FirstOrDefault(x => string.Equals(Cell(s, x, col), key, StringComparison.OrdinalIgnoreCase));
+        if (v == null) return false;
+        g.SelectedItem = v; g.ScrollIntoView(v);
+        return true;
+    }
 }
