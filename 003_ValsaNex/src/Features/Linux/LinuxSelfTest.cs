@@ -105,11 +105,11 @@ namespace ValsaNex.Features.Linux
                       e1 != null && CredentialVault.KindOf(e1.Key) == "linuxkey" && e1.Label == "ssh-ed25519"
                       && (e1.Password ?? "").Contains("BEGIN OPENSSH PRIVATE KEY")
                       && (e1.Target ?? "").StartsWith("SHA256:"), $"{e1?.Key} {e1?.Label} {e1?.Target}");
-                    // The comment must carry the dkg-healthcheck@ prefix that the generator adds.
+                    // The comment must carry the alvarel-healthcheck@ prefix that the generator adds.
                     var p1 = SshKeyGen.ParsePublicKey(e1?.PublicKey);
                     T("öffentlicher Schlüssel: Format und Fingerabdruck",
                       p1.type == "ssh-ed25519" && SshKeyGen.Fingerprint(p1.blob) == e1.Target
-                      && p1.comment.StartsWith("dkg-healthcheck@"), p1.comment);
+                      && p1.comment.StartsWith("alvarel-healthcheck@"), p1.comment);
 
                     // A second implementation in the engine loads the stored key. A matching
                     // fingerprint shows that the vault content is usable outside this process.
