@@ -109,7 +109,7 @@ public sealed class UniFiScanWindow : ApiScanWindow
     }
 
     /// <summary>Selbsttest: Sites laden und zählen, wie viele davon vorausgewählt sind.</summary>
-    internal async Task<(int Chosen, int Total)> TestRememberedAsync(bool cloud, string url)
+    internal async Task<(int Chosen, int Total)> TestRememberedAsync(bool cloud, string url = "")
     {
         (cloud ? _cloud : _local).IsChecked = true;
         if (cloud) await CloudSitesAsync();
