@@ -23,12 +23,14 @@ public abstract class ApiScanWindow : Window
     protected readonly TextBlock Status = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 6) };
     protected readonly TextBlock Found = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8), FontWeight = FontWeights.SemiBold, Visibility = Visibility.Collapsed };
     protected readonly TextBlock Err = ScanUi.Error();
+    /// <summary>Hinweis, dass für die Adresse ein Zugang im Tresor liegt (Text je Dialog).</summary>
+    protected readonly TextBlock VaultHint = new() { Text = Lang.T("✓  Zugang für diese Adresse ist aus dem Tresor für diese Sitzung bekannt – Kennwort leer lassen."), Foreground = Theme.Ok, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10), Visibility = Visibility.Collapsed };
     protected readonly RunStatePanel Run = new();
     protected readonly Button TestButton = ScanUi.Button(Lang.T("Verbindung testen"), false, 150);
     readonly Button _start = ScanUi.Button(Lang.T("Scan starten"), true, 140), _close = ScanUi.Button(Lang.T("Schliessen"), false, 110), _cancel = ScanUi.Button(Lang.T("Scan abbrechen"), false, 130);
     readonly string _kind, _scanCmd, _testCmd;
     /// <summary>Texte des Dialogs: fehlendes Ziel (leer = Ziel darf fehlen), Verbindungsaufbau, Scan-Start; Bereich im Tresor; Argumentnamen der Engine.</summary>
-    protected string NeedTarget = "", Connecting = "", Starting = "", Area = "", UserArg = "user", SecretArg = "password", TargetArg = "url";
+    protected string NeedTarget = "", Connecting = "", Starting = "", Area = "", UserArg = "user", SecretArg = "password", TargetArg = "url", VaultList = "vaultUrls";
     /// <summary>Die Adresse, die der Test erreicht hat (mit Port) – sie wird gescannt und im Tresor gespeichert.</summary>
     protected string? Tested;
     string? _input;
@@ -57,6 +59,24 @@ public abstract class ApiScanWindow : Window
         TestButton.Margin = new Thickness(0, 0, 0, 8); TestButton.HorizontalAlignment = HorizontalAlignment.Left;
         TestButton.Click += async (_, _) => await TestAsync();
         _start.Click += async (_, _) => await StartAsync();
+        Url.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => UpdateHint()));
+        Loaded += (_, _) => UpdateHint();
+    }
+
+    /// <summary>Zeigt <see cref="VaultHint"/>, wenn die Engine (Liste <see cref="VaultList"/>) oder der offene Tresor einen Zugang für die Adresse kennt.</summary>
+    void UpdateHint()
+    {
+        string u = Url.Text.Trim();
+        bool has = u.Length > 0 && (J.Strings(Info, VaultList).Any(v => string.Equals(VaultKey(v), VaultKey(u), StringComparison.OrdinalIgnoreCase))
+            || CredentialVault.IsUnlocked && CredentialVault.Get(VaultKey(u)) != null);
+        VaultHint.Visibility = has ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>Ausklappbare Anforderungen am Zielsystem; Zeilen mit „\n“ am Ende.</summary>
+    protected static Expander Requirements(string header, params string[] lines)
+    {
+        var t = new TextBlock { TextWrapping = TextWrapping.Wrap, Opacity = .9, Margin = new Thickness(0, 6, 0, 0), Text = string.Concat(lines) };
+        return new Expander { Header = header, Content = t, Margin = new Thickness(0, 0, 0, 8) };
     }
 
     protected static CheckBox Check(string text) =>

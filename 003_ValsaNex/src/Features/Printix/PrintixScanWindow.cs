@@ -28,15 +28,24 @@ public sealed class PrintixScanWindow : ApiScanWindow
         Run.DoneNote = Lang.T("Der Printix-Tenant erscheint als System „Cloud (Printix)“ unter „Systeme“ (Reiter Drucker, Druckvolumen, Netzwerke & SNMP, Benutzer & Gruppen, Workstations, Aufträge) und in den Prüfberichten „Printix“ und „Drucken“.");
         ((TextBlock)Capture.Content).Text = Lang.T("Rohantworten mitschreiben (Testmodus) – maskierte JSON-Antworten je Bereich, landen im Log-Paket");
         Pick = NewPicker("printix", Secret, User);
+        VaultList = "vaultTenants";
+        VaultHint.Text = Lang.T("✓  Zugang für diesen Tenant ist aus dem Tresor für diese Sitzung bekannt – Client Secret leer lassen.");
         _sqlPick = new VaultPicker("printix-sql", _sqlPw, _sqlUser, Lang.T("Gespeicherter Zugang")) { Target = () => Tested ?? Url.Text.Trim() };
         var sqlTest = ScanUi.Button(Lang.T("Datenbank testen"), false, 150);
         sqlTest.HorizontalAlignment = HorizontalAlignment.Left; sqlTest.Margin = new Thickness(0, 0, 0, 8);
         sqlTest.Click += async (_, _) => await SqlTestAsync();
+        Inputs.Children.Add(Requirements(Lang.T("Was muss im Printix Administrator eingerichtet sein?"),
+            Lang.T("1. Printix Administrator (Systemadministrator) → Anwendungen → „Hinzufügen“ (englisch: Applications → Add).\n"),
+            Lang.T("2. Art „Cloud Print API“, Name z. B. „ALNOLIA Health Checker (nur lesen)“ → Client-ID, Client Secret und Tenant-ID werden angezeigt.\n"),
+            Lang.T("3. Printix kennt keine reine Leserolle – das Tool sendet trotzdem nur GET (nach der Anmeldung) und lehnt alles andere ab. Secret nur im Tresor speichern.\n"),
+            Lang.T("4. Optional: zweite Anwendung „Workstation monitoring“ für die Liste der Workstations.\n"),
+            Lang.T("5. Netzwerk: HTTPS (443) zu auth.printix.net und api.printix.net.")));
         Inputs.Children.Add(ScanUi.HelpButton("Printix-Einrichtung.html", Lang.T("Schritt-für-Schritt-Anleitung (API-Anwendung im Printix Administrator)")));
         Inputs.Children.Add(ScanUi.Field(Lang.T("Tenant-ID (Printix Administrator; leer = aus der Anwendung ermitteln)"), Url));
         Inputs.Children.Add(Pick);
         Inputs.Children.Add(ScanUi.Field(Lang.T("Client-ID der API-Anwendung"), User));
         Inputs.Children.Add(ScanUi.Field(Lang.T("Client Secret – wird nur im Tresor gespeichert"), Pick.SecretField));
+        Inputs.Children.Add(VaultHint);
         Inputs.Children.Add(ScanUi.Field(Lang.T("Workstations (optional, zweite API-Anwendung)"), _ws));
         Inputs.Children.Add(ScanUi.Field(Lang.T("Auftragsstatistik (nur Zählungen, keine Dokumentnamen)"), _jobDays));
         Inputs.Children.Add(Capture); Inputs.Children.Add(Save); Inputs.Children.Add(TestButton);

@@ -23,11 +23,19 @@ public sealed class VeeamRestScanWindow : ApiScanWindow
         ((TextBlock)IgnoreCert.Content).Text = Lang.T("Zertifikat nicht prüfen (selbstsigniertes Zertifikat der Appliance) – der Fingerabdruck wird beim ersten Test gemerkt und danach erzwungen");
         ((TextBlock)Capture.Content).Text = Lang.T("Rohantworten mitschreiben (Testmodus) – maskierte JSON-Antworten je Bereich (erste Seite), landen im Log-Paket");
         Pick = NewPicker("veeam", Secret, User);
+        Inputs.Children.Add(Requirements(Lang.T("Was muss auf dem Backup-Server eingerichtet sein?"),
+            Lang.T("1. Konto: eigenes Konto nur für dieses Tool (Appliance: lokales Konto in der Host-Verwaltung bzw. Domänenkonto) – nicht das Administratorkonto.\n"),
+            Lang.T("2. Rolle: Konsole → Users and Roles → Konto hinzufügen. Veeam kennt für die REST-API keine reine Leserolle: „Backup Viewer“ liest Jobs, Sitzungen und Repositories; Lizenz, Serverinfo, Konfigurationssicherung und Sicherheitsanalyse liefert die API nur mit „Backup Administrator“ (bzw. „Security Administrator“). Das Tool sendet in jedem Fall nur GET.\n"),
+            Lang.T("3. MFA: Konto als „Service account“ markieren (MFA gilt dann nicht) – die REST-API kann keinen zweiten Faktor abfragen.\n"),
+            Lang.T("4. Netzwerk: HTTPS zum Port 9419 von diesem PC zum Backup-Server bzw. zur Appliance.\n"),
+            Lang.T("5. Zertifikat: Die Appliance nutzt ein selbstsigniertes Zertifikat – „Zertifikat nicht prüfen“ wählen und den angezeigten Fingerabdruck mit der Appliance vergleichen.\n"),
+            Lang.T("Gelesen wird nur (GET). Jede andere Anfrage (Jobs starten, löschen, ändern …) lehnt die Engine vor dem Senden ab.")));
         Inputs.Children.Add(ScanUi.HelpButton("Veeam-Einrichtung.html", Lang.T("Schritt-für-Schritt-Anleitung (Konto, Rolle, Port 9419, Zertifikat)")));
         Inputs.Children.Add(ScanUi.Field(Lang.T("Backup-Server bzw. Appliance (REST-Port, Standard 9419 – z. B. vbr01.firma.local oder 192.0.2.10:9419)"), Url));
         Inputs.Children.Add(Pick);
         Inputs.Children.Add(ScanUi.Field(Lang.T("Benutzer (eigenes Konto, als Service account)"), User));
         Inputs.Children.Add(ScanUi.Field(Lang.T("Kennwort"), Pick.SecretField));
+        Inputs.Children.Add(VaultHint);
         Inputs.Children.Add(IgnoreCert); Inputs.Children.Add(Capture); Inputs.Children.Add(Save); Inputs.Children.Add(TestButton);
         FillTargets(J.A(info?["settings"], "servers"));
         if (TestMode) Status.Text = Lang.F("Testmodus (VALSANEX_VEEAM_REST_TEST): keine Verbindung, die Engine liest die Testdatei. Adressen: {0}", string.Join(", ", J.Strings(info, "testHosts")));

@@ -24,11 +24,25 @@ public sealed class ProxmoxScanWindow : ApiScanWindow
         ((TextBlock)Capture.Content).Text = Lang.T("Rohantworten mitschreiben (Testmodus) – maskierte JSON-Antworten je Bereich, landen im Log-Paket");
         ((TextBlock)Save.Content).Text = Lang.T("Token nach erfolgreichem Test verschlüsselt im Tresor speichern");
         Pick = NewPicker("proxmox", Secret, User);
+        VaultHint.Text = Lang.T("✓  Token für diese Adresse ist aus dem Tresor für diese Sitzung bekannt – Geheimnis leer lassen.");
+        string cmds = Lang.T("pveum user add healthcheck@pve --comment \"Fabrikam System Health Checker (nur lesend)\"\npveum acl modify / --users healthcheck@pve --roles PVEAuditor\npveum user token add healthcheck@pve scan --privsep 1 --comment \"nur lesend\"\npveum acl modify / --tokens 'healthcheck@pve!scan' --roles PVEAuditor");
+        var copy = ScanUi.Button(Lang.T("Befehle kopieren"));
+        copy.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; copy.Margin = new System.Windows.Thickness(0, 0, 0, 8);
+        copy.Click += (_, _) => CopyText.Copy(cmds);
+        Inputs.Children.Add(Requirements(Lang.T("Was muss auf Proxmox eingerichtet sein?"),
+            Lang.T("1. Benutzer im Realm „Proxmox VE authentication server“ anlegen (Datacenter → Permissions → Users) – nicht root@pam.\n"),
+            Lang.T("2. Rolle PVEAuditor auf Pfad „/“ für diesen Benutzer (Datacenter → Permissions → Add → User Permission).\n"),
+            Lang.T("3. API-Token für den Benutzer anlegen (Datacenter → Permissions → API Tokens → Add). Bei „Privilege Separation“ die Rolle PVEAuditor zusätzlich dem Token geben. Das Geheimnis wird nur einmal angezeigt.\n"),
+            Lang.T("4. Netzwerk: HTTPS zum Port 8006 von diesem PC zu einem Knoten (bei einem Cluster genügt einer).\n"),
+            Lang.T("Als Befehle auf einem Knoten (Shell):\n"), cmds,
+            Lang.T("\nGelesen wird nur (GET). Jede andere Anfrage (Gast starten, löschen, ändern …) lehnt die Engine vor dem Senden ab.")));
+        Inputs.Children.Add(copy);
         Inputs.Children.Add(ScanUi.HelpButton("Proxmox-Einrichtung.html", Lang.T("Schritt-für-Schritt-Anleitung (Benutzer, Rolle PVEAuditor, Token, Befehle zum Kopieren)")));
         Inputs.Children.Add(ScanUi.Field(Lang.F("Proxmox-Knoten (Port der Weboberfläche, Standard {0})", J.I(info, "defaultPort", 8006)), Url));
         Inputs.Children.Add(Pick);
         Inputs.Children.Add(ScanUi.Field(Lang.T("Token-ID (benutzer@realm!tokenname)"), User));
         Inputs.Children.Add(ScanUi.Field(Lang.T("Token-Geheimnis (Secret – wird nur beim Anlegen des Tokens angezeigt)"), Pick.SecretField));
+        Inputs.Children.Add(VaultHint);
         Inputs.Children.Add(IgnoreCert); Inputs.Children.Add(Capture); Inputs.Children.Add(Save); Inputs.Children.Add(TestButton);
         FillTargets(J.A(info?["settings"], "servers"));
         if (TestMode) Status.Text = Lang.F("Testmodus (VALSANEX_PROXMOX_TEST): keine Verbindung, die Engine liest die Testdatei. Adressen: {0}", string.Join(", ", J.Strings(info, "testHosts")));
