@@ -264,7 +264,7 @@ public sealed partial class SetupWizardWindow : Window
         catch (Exception ex) { MessageBox.Show(this, ex.Message, "Installation", MessageBoxButton.OK, MessageBoxImage.Warning); }
         finally { _busyFlag = false; SetBusy(false); }
         // The refresh runs after the installation, whether it succeeded, failed or threw.
-        await LoadInfoAsync(skipExisting: true);
+        await LoadInfoAsync(rebuild: true);
     }
 
     private void OnBusyTick(object? s, EventArgs e) => ShowBusyText();
@@ -273,7 +273,7 @@ public sealed partial class SetupWizardWindow : Window
     {
         var st = _steps[_i];
         // Skipping marks only untested steps. An existing test result is kept.
-        if (st.State == St.None) { st.State = St.Skipped; st.Result = T("übersprungen"); }
+        if (st.State == St.Open) { st.State = St.Skipped; st.Result = T("übersprungen"); }
         UpdateNav();
         Go(_i + 1);
     }
@@ -310,7 +310,7 @@ public sealed partial class SetupWizardWindow : Window
     /// <summary>
     /// The Entra app state is loaded up front only in overview mode.
     /// </summary>
-    private async void OnLoaded(object? s, RoutedEventArgs e) { if (_overview) await LoadEntraAppAsync(); await LoadInfoAsync(skipExisting: true); }
+    private async void OnLoaded(object? s, RoutedEventArgs e) { if (_overview) await LoadEntraAppAsync(); await LoadInfoAsync(rebuild: true); }
 
     private void OnClosing(object? s, System.ComponentModel.CancelEventArgs e) { if (_busyFlag) e.Cancel = true; }
 }

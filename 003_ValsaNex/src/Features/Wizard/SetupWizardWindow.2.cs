@@ -269,7 +269,7 @@ public sealed partial class SetupWizardWindow : Window
     /// <summary>Auswertung des Hersteller-Tests im Assistenten (fürs Skripting).</summary>
     internal async Task<string> TestStorageAsync(string? vendor, bool picker, bool runTest)
     {
-        await LoadInfoAsync(quiet: false);
+        await LoadInfoAsync(rebuild: true);
         // Turns off automatic tests on every step, so the scripted run performs only the test it
         // asks for.
         foreach (var s in _steps) s.AutoTest = false;            // deterministisch: nie automatisch testen

@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using ValsaNex.Core;
-using ValsaNex.Features.Deploy;
 using ValsaNex.Features.Vault;
 
 namespace ValsaNex.Features.Wizard

@@ -8,9 +8,7 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using ValsaNex.Core;
 using ValsaNex.Features.Linux;
-using ValsaNex.Features.Main;
 using ValsaNex.Features.Scan;
-using ValsaNex.Features.ScanCenter;
 using ValsaNex.Features.Vault;
 
 namespace ValsaNex.Features.Wizard;

@@ -126,7 +126,7 @@ public sealed partial class SetupWizardWindow : Window
         // the scan.
         _swCreds.MarkUsed(results.Where(x => J.B(x, "ok")).Select(x => J.S(x, "key")), false);
         var ok = results.Count(x => J.B(x, "ok"));
-        var detail = string.Join("\n", results.Select(Line));
+        var detail = string.Join("\n", results.Select(UfTestLine));
         var order = Lang.F(
             "\nReihenfolge beim Scan: genau gebunden („Gilt für“ = IP/Name) → Bereich/Muster → " +
             "zuletzt erfolgreich → übrige, ohne die genau gebundenen höchstens {0} Versuche je Switch. Zugänge: {1}",
