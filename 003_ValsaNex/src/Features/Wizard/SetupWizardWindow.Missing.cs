@@ -88,7 +88,7 @@ public sealed partial class SetupWizardWindow : Window
         _busyText = new TextBlock { Opacity = .8, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
         _busyTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _busyTimer.Tick += OnBusyTick;
-        _save = Check(Lang.T("Zugangsdaten nach erfolgreichem Test verschlüsselt im Tresor speichern (Master-Passwort bzw. Windows Hello) – beim nächsten Start ohne erneute Eingabe"), true);
+        _save = Check(Lang.T("Zugangsdaten nach erfolgreichem Test verschlüsselt im Tresor speichern (Master-Passwort bzw. Windows Hello) – beim nächsten Start ohne erneute Eingabe"));
         _back = Btn(Lang.T("Zurück"), OnBack, 110); _back.Margin = new Thickness(0);
         _skip = Btn(Lang.T("Überspringen"), OnSkip, 110);
         _test = Btn(Lang.T("Testen"), OnTest, 110);
