@@ -40,7 +40,7 @@ public sealed partial class SetupWizardWindow : Window
         _stUrl = Combo(); _stUser = Box(); _stIgnore = Check(cert);
         _steps = new(); _navGroups = new();
         _vg = new Group { Info = VendorGroups.Virtualization };
-        _fw = new Group { Info = VendorGroups.All.First(g => g.Key == "firewalls") };
+        _fw = new Group { Info = VendorGroups.Firewalls };
         _ufUrl = Combo(); _ufUser = Box(); _ufToken = Box(); _ufPw = Pw(); _ufKey = Pw(); _ufSites = new(); _ufNote = Hint();
         _ufIgnore = Check(Lang.T("Zertifikat nicht prüfen (selbstsigniert; nur für diese Verbindung)"));
         _ufProxy = Check(Lang.T("Über den Cloud-Connector vollständig lesen: Ports/PoE, Funk, Clients, Netze, WLANs, Firewall (Konsole ab UniFi OS 5.0.3)"));
@@ -185,8 +185,6 @@ public sealed partial class SetupWizardWindow : Window
     IEnumerable<Step> Listed(Group g) => g.Steps.Where(s => !g.Removed.Contains(s.Key)
         && (g.Added.Contains(s.Key) || s.State != St.Open || ConfigInfo(s.Key).Info.Length > 0));
 
-    string AddText(Group g) => g.Key == "virt" ? Lang.T("+ Plattform hinzufügen") : Lang.T("+ Firewall hinzufügen");
-
     static Button Small(string text, Action click)
     {
         var b = new Button { Content = text, Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Top };
@@ -211,7 +209,7 @@ public sealed partial class SetupWizardWindow : Window
             sp.Children.Add(new TextBlock { Text = e.Title, FontSize = 16, FontWeight = FontWeights.SemiBold });
             sp.Children.Add(new TextBlock { Text = e.Sub, Opacity = .75, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 12) });
             sp.Children.Add(e.View = e.Build());
-            sp.Children.Add(new TextBlock { Text = Lang.F("„Verbindung testen“ prüft nur diesen Zugang; „{0}“ zeigt alle Einträge mit Zustand. Weitere über „{1}“.", list, AddText(g)),
+            sp.Children.Add(new TextBlock { Text = Lang.F("„Verbindung testen“ prüft nur diesen Zugang; „{0}“ zeigt alle Einträge mit Zustand. Weitere über „{1}“.", list, g.Info.AddText),
                 Opacity = .7, FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 0) });
             return sp;
         }
@@ -255,8 +253,8 @@ public sealed partial class SetupWizardWindow : Window
             sp.Children.Add(row);
         }
         if (sp.Children.Count == 0)
-            sp.Children.Add(new TextBlock { Text = Lang.F("Kein Eintrag – „{0}“ oder den Schritt überspringen.", AddText(g)), Opacity = .8, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
-        var add = Small(AddText(g), () => { g.Picking = true; Show(); });
+            sp.Children.Add(new TextBlock { Text = Lang.F("Kein Eintrag – „{0}“ oder den Schritt überspringen.", g.Info.AddText), Opacity = .8, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) });
+        var add = Small(g.Info.AddText, () => { g.Picking = true; Show(); });
         add.HorizontalAlignment = HorizontalAlignment.Left;
         add.Margin = new Thickness(0, 6, 0, 0);
         sp.Children.Add(add);
