@@ -53,7 +53,7 @@ public sealed partial class SetupWizardWindow : Window {
         var extra = tried.Count > 0 ? Lang.F(" – vorher abgelehnt: {0}", string.Join(", ", tried)) : "";
         // A failed test shows only host and detail; the rejected hosts are appended only on
         // success.
-        return !B(x, "ok") ? "✗ " + J.S(x, "host") + ": " + J.S(x, "detail")
+        return !J.B(x, "ok") ? "✗ " + J.S(x, "host") + ": " + J.S(x, "detail")
             : $"✓ {J.S(x, "host")}: {J.S(x, "detail")}{extra}";
     }
 
