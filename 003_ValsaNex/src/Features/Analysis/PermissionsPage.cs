@@ -36,10 +36,10 @@ public sealed class PermissionsPage : UserControl, IPage, ISmokePage
     public PermissionsPage()
     {
         _sub = new TextBlock { Style = (Style)Application.Current.FindResource("Muted"), TextWrapping = TextWrapping.Wrap };
-        _users = new AdListDetailView("permUsers", "permDetail", Lang.T("Benutzer"), Lang.T("Benutzer, Name, UPN, OU … (Suche über alle AD-Benutzer)"), nav: true, navUsers: true, emptySub: Lang.T("Kein Benutzer gewählt"));
-        _groups = new AdListDetailView("permGroups", "permDetail", Lang.T("Gruppe"), Lang.T("Gruppe, Art, Ressource …"), nav: false, navUsers: false, emptySub: Lang.T("Keine Gruppe gewählt"));
-        _res = new AdListDetailView("permResources", "permDetail", Lang.T("Ressource"), Lang.T("System, Freigabe, Rolle, Konto …"), nav: false, navUsers: false, emptySub: Lang.T("Kein System bzw. Dienst gewählt"));
-        _acc = new AdListDetailView("permAccounts", "permDetail", Lang.T("Konto"), Lang.T("Konto, App, System …"), nav: false, navUsers: false, emptySub: Lang.T("Kein Konto gewählt"));
+        _users = new AdListDetailView("permUsers", "permDetail", Lang.T("Benutzer"), Lang.T("Benutzer, Name, UPN, OU … (Suche über alle AD-Benutzer)"), withGraph: true, serverText: true, emptyDetail: Lang.T("Kein Benutzer gewählt"));
+        _groups = new AdListDetailView("permGroups", "permDetail", Lang.T("Gruppe"), Lang.T("Gruppe, Art, Ressource …"), withGraph: false, serverText: false, emptyDetail: Lang.T("Keine Gruppe gewählt"));
+        _res = new AdListDetailView("permResources", "permDetail", Lang.T("Ressource"), Lang.T("System, Freigabe, Rolle, Konto …"), withGraph: false, serverText: false, emptyDetail: Lang.T("Kein System bzw. Dienst gewählt"));
+        _acc = new AdListDetailView("permAccounts", "permDetail", Lang.T("Konto"), Lang.T("Konto, App, System …"), withGraph: false, serverText: false, emptyDetail: Lang.T("Kein Konto gewählt"));
 
         var dock = new DockPanel();
         var side = new StackPanel();

@@ -124,8 +124,8 @@ public sealed class PlanPage : UserControl, IPage, ISmokePage
                 _dirty = true;            // aufs naechste Betreten erneut versuchen statt "geladen" anzeigen
                 return;
             }
-            _rows = r.A("rows");   // offen + zuletzt erledigt: die Zusammenfassung kommt vom Backend
-            _done = r.A("done");
+            _rows = J.A(r, "rows");   // offen + zuletzt erledigt: die Zusammenfassung kommt vom Backend
+            _done = J.A(r, "done");
             BuildView();
         }
         if (arg != null) Select(arg);
@@ -154,8 +154,8 @@ public sealed class PlanPage : UserControl, IPage, ISmokePage
                 // same negative key back to the lookup. Example: resolved Nr 7 is stored as -7,
                 // open Nr 7 as 7.
                 _byNr[-nr0] = d;
-                s.Rows.Add(nr0, d.S("sev"), d.S("category"), d.S("topic"), (long)d.I("affected"), d.S("servers"),
-                           d.S("doneAt"), d.S("reason"), -nr0);
+                s.Rows.Add([nr0, d.S("sev"), d.S("category"), d.S("topic"), (long)d.I("affected"), d.S("servers"),
+                           d.S("doneAt"), d.S("reason"), -nr0]);
             }
             _sub.Text = Lang.F("{0} erledigte Massnahmen – alle zugehörigen Befunde sind behoben (danach korrigiert oder nicht mehr aufgetreten). Sie zählen nicht mehr mit.", _done.Count);
         }
@@ -169,8 +169,8 @@ public sealed class PlanPage : UserControl, IPage, ISmokePage
                 if (want != null && st != want) continue;     // Kopfzeile bleibt; nur die Liste folgt der Ansicht
                 long nr = r.I("nr");
                 _byNr[nr] = r;
-                s.Rows.Add(nr, r.S("sev"), r.S("when"), r.S("category"), r.S("topic"), (long)r.I("affected"), r.S("servers"), r.S("action"),
-                           st == "offen" ? "" : st, nr);
+                s.Rows.Add([nr, r.S("sev"), r.S("when"), r.S("category"), r.S("topic"), (long)r.I("affected"), r.S("servers"), r.S("action"),
+                           st == "offen" ? "" : st, nr]);
             }
             // The header totals likewise count all open rows regardless of the view; only the grid
             // follows the selection.
