@@ -1,0 +1,52 @@
+using ValsaNex.Core.Search;
+using Xunit;
+
+namespace Program.Tests.Lists;
+
+// The index's entries and free-text queries, as the advanced search runs them (SearchMatcher.All).
+// Field queries (typ:, os: …) read SearchGroups, whose glyphs load WPF: followed by reading.
+public class SearchIndexTests
+{
+    // Built as SearchIndexService.Convert builds a core row: fields in one U+001F-separated string.
+    static SearchEntry E(string g, string title, string sub, string fields = "") =>
+        new SearchEntry { Group = g, Title = title, Sub = sub, Nav = g + ":" + title, Fields = SearchEntry.ParseFields(fields) }.Prepare();
+
+    static readonly List<SearchEntry> Index =
+    [
+        E("sys", "DC01", "Domänencontroller", "os=Windows Server 2022\u001Fip=10.1.0.10"),
+        E("sys", "ADC-GW", "Gateway", "os=Windows Server 2012 R2"),
+        E("sys", "SRV-2012-OLD", "Altsystem", "os=Windows Server 2012"),
+        E("user", "Müller Hans", "hmueller"),
+        E("user", "Müller Anna", "amueller"),
+        E("user", "Haupt Straße", "hstrasse"),
+        E("finding", "Kein Virenschutz", "Hoch · DC01"),
+        E("finding", "Zeitquelle fehlt", "Mittel · DC01"),
+    ];
+
+    static string Find(string q) => string.Join(",", SearchMatcher.All(Index, q, 100, out _).Select(e => e.Title));
+
+    [Theory]
+    [InlineData("mueller", "Müller Anna,Müller Hans")]        // ue = ü, ties by title
+    [InlineData("strasse", "Haupt Straße")]                    // ss = ß
+    [InlineData("\"2022 server\"", "")]                        // a phrase keeps its word order
+    [InlineData("kein OR zeitquelle", "Kein Virenschutz,Zeitquelle fehlt")]
+    [InlineData("windows NOT 2012", "DC01")]
+    [InlineData("dc", "DC01,ADC-GW,Kein Virenschutz,Zeitquelle fehlt")] // title start, then inner match, then subs only
+    public void FreeTextQueryFindsAndRanks(string q, string expect) =>
+        Assert.Equal(expect, Find(q));
+
+    [Fact]
+    public void TotalCountsHitsBeyondTheLimit()
+    {
+        var hits = SearchMatcher.All(Index, "müller", 1, out int total);
+        Assert.Equal(("Müller Anna", 2), (hits.Single().Title, total));
+    }
+
+    [Theory]
+    [InlineData("os=Windows\u001Fip=10.1.0.10", "ip=10.1.0.10;os=Windows")]
+    [InlineData("url=a=b", "url=a=b")]                         // split at the first '='
+    [InlineData("=x\u001Fnoeq\u001F", "")]                     // no key or no '=': dropped
+    [InlineData("Os=1\u001FOS=2", "Os=2")]                     // keys ignore case, last wins
+    public void CoreFieldStringBecomesFields(string raw, string expect) =>
+        Assert.Equal(expect, string.Join(";", SearchEntry.ParseFields(raw).OrderBy(k => k.Key).Select(k => k.Key + "=" + k.Value)));
+}
