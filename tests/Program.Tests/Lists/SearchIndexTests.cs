@@ -3,8 +3,8 @@ using Xunit;
 
 namespace Program.Tests.Lists;
 
-// The index's entries and free-text queries, as the advanced search runs them (SearchMatcher.All).
-// Field queries (typ:, os: …) read SearchGroups, whose glyphs load WPF: followed by reading.
+// The index's entries and queries as the advanced search runs them (SearchMatcher.All); the query
+// language itself is in Search/SearchTests.
 public class SearchIndexTests
 {
     // Built as SearchIndexService.Convert builds a core row: fields in one U+001F-separated string.
@@ -13,9 +13,8 @@ public class SearchIndexTests
 
     static readonly List<SearchEntry> Index =
     [
-        E("sys", "DC01", "Domänencontroller", "os=Windows Server 2022\u001Fip=10.1.0.10"),
-        E("sys", "ADC-GW", "Gateway", "os=Windows Server 2012 R2"),
-        E("sys", "SRV-2012-OLD", "Altsystem", "os=Windows Server 2012"),
+        E("sys", "DC01", "Domänencontroller", "os=Windows Server 2022"),
+        E("sys", "ADC-GW", "Gateway"),
         E("user", "Müller Hans", "hmueller"),
         E("user", "Müller Anna", "amueller"),
         E("user", "Haupt Straße", "hstrasse"),
@@ -28,9 +27,6 @@ public class SearchIndexTests
     [Theory]
     [InlineData("mueller", "Müller Anna,Müller Hans")]        // ue = ü, ties by title
     [InlineData("strasse", "Haupt Straße")]                    // ss = ß
-    [InlineData("\"2022 server\"", "")]                        // a phrase keeps its word order
-    [InlineData("kein OR zeitquelle", "Kein Virenschutz,Zeitquelle fehlt")]
-    [InlineData("windows NOT 2012", "DC01")]
     [InlineData("dc", "DC01,ADC-GW,Kein Virenschutz,Zeitquelle fehlt")] // title start, then inner match, then subs only
     public void FreeTextQueryFindsAndRanks(string q, string expect) =>
         Assert.Equal(expect, Find(q));
