@@ -124,8 +124,8 @@ public sealed class PlanPage : UserControl, IPage, ISmokePage
                 _dirty = true;            // aufs naechste Betreten erneut versuchen statt "geladen" anzeigen
                 return;
             }
-            _rows = J.A(r, "rows");   // offen + zuletzt erledigt: die Zusammenfassung kommt vom Backend
-            _done = J.A(r, "done");
+            _rows = r.A("rows");   // offen + zuletzt erledigt: die Zusammenfassung kommt vom Backend
+            _done = r.A("done");
             BuildView();
         }
         if (arg != null) Select(arg);
