@@ -83,7 +83,7 @@ public abstract class ApiScanWindow : Window
         new() { Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap }, Margin = new Thickness(0, 0, 0, 8) };
 
     /// <summary>Auswahl gespeicherter Zugänge einer Tresor-Art; die Wahl übernimmt deren Adresse.</summary>
-    protected VaultPicker NewPicker(string vaultKind, RevealPasswordBox secret, TextBox? user)
+    protected VaultPicker NewPicker(string vaultKind, RevealPasswordBox secret, TextBox user)
     {
         var p = new VaultPicker(vaultKind, secret, user, Lang.T("Gespeicherter Zugang")) { Target = () => Url.Text.Trim() };
         p.Picked += (e, byUser) => { if (e != null && byUser && !string.IsNullOrEmpty(e.Target)) Url.Text = e.Target; };
