@@ -26,11 +26,12 @@ public sealed class AnthropicProviderTests
                         {"type":"tool_use","id":"tu1","name":"get_system","input":{"name":"DC01"}}],
              "usage":{"input_tokens":100,"output_tokens":20,"cache_read_input_tokens":5,"cache_creation_input_tokens":7}}
             """);
-        var p = new AnthropicProvider("sk-ant-test", "claude-sonnet-4-5", srv.Url + "/anthropic", "Max");
+        var p = new AnthropicProvider("sk-ant-test", "claude-sonnet-4-5", srv.Url + "anthropic", "Max");
 
         var turn = await p.SendAsync("System-Text", History(), [Tool], allowTools: false, default);
 
-        var (path, body, headers) = Assert.Single(srv.Requests);
+        var (path, text, headers) = Assert.Single(srv.Requests);
+        var body = JsonNode.Parse(text);
         Assert.Equal("/anthropic/v1/messages", path);
         Assert.Contains("sk-ant-test", headers["x-api-key"] + headers["Authorization"]);
         Assert.Equal("System-Text", body!["system"]!.ToString());

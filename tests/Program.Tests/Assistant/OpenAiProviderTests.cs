@@ -24,11 +24,12 @@ public sealed class OpenAiProviderTests
              "tool_calls":[{"id":"c2","function":{"name":"get_system","arguments":"{\"name\":\"DC01\"}"}}]}}],
              "usage":{"prompt_tokens":120,"completion_tokens":30}}
             """);
-        var p = new OpenAiProvider("sk-test", null, srv.Url + "/v1/");
+        var p = new OpenAiProvider("sk-test", null, srv.Url + "v1/");
 
         var turn = await p.SendAsync("System-Text", History(), [Tool], allowTools: true, default);
 
-        var (path, body, headers) = Assert.Single(srv.Requests);
+        var (path, text, headers) = Assert.Single(srv.Requests);
+        var body = JsonNode.Parse(text);
         Assert.Equal("/v1/chat/completions", path);
         Assert.Equal("Bearer sk-test", headers["Authorization"]);
         var msgs = body!["messages"]!.AsArray();
@@ -50,7 +51,7 @@ public sealed class OpenAiProviderTests
     {
         using var srv = new Loopback(200, """{"choices":[{"finish_reason":"stop","message":{"content":"ok"}}]}""");
         await new OpenAiProvider("k", "m", srv.Url).SendAsync("s", History(), [Tool], allowTools: false, default);
-        Assert.Equal("none", srv.Requests[0].Body!["tool_choice"]!.ToString());
+        Assert.Equal("none", JsonNode.Parse(srv.Requests[0].Body)!["tool_choice"]!.ToString());
     }
 
     [Fact]

@@ -3,13 +3,13 @@ using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
-namespace Program.Tests.Core;
+namespace Program.Tests;
 
-/// <summary>An HttpListener on 127.0.0.1 that answers every request with one status and body and keeps the request bodies.</summary>
+/// <summary>An HttpListener on 127.0.0.1 that answers every request with one status and body and keeps the requests.</summary>
 sealed class Loopback : IDisposable
 {
     readonly HttpListener _l = new();
-    public readonly List<(string Path, string Body)> Requests = new();
+    public readonly List<(string Path, string Body, WebHeaderCollection Headers)> Requests = new();
     public string Url { get; }
 
     public Loopback(int status, string body)
@@ -22,11 +22,13 @@ sealed class Loopback : IDisposable
         {
             while (_l.IsListening)
             {
-                var c = await _l.GetContextAsync();
-                lock (Requests) Requests.Add((c.Request.Url!.AbsolutePath, new StreamReader(c.Request.InputStream).ReadToEnd()));
+                HttpListenerContext c;
+                try { c = await _l.GetContextAsync(); } catch { return; }
+                using (var r = new StreamReader(c.Request.InputStream))
+                    lock (Requests) Requests.Add((c.Request.Url!.AbsolutePath, r.ReadToEnd(), (WebHeaderCollection)c.Request.Headers));
                 c.Response.StatusCode = status;
-                var b = Encoding.UTF8.GetBytes(body);
-                c.Response.OutputStream.Write(b);
+                c.Response.ContentType = "application/json";
+                c.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
                 c.Response.Close();
             }
         });
