@@ -21,6 +21,7 @@ public static class Approval
     public static Job Verify(SignedJob envelope, RSA key)
     {
         if (string.IsNullOrEmpty(envelope?.Payload)) throw new InvalidDataException("Leerer Auftrag.");
+        if (string.IsNullOrEmpty(envelope.Signature)) throw new InvalidDataException("Signatur fehlt");
         if (!key.VerifyData(Encoding.UTF8.GetBytes(envelope.Payload), Convert.FromBase64String(envelope.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
             throw new InvalidDataException("Signatur ungültig");
         return JsonSerializer.Deserialize<Job>(envelope.Payload, Wire.Json) ?? throw new InvalidDataException("Leerer Auftrag.");

@@ -133,18 +133,24 @@ public sealed class AgentBridgeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task New_bridge_reloads_the_journal_and_quarantines_a_changed_job_file()
+    public async Task New_bridge_reloads_the_journal_and_quarantines_a_changed_or_unsigned_job_file()
     {
         var kept = (await Propose(NewJob()))!;
         var changed = (await Propose(NewJob("echo two")))!;
+        var unsigned = (await Propose(NewJob("echo three")))!;
         var (keptId, changedId) = (IdOf(kept), IdOf(changed));
         await bridge.DisposeAsync();
         var file = Path.Combine(dir, $"{changedId:D}.job.json");
         File.WriteAllText(file, File.ReadAllText(file).Replace("echo two", "echo 666"));
+        var unsignedFile = Path.Combine(dir, $"{IdOf(unsigned):D}.job.json");
+        var node = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(unsignedFile))!;
+        node["envelope"]!.AsObject().Remove("signature");
+        File.WriteAllText(unsignedFile, node.ToJsonString());
         await Start();
         Assert.Contains(keptId.ToString(), bridge.Jobs("c1").Single().ToString());
         Assert.Throws<InvalidDataException>(() => bridge.Status(changedId, "c1"));
         Assert.True(File.Exists(Path.Combine(dir, "quarantaene", Path.GetFileName(file))));
+        Assert.True(File.Exists(Path.Combine(dir, "quarantaene", Path.GetFileName(unsignedFile))));
     }
 
     [Theory]

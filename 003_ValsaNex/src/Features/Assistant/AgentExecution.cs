@@ -64,9 +64,9 @@ public static class AgentExecution
 
     public static async Task StopAsync()
     {
-        var b = Bridge;
+        // Bridge stays set until the old one has stopped, so no second start races its bridge.lock.
+        if (Bridge is { } b) await b.DisposeAsync();
         Bridge = null;
-        if (b != null) await b.DisposeAsync();
     }
 
     public static readonly IReadOnlyList<AiToolDef> Tools =
