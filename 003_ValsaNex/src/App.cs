@@ -84,6 +84,7 @@ public partial class App : Application
             return i >= 0 && i + 1 < e.Args.Length ? e.Args[i + 1] : null;
         }
         CopyText.Register();   // "Ausgabe kopieren" in jedem TextBoxBase (Phase 3)
+        Features.License.LicenseCore.Load();   // a saved activation spares the gate after a restart
         if (SmokeDir == null)
         {
             // Closing the licence window must not end the app before a main window exists, so

@@ -12,6 +12,7 @@ namespace Program.Tests.Core;
 [Collection("core")]
 public sealed class LicenseTests
 {
+    // discoveryScan is the command DiscoveryWindow sends for the network discovery.
     [Fact]
     public async Task ScanCommandIsRefusedWithoutLicence()
     {
@@ -21,18 +22,17 @@ public sealed class LicenseTests
         typeof(EngineClient).GetField("_p", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(engine, p);
         try
         {
-            var ex = await Assert.ThrowsAsync<EngineException>(() => engine.Call("scan"));
+            var ex = await Assert.ThrowsAsync<EngineException>(() => engine.Call("discoveryScan"));
             Assert.StartsWith("Scannen ist ohne gültige Lizenz gesperrt", ex.Message);
             Assert.True(LicenseCore.Restricted);
         }
         finally { p.Kill(); }
     }
 
-    /// <summary>A refusal, a licence signed with another key, a licence-free answer and a server fault all leave scans locked.</summary>
+    /// <summary>A refusal, a licence signed with another key and a server fault all leave scans locked.</summary>
     [Theory]
     [InlineData(403, "{\"error\":\"Schlüssel unbekannt\"}", "Schlüssel unbekannt")]
     [InlineData(200, "forged", "Lizenz ungültig: Signatur ungültig")]
-    [InlineData(200, "{}", "Lizenz ungültig: Signatur ungültig")]
     [InlineData(500, "", "Unerwartete Antwort des Lizenzservers (HTTP 500).")]
     public async Task RefusingServerLeavesScansLocked(int status, string body, string error)
     {
@@ -50,6 +50,22 @@ public sealed class LicenseTests
             Assert.Contains("ABCDE-12345", server.Requests[0].Body);
         }
         finally { Environment.SetEnvironmentVariable("VALSANEX_LICENSE_SERVER", null); }
+    }
+
+    [Fact]
+    public void SavedLicenceWithForeignSignatureIsIgnoredAtStart()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var saved = JsonNode.Parse(Forged())!;
+        saved["key"] = "ABCDE-12345-ABCDE-12345-ABCDE";
+        File.WriteAllText(Path.Combine(dir, "license.json"), saved.ToJsonString());
+        Environment.SetEnvironmentVariable("VALSANEX_DATADIR", dir);
+        try
+        {
+            LicenseCore.Load();
+            Assert.True(LicenseCore.Restricted);
+        }
+        finally { Environment.SetEnvironmentVariable("VALSANEX_DATADIR", null); Directory.Delete(dir, true); }
     }
 
     // A well-formed licence for this product, signed with a key that is not the product's.

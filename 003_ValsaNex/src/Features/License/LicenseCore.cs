@@ -49,7 +49,7 @@ public static class LicenseCore
             : UpdatesUntil is DateTime u ? Lang.F("Updates bis {0:dd.MM.yyyy}", u) : "";
     }
 
-    /// <summary>Nur im Speicher: erst eine bestätigte Serverantwort ändert ihn.</summary>
+    /// <summary>Nur eine bestätigte Serverantwort ändert ihn, neu vom Server oder beim Start aus <see cref="SavedFile"/> geladen.</summary>
     public static State Current { get; private set; } = new();
 
     public static bool Restricted => !Current.Valid;
@@ -59,15 +59,17 @@ public static class LicenseCore
     {
         "scan", "loadAD", "netScan", "vmScan", "linuxScan", "proxmoxScan", "hypervScan", "unifiScan",
         "unifiCloudScan", "sccScan", "sophosScan", "pfsenseScan", "veeamRestScan", "bmcScan",
-        "storageScan", "entraScan", "duoScan", "printixScan", "discovery",
+        "storageScan", "entraScan", "duoScan", "printixScan", "discoveryScan",
     };
 
     private static string _key = "", _mail = "";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
 
+    /// <summary>Letzte bestätigte Serverantwort (data, sig) mit Schlüssel bzw. E-Mail-Adresse.</summary>
+    private static string SavedFile => Path.Combine(Profiles.DataDir, "license.json");
     private static string Server => Environment.GetEnvironmentVariable("VALSANEX_LICENSE_SERVER") ?? AppBrand.LicenseServer;
     public static string DeviceName => Environment.MachineName;
-    // Anonymous: only a hash of the machine name leaves the device.
+    // The id is a hash, but the machine name itself is sent too (deviceName), as the licence dialog says.
     private static string DeviceId => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(AppBrand.LicenseProduct + "/" + DeviceName)))[..32];
 
     public static bool TermsRequired => AppBrand.TermsUrl.Length > 0;
@@ -96,8 +98,10 @@ public static class LicenseCore
         key = key.Trim().ToUpperInvariant();
         if (!Regex.IsMatch(key, @"^[A-Z0-9]{5}(-[A-Z0-9]{5}){4}$"))
             throw new InvalidOperationException(Lang.T("Bitte den Lizenzschlüssel eingeben (5 Gruppen à 5 Zeichen)."));
-        Current = Confirm(await AskAsync("activate", new JsonObject { ["key"] = key, ["terms"] = terms }));
+        var j = await AskAsync("activate", new JsonObject { ["key"] = key, ["terms"] = terms });
+        Current = Confirm(j);
         _key = key;
+        Save(j);
         return Current;
     }
 
@@ -106,16 +110,53 @@ public static class LicenseCore
         mail = mail.Trim();
         if (!Regex.IsMatch(mail, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"))
             throw new InvalidOperationException(Lang.T("Bitte eine gültige E-Mail-Adresse angeben – die Testversion ist einmal je Gerät und je E-Mail-Adresse möglich."));
-        Current = Confirm(await AskAsync("trial", new JsonObject { ["email"] = mail, ["terms"] = terms }));
+        var j = await AskAsync("trial", new JsonObject { ["email"] = mail, ["terms"] = terms });
+        Current = Confirm(j);
         _mail = mail;
+        Save(j);
         return Current;
     }
 
     /// <summary>Aktivierung neu vom Server holen (z. B. nach einer Verlängerung).</summary>
     public static async Task<State> RefreshAsync()
     {
-        Current = Confirm(await AskAsync("check", Activation()));
+        var j = await AskAsync("check", Activation());
+        Current = Confirm(j);
+        Save(j);
         return Current;
+    }
+
+    /// <summary>
+    /// Beim Start, vor dem Lizenzdialog: die gespeicherte Antwort wie eine neue prüfen. Eine Datei,
+    /// die nicht verifiziert, nicht zu Produkt/Gerät passt oder abgelaufen ist, bleibt unbeachtet.
+    /// </summary>
+    public static void Load()
+    {
+        try
+        {
+            if (!File.Exists(SavedFile)) return;
+            var j = JsonNode.Parse(File.ReadAllText(SavedFile));
+            var s = Confirm(j);
+            if (!s.Valid) return;
+            Current = s;
+            _key = J.S(j, "key");
+            _mail = J.S(j, "email");
+        }
+        catch (Exception ex) { Log.Write("Lizenz: " + ex.Message); }
+    }
+
+    // Keeps data and sig exactly as received, so Load checks the same signed bytes.
+    private static void Save(JsonNode? j)
+    {
+        try
+        {
+            Directory.CreateDirectory(Profiles.DataDir);
+            File.WriteAllText(SavedFile, new JsonObject
+            {
+                ["data"] = J.S(j, "data"), ["sig"] = J.S(j, "sig"), ["key"] = _key, ["email"] = _mail,
+            }.ToJsonString());
+        }
+        catch (Exception ex) { Log.Write("Lizenz: " + ex.Message); }
     }
 
     /// <summary>Gerät freigeben; danach sind Scans bis zur erneuten Aktivierung gesperrt.</summary>
@@ -124,6 +165,7 @@ public static class LicenseCore
         await AskAsync("release", Activation());
         Current = new();
         _key = _mail = "";
+        try { File.Delete(SavedFile); } catch (Exception ex) { Log.Write("Lizenz: " + ex.Message); }
     }
 
     private static JsonObject Activation() => Current.Kind == Kind.None
@@ -175,9 +217,16 @@ public static class LicenseCore
         why ??= J.S(l, "product") != AppBrand.LicenseProduct ? "für ein anderes Produkt"
               : J.S(l, "device") != DeviceId ? "für ein anderes Gerät aktiviert" : null;
         if (why is not null) throw new InvalidOperationException(Lang.F("Lizenz ungültig: {0}", Lang.T(why)));
+        // Only the two active kinds unlock; a refused, revoked or expired check carries another kind.
+        var kind = J.S(l, "kind") switch
+        {
+            "trial" => Kind.Trial,
+            "license" => Kind.License,
+            var k => throw new InvalidOperationException(Lang.F("Lizenz ungültig: {0}", k)),
+        };
         return new State
         {
-            Kind = J.S(l, "kind") == "trial" ? Kind.Trial : Kind.License,
+            Kind = kind,
             Customer = J.S(l, "customer"),
             Email = J.S(l, "email"),
             KeyHint = J.S(l, "keyHint"),
