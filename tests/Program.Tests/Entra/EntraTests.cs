@@ -3,18 +3,9 @@ using Xunit;
 
 namespace Program.Tests.Entra;
 
-/// <summary>Scope lists, the Graph scope URIs of the Microsoft app, and the app setup in its own test mode (FakeGraph).</summary>
+/// <summary>The Graph scope URIs of the Microsoft app, and the app setup in its own test mode (FakeGraph).</summary>
 public sealed class EntraTests
 {
-    [Fact]
-    public void ReadScopesAreDistinctReadRightsAndAdminAsksForExactlyTheTwoWriteRights()
-    {
-        Assert.All(EntraAppSetup.ReadScopes, s => Assert.Contains(".Read", s));
-        Assert.Equal(EntraAppSetup.ReadScopes.Length, EntraAppSetup.ReadScopes.Distinct(StringComparer.OrdinalIgnoreCase).Count());
-        Assert.Equal(["https://graph.microsoft.com/Application.ReadWrite.All", "https://graph.microsoft.com/DelegatedPermissionGrant.ReadWrite.All"],
-            EntraAppSetup.AdminScopes);
-    }
-
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

@@ -3,8 +3,8 @@ using Xunit;
 
 namespace Program.Tests.Lists;
 
-// The index's entries and queries as the advanced search runs them (SearchMatcher.All); the query
-// language itself is in Search/SearchTests.
+// The index's entries as the advanced search counts and builds them; the queries themselves
+// (SearchMatcher.All) are in Search/SearchTests.
 public class SearchIndexTests
 {
     // Built as SearchIndexService.Convert builds a core row: fields in one U+001F-separated string.
@@ -21,15 +21,6 @@ public class SearchIndexTests
         E("finding", "Kein Virenschutz", "Hoch · DC01"),
         E("finding", "Zeitquelle fehlt", "Mittel · DC01"),
     ];
-
-    static string Find(string q) => string.Join(",", SearchMatcher.All(Index, q, 100, out _).Select(e => e.Title));
-
-    [Theory]
-    [InlineData("mueller", "Müller Anna,Müller Hans")]        // ue = ü, ties by title
-    [InlineData("strasse", "Haupt Straße")]                    // ss = ß
-    [InlineData("dc", "DC01,ADC-GW,Kein Virenschutz,Zeitquelle fehlt")] // title start, then inner match, then subs only
-    public void FreeTextQueryFindsAndRanks(string q, string expect) =>
-        Assert.Equal(expect, Find(q));
 
     [Fact]
     public void TotalCountsHitsBeyondTheLimit()

@@ -36,7 +36,6 @@ public class SearchTests
         Assert.Equal("", r.Error);
         Assert.Equal(["srv dc"], r.Terms);
         Assert.True(r.HasFilter);
-        Assert.Equal("", r.Error);
     }
 
     [Fact]

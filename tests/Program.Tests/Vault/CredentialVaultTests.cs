@@ -7,6 +7,7 @@ using Xunit;
 namespace Program.Tests.Vault;
 
 /// <summary>Tresor und Profilschlüssel über die echten Klassen; Datenordner und Tresor-Datei im Temp-Ordner.</summary>
+[Collection("core")] // sets VALSANEX_DATADIR and VALSANEX_VAULT_FILE like the other core tests
 public sealed class CredentialVaultTests : IDisposable
 {
     const string Master = "Test-Master-123!";
