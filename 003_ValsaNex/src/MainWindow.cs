@@ -222,10 +222,21 @@ public sealed class MainWindow : Window, IShell
             catch (Exception ex) { Log.Write($"Startup {s.GetType().Name}: {ex}"); }
         }
         // Info comes last in the menu bar; the licence dialog opens from there.
-        AddToolbarButton("Info", "\uE946", () =>
+        AddToolbarButton("Info", "\uE946", async () =>
         {
-            new Features.Update.UpdateWindow { Owner = this }.ShowDialog();
-            return Task.CompletedTask;
+            var w = new Features.Update.UpdateWindow { Owner = this };
+            w.ShowDialog();
+            // The dialog only sets InstallNow; the update runs here and the program ends so the setup can replace it.
+            if (!w.InstallNow || w.Offer is not { } o) return;
+            if (MessageBox.Show(this, Lang.F("Version {0} jetzt installieren?\n\n{1}Das Programm wird dafür beendet und danach neu gestartet. Scans und Einstellungen bleiben erhalten.",
+                    o.Version, o.Notes.Length > 0 ? o.Notes + "\n\n" : ""), Title, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            try
+            {
+                var setup = await Task.Run(() => Features.Update.UpdateCore.FetchSetupAsync(o, Features.Update.UpdateCore.Source, SetStatus));
+                Features.Update.UpdateCore.StartSetup(setup);
+                Application.Current.Shutdown();
+            }
+            catch (Exception ex) { SetStatus(ex.Message); }
         }, "info", Lang.T("Version, Datenordner, Update-Quelle, nach Updates suchen"));
         if (App.SmokeDir != null) await SmokeAsync(App.SmokeDir);
     }

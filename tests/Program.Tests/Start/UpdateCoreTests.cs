@@ -1,4 +1,8 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
 using Program.Tests.Core;
+using ValsaNex.Core;
 using ValsaNex.Features.Update;
 using Xunit;
 
@@ -27,21 +31,36 @@ public class UpdateCoreTests
         Assert.Equal(covered, UpdateCore.CoveredByMaintenance(new UpdateOffer { Version = "9.0", Date = date },
             until == null ? null : DateTime.Parse(until)));
 
-    [Theory]
-    [InlineData("2.0.0", true)]
-    [InlineData("1.5.0", false)]
-    [InlineData("1.4.9", false)]
-    public async Task Check_ReadsOfferFromSourceUrl_NewerOnlyWhenHigher(string served, bool offered)
+    [Fact]
+    public async Task Update_OffersSignedVersion_FetchesSetupOnlyWithMatchingChecksum()
     {
-        using var server = new Loopback(200, $"{{\"version\":\"{served}\",\"date\":\"2026-01-15\",\"notes\":\"Neu\"}}");
+        var dir = Directory.CreateTempSubdirectory("upd-test-").FullName;
         try
         {
-            UpdateCore.SaveSource(server.Url + "upd");
-            var offer = await UpdateCore.CheckAsync(UpdateCore.Source);
-            Assert.Equal("/upd/version.json", Assert.Single(server.Requests).Path);
-            Assert.Equal((served, "2026-01-15", "Neu"), (offer!.Version, offer.Date, offer.Notes));
-            Assert.Equal(offered, UpdateCore.IsNewer(offer.Version, "1.5.0"));
+            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var setup = Path.Combine(dir, "setup.exe");
+            File.WriteAllText(setup, "Setup 9.0");
+            void Offer(ECDsa by)
+            {
+                var data = Encoding.UTF8.GetBytes(new JsonObject { ["channel"] = AppBrand.UpdateChannel, ["version"] = "9.0",
+                    ["setup"] = "setup.exe", ["sha256"] = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(setup))) }.ToJsonString());
+                File.WriteAllText(Path.Combine(dir, "version.json"), new JsonObject { ["data"] = Convert.ToBase64String(data),
+                    ["sig"] = Convert.ToBase64String(by.SignData(data, HashAlgorithmName.SHA256)) }.ToJsonString());
+            }
+            Offer(key);
+            var offer = await UpdateCore.CheckAsync(dir, key.ExportSubjectPublicKeyInfoPem());
+            Assert.Equal("9.0", offer!.Version);
+            var fetched = await UpdateCore.FetchSetupAsync(offer, dir, _ => { });
+            Assert.Equal("Setup 9.0", File.ReadAllText(fetched));
+            Directory.Delete(Path.GetDirectoryName(fetched)!, true);
+
+            File.WriteAllText(setup, "Setup 9.0 geändert");
+            await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateCore.FetchSetupAsync(offer, dir, _ => { }));
+
+            using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            Offer(other);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateCore.CheckAsync(dir, key.ExportSubjectPublicKeyInfoPem()));
         }
-        finally { File.Delete(Path.Combine(UpdateCore.DataDir, "update.json")); }
+        finally { Directory.Delete(dir, true); }
     }
 }
