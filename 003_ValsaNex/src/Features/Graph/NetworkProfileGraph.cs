@@ -35,7 +35,8 @@ public sealed class NpNode {
     // Zuordnungsbaum-Layout (parent centering)
     internal double TrunkX;
     /// <summary>
-    /// Each entry pairs a child with its row count for the stacked layout next to the trunk.
+    /// Each entry pairs a leaf below this node with its nesting depth (0 = direct child); Build
+    /// indents each depth level, and the list order gives the leaf's row in the stack.
     /// </summary>
     internal System.Collections.Generic.List<(NpNode node, int depth)> Stack;
     internal double StackLeft;
