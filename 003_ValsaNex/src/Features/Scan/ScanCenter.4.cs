@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using ValsaNex.Core;
+using ValsaNex.Features.Entra;
 using ValsaNex.Features.Vault;
 
 namespace ValsaNex.Features.Scan;
@@ -123,6 +124,7 @@ internal static partial class ScanCenter
                 case "hyperv": return await RunHyperV(over, a);
                 case "bmc": return await RunBmc(over, a);
                 case "net": return await RunNetAsync(over, a);
+                case "entra": return await RunEntraAsync(a);
             }
             // Each kind runs one job at a time, so several consoles/servers go one after another.
             var starts = over != null && over.TryGetValue(a.Key, out var o) && o is JsonObject oo ? [oo] : a.Starts;
@@ -199,6 +201,33 @@ internal static partial class ScanCenter
         }
         sc["creds"] = creds?.DeepClone();
         return await RunJobAsync("net", "netScan", sc);
+    }
+
+    /// <summary>Entra ID: meldet an wie das Scan-Fenster (ausser im Testmodus) und übergibt der Engine das Token;
+    /// Anmeldestand und Device Code stehen in der Statuszeile.</summary>
+    static async Task<Result> RunEntraAsync(Area a)
+    {
+        if (a.Starts.FirstOrDefault()?.DeepClone() is not JsonObject args) return new Result("entra", false, false, Lang.T("Nicht eingerichtet."));
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("VALSANEX_ENTRA_TEST")))
+        {
+            var shell = ScanStartup.Instance?.Shell;
+            var app = await AppState.TryCall("entraAppGet");
+            bool own = J.B(app, "exists"), exo = own && J.B(app, "exchange");
+            string tenant = own ? J.S(app, "tenantId") : J.S(args, "tenant"), appId = own ? J.S(app, "appId") : null;
+            var h = shell?.Window is { } w ? new System.Windows.Interop.WindowInteropHelper(w).Handle : IntPtr.Zero;
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(10));
+            shell?.SetStatus(Lang.T("Anmeldung bei Microsoft (Fenster bzw. Device Code) …"));
+            var r = await EntraAuth.SignInAsync(h, tenant, appId, own ? EntraAuth.DefaultScope : EntraAuth.ScopeUris(false), false,
+                dc => { shell?.SetStatus(Lang.F("Device Code: auf {0} den Code {1} eingeben (gültig bis {2:HH:mm}).", dc.Url, dc.UserCode, dc.ExpiresOn.ToLocalTime())); return Task.CompletedTask; },
+                s => shell?.SetStatus(s), cts.Token);
+            args["token"] = r.Token; args["account"] = r.Account; args["tenantId"] = r.TenantId;
+            // Exchange Online needs its own token; the account signed in above gets it silently.
+            if (exo)
+                try { args["exoToken"] = (await EntraAuth.SignInAsync(h, tenant, appId, EntraAppSetup.ExoTokenScopes, false, null, null, cts.Token)).Token; }
+                catch (Exception ex) { Log.Write("Entra-ID-Scan, Exchange-Token: " + ex.Message); }
+            shell?.SetStatus(Lang.F("Angemeldet als {0}{1}{2} – Scan läuft …", r.Account, own ? Lang.T(" über die eigene App") : "", r.ViaDeviceCode ? " (Device Code)" : ""));
+        }
+        return await RunJobAsync("entra", "entraScan", args);
     }
 
     /// <summary>Startet einen Engine-Job und wartet auf sein Ende.</summary>

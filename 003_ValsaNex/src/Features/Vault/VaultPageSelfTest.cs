@@ -73,7 +73,7 @@ internal static class VaultPageSelfTest
             // the private key, which must never show up in the details, the command window or the
             // log.
             CredentialVault.Put(new VaultEntry { Key = "linuxkey~beef01", Area = "Linux-Schlüssel", Target = "SHA256:TestFingerabdruck0123456789abcdef", User = "alvarel-healthcheck@test", Label = "ssh-ed25519", Scope = "erzeugt 22.10.2026 10:00", Password = secrets[11],
-                PublicKey = "ssh-ed25519 AAAWF3ZheR8bVDT2UTL8AAAAIOMqqnkVzrm0SdG6UOoqKLsabgH5C9okWi0dh2l9GKJl alvarel-healthcheck@test", Deployed = "scan@10.9.9.21:2222" });
+                PublicKey = "ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIOMqAAAWF3ZheR8bVDT2UTL8bgH5C9okWi0dh2l9GKJl alvarel-healthcheck@test", Deployed = "scan@10.9.9.21:2222" });
             // n0 is the baseline count. Every entry added further down is removed again, so the
             // check at 284 can compare against n0 after kAdmin is deleted.
             int n0 = CredentialVault.Entries.Count;

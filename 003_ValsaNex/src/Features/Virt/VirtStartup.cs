@@ -27,6 +27,9 @@ public sealed class VirtStartup : IStartup
         // Hyper-V has no window of its own; it opens the scan wizard, and does nothing when the
         // scan feature has not registered an instance.
         Jobs.RegisterOpener("hyperv", async () => { if (ScanStartup.Instance is { } s) await s.ShowWizardAsync("hyperv"); });
+        // Server hardware (BMC) and Cisco Duo have no window either; their wizard steps hold the settings and the connection test.
+        Jobs.RegisterOpener("bmc", async () => { if (ScanStartup.Instance is { } s) await s.ShowWizardAsync("bmc"); });
+        Jobs.RegisterOpener("duo", async () => { if (ScanStartup.Instance is { } s) await s.ShowWizardAsync("duo"); });
 
         MainWindow.PaletteCommands.Add(new PaletteItem
         {

@@ -159,7 +159,8 @@ public sealed partial class SetupWizardWindow : Window
         var s = _steps[_single];
         Ready.Clear();
         if (GroupOfStep(s.Key) is { } g) Ready.UnionWith(Listed(g).Where(x => x.State is St.Ok or St.Warn).Select(x => x.Key));
-        else Ready.Add(s.Key);
+        // WinRM has no scan of its own: the Windows server scan starts under the AD key.
+        else Ready.Add(s.Key == "winrm" ? "ad" : s.Key);
     }
 
     /// <summary>Scan-Konten der Switches aus dem Assistenten (Reihenfolge und abgewählte berücksichtigt).</summary>
