@@ -49,13 +49,27 @@ public static class ErrorReport
         });
     }
 
-    /// <summary>Entfernt Pfade, Freigaben, Adressen, Mail-Adressen und den Rechnernamen aus einem Text.</summary>
+    /// <summary>
+    /// Entfernt Pfade, Freigaben, Adressen, Mail-Adressen, Konten (DOMÄNE\Benutzer), Hostnamen,
+    /// die Systemnamen des geladenen Scans und den Rechnernamen aus einem Text.
+    /// </summary>
     private static string Clean(string s)
     {
         if (_dataDir.Length > 0) s = s.Replace(_dataDir, "<Daten>", StringComparison.OrdinalIgnoreCase);
         s = Regex.Replace(s, @"([A-Za-z]:\\|\\\\)[^\s""'<>|]*", "<Pfad>");
         s = Regex.Replace(s, @"\b\d{1,3}(\.\d{1,3}){3}\b|\b[0-9a-f]{1,4}(:[0-9a-f]{0,4}){2,7}\b", "<Adresse>", RegexOptions.IgnoreCase);
         s = Regex.Replace(s, @"[\w.+-]+@[\w-]+(\.[\w-]+)+", "<Mail>");
+        // Not after a backslash, so the rest of a masked path (<Daten>\Scans\…) stays readable.
+        s = Regex.Replace(s, @"(?<![\\\w])[\w.-]+\\[\w.$-]+", "<Konto>");
+        // Two dots or more and a lower-case last label: host names, but not the type and method
+        // names of the stack (ValsaNex.Core.ErrorReport.Send), which end in upper case.
+        s = Regex.Replace(s, @"\b[A-Za-z0-9-]+(\.[A-Za-z0-9-]+)+\.[a-z]{2,}\b", "<Host>");
+        // Rows may change on the UI thread while a report is built on another one.
+        string[] names;
+        try { names = AppState.Systems.Keys.Where(n => n.Length > 0).OrderByDescending(n => n.Length).ToArray(); }
+        catch { names = []; }
+        if (names.Length > 0)
+            s = Regex.Replace(s, @"\b(" + string.Join("|", names.Select(Regex.Escape)) + @")\b", "<System>", RegexOptions.IgnoreCase);
         return s.Replace(Environment.MachineName, "<Rechner>", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -22,4 +22,15 @@ public sealed class ErrorReportTests
         Assert.Equal("Datei <Daten>\\Scans\\a.jsonl auf <Adresse> fehlt", (string?)o["message"]);
         Assert.Equal("1.2.3", (string?)o["version"]);
     }
+
+    [Fact]
+    public void ReportCarriesNoHostSystemOrAccountName()
+    {
+        using var server = new Loopback(200, "");
+        ErrorReport.Init(server.Url + "report.php", "test-app", "1.2.3", "", () => true);
+        AppState.Systems["SRV-DC01"] = "Windows";
+        ErrorReport.Crash(new TimeoutException(@"CORP\jdoe: srv01.corp.local und SRV-DC01 antworten nicht"), "Test");
+        var o = JsonNode.Parse(Assert.Single(server.Requests).Body)!;
+        Assert.Equal("<Konto>: <Host> und <System> antworten nicht", (string?)o["message"]);
+    }
 }
