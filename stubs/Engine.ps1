@@ -21,7 +21,8 @@ function Send($obj) {
 function Hello {
     $prof = if ($env:VALSANEX_PROFILEDIR) { $env:VALSANEX_PROFILEDIR } else { $PSScriptRoot }
     $scanDir = Join-Path $prof 'Scans'
-    $cs = Get-CimInstance Win32_ComputerSystem -ErrorAction SilentlyContinue
+    # PowerShell on Linux has no Get-CimInstance; under 'Stop' calling it would end the script.
+    $cs = if (Get-Command Get-CimInstance -ErrorAction SilentlyContinue) { Get-CimInstance Win32_ComputerSystem -ErrorAction SilentlyContinue }
     @{
         dataDir       = if ($env:VALSANEX_DATADIR) { $env:VALSANEX_DATADIR } else { $prof }
         scanDir       = $scanDir
