@@ -72,6 +72,8 @@ public sealed class MainWindow : Window, IShell
     readonly CommandPalette _palette;
     readonly SearchSuggest _suggest;
     bool _selecting;
+    string? _busyText;
+    Button? _theme;
 
     public MainWindow()
     {
@@ -140,6 +142,7 @@ public sealed class MainWindow : Window, IShell
         PreviewKeyDown += (_, e) =>
         {
             if (e.Key == Key.K && Keyboard.Modifiers == ModifierKeys.Control) { _palette.Open(); e.Handled = true; }
+            else if (e.Key == Key.F && Keyboard.Modifiers == (ModifierKeys.Control | ModifierKeys.Shift)) { Navigate("advsearch"); e.Handled = true; }
         };
         // Pages hold no reference to the window; navigation and badges arrive through Nav.
         Nav.Requested += (p, a) => Dispatcher.BeginInvoke(() => Navigate(p, a));
@@ -147,6 +150,13 @@ public sealed class MainWindow : Window, IShell
         AppState.SummaryChanged += () => Dispatcher.BeginInvoke(() =>
         {
             if (J.I(AppState.Summary, "servers") > 0) _empty.Visibility = Visibility.Collapsed;
+        });
+        // BusyChanged also comes from the caller's thread. A bar another caller shows keeps its
+        // text; the engine's count fills only an idle bar or its own.
+        AppState.Engine.BusyChanged += n => Ui(() =>
+        {
+            if (_progress.Visibility == Visibility.Visible && _progText.Text != _busyText) return;
+            SetProgress(n > 0 ? -1 : null, _busyText = Lang.T("Engine arbeitet …") + " (" + n + ")");
         });
         Loaded += async (_, _) => await StartAsync();
     }
@@ -194,6 +204,12 @@ public sealed class MainWindow : Window, IShell
         var arg = App.ProfileArg;
         Profiles.Activate(arg == null ? Profiles.Get(Profiles.LastId)
             : Profiles.Get(arg) ?? Profiles.All.FirstOrDefault(p => string.Equals(p.Name, arg, StringComparison.OrdinalIgnoreCase)));
+        // Asked once the last profile is active, so the window starts on it and a cancelled choice keeps it.
+        if (arg == null && App.SmokeDir == null && Profiles.AskAtStart && Profiles.All.Count > 1)
+        {
+            var pw = new Features.ProfileUi.ProfileWindow { Owner = this };
+            if (pw.ShowDialog() == true && pw.Selected != null && pw.Selected.Id != Profiles.Active?.Id) Profiles.Activate(pw.Selected);
+        }
         SetStatus(Lang.T("Engine wird gestartet …"));
         try
         {
@@ -201,6 +217,15 @@ public sealed class MainWindow : Window, IShell
             await AppState.Engine.Ready;
             AppState.Hello = await AppState.Engine.Call("hello") as JsonObject;
             SetStatus(Lang.T("Bereit. Anmelden und scannen oder einen gespeicherten Scan öffnen."));
+            // Subscribed only after a good start, so a failed start is not reported twice.
+            AppState.Engine.Exited += text =>
+            {
+                Log.Write("Engine: " + text);
+                SetStatus(text);
+                var tail = AppState.Engine.ErrorTail;
+                if (App.SmokeDir == null)
+                    MessageBox.Show(this, string.IsNullOrEmpty(tail) ? text : text + "\n\n" + tail, Title, MessageBoxButton.OK, MessageBoxImage.Error);
+            };
         }
         catch (Exception ex)
         {
@@ -221,6 +246,17 @@ public sealed class MainWindow : Window, IShell
             try { await s.InitAsync(this); }
             catch (Exception ex) { Log.Write($"Startup {s.GetType().Name}: {ex}"); }
         }
+        // Click switches light and dark, right-click also offers "same as Windows"; applied as
+        // App.OnStartup does and saved for the next start.
+        _theme = AddToolbarButton("", "\uE706", () => { SetTheme(Theme.IsDark ? "Light" : "Dark"); return Task.CompletedTask; }, "info");
+        _theme.ContextMenu = new ContextMenu();
+        foreach (var (mode, text) in new[] { ("Light", "Hell"), ("Dark", "Dunkel"), ("System", "Wie Windows") })
+        {
+            var it = new MenuItem { Header = Lang.T(text) };
+            it.Click += (_, _) => SetTheme(mode);
+            _theme.ContextMenu.Items.Add(it);
+        }
+        ShowTheme();
         // Info comes last in the menu bar; the licence dialog opens from there.
         AddToolbarButton("Info", "\uE946", () =>
         {
@@ -246,6 +282,21 @@ public sealed class MainWindow : Window, IShell
         b.Click += async (_, _) => await action();
         panel.Children.Add(b);
         return b;
+    }
+
+    void SetTheme(string mode)
+    {
+        Application.Current.ThemeMode = ThemePref.ToMode(mode);
+        ThemePref.Save(mode);
+        ShowTheme();
+    }
+
+    void ShowTheme()
+    {
+        // --light and --dark set the mode without saving it, so the label follows the mode in force.
+        var mode = Application.Current.ThemeMode.Value;
+        ((TextBlock)((StackPanel)_theme!.Content).Children[^1]).Text = Lang.T(mode == "Light" ? "Hell" : mode == "Dark" ? "Dunkel" : "Wie Windows");
+        _theme.ToolTip = Lang.F("{0} – Rechtsklick: Hell, Dunkel oder wie Windows", Lang.T(Theme.IsDark ? "Dunkles Design" : "Helles Design"));
     }
 
     public void SetStatus(string text) => Ui(() => _status.Text = text);
