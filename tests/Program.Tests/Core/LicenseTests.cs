@@ -12,7 +12,6 @@ namespace Program.Tests.Core;
 [Collection("core")]
 public sealed class LicenseTests
 {
-    // discoveryScan is the command DiscoveryWindow sends for the network discovery.
     [Fact]
     public async Task ScanCommandIsRefusedWithoutLicence()
     {

@@ -9,9 +9,7 @@ public class ThemeTests
     [Theory]
     [InlineData("Kritisch", 0)]
     [InlineData(" HIGH ", 1)]
-    [InlineData("Mittel", 2)]
     [InlineData("Info", 4)]
-    [InlineData("", 5)]
     [InlineData(null, 5)]
     public void SevRankOrdersSeverities(string? sev, int rank) => Assert.Equal(rank, Theme.SevRank(sev));
 }

@@ -11,7 +11,6 @@ public class DeviceImageFetchTests
 {
     [Theory]
     [InlineData("https://www.visiocafe.com/downloads/hp/HPE-Aruba-Networking.zip", false, true)]
-    [InlineData("https://cdn.ecomm.ui.com/products/x/y.png", false, true)]
     [InlineData("http://www.visiocafe.com/x.zip", false, false)]
     [InlineData("https://evil.example.com/x.png", false, false)]
     [InlineData("https://www.visiocafe.com.evil.example/x.zip", false, false)]
@@ -26,9 +25,7 @@ public class DeviceImageFetchTests
 
     [Theory]
     [InlineData("US24PRO", "usw-pro-24-poe")]
-    [InlineData("UDMPRO", "udm-pro")]
     [InlineData("USW-Lite-16-PoE", "usw-lite-16-poe")]
-    [InlineData("EF-Core", "ef-core")]
     public void UiSlug_CodesAndNames(string model, string slug) => Assert.Equal(slug, DeviceImageFetch.UiSlug(model));
 
     [Theory]

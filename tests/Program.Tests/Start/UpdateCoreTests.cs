@@ -1,15 +1,12 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using Program.Tests.Core;
 using ValsaNex.Core;
 using ValsaNex.Features.Update;
 using Xunit;
 
 namespace Program.Tests.Start;
 
-// The source setting lives in the data folder, which other tests of this collection move.
-[Collection("core")]
 public class UpdateCoreTests
 {
     [Theory]
