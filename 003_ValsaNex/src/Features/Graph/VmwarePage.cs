@@ -33,23 +33,7 @@ public sealed class VmwarePage : UserControl, IPage, ISmokePage
         head.Children.Add(Icons.Titled("\uE964", new TextBlock { Text = Lang.T("Virtualisierung"), Style = (Style)Application.Current.FindResource("PageTitle") }));
         head.Children.Add(_sum);
 
-        var split = new Grid();
-        split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(360), MinWidth = 220 });
-        split.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 340 });
-        split.Children.Add(_treeHost);
-        var gsp = new GridSplitter { Width = 6, HorizontalAlignment = HorizontalAlignment.Stretch, Background = Brushes.Transparent };
-        Grid.SetColumn(gsp, 1);
-        split.Children.Add(gsp);
-        var right = new DockPanel { Margin = new Thickness(10, 0, 0, 0) };
-        var dHead = new StackPanel();
-        dHead.Children.Add(_dTitle);
-        dHead.Children.Add(_dSub);
-        DockPanel.SetDock(dHead, Dock.Top);
-        right.Children.Add(dHead);
-        right.Children.Add(_detail);
-        Grid.SetColumn(right, 2);
-        split.Children.Add(right);
+        var split = ListUi.TreeDetail(_treeHost, _dTitle, _dSub, _detail);
 
         var root = new DockPanel();
         DockPanel.SetDock(head, Dock.Top);
@@ -57,33 +41,8 @@ public sealed class VmwarePage : UserControl, IPage, ISmokePage
         root.Children.Add(split);
         Content = root;
 
-        // Knoten: Symbol nach Art, Name (Farbe/Gewicht vom Knoten), gedämpfter Zusatz
-        var row = new FrameworkElementFactory(typeof(StackPanel));
-        row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
-        var glyph = new FrameworkElementFactory(typeof(TextBlock));
-        glyph.SetValue(TextBlock.FontFamilyProperty, Icons.Font);
-        glyph.SetValue(MarginProperty, new Thickness(0, 0, 6, 0));
-        glyph.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        glyph.SetBinding(TextBlock.TextProperty, new Binding(nameof(VmNode.Kind)) { Converter = IconConverter.Instance });
-        var text = new FrameworkElementFactory(typeof(TextBlock));
-        text.SetBinding(TextBlock.TextProperty, new Binding(nameof(VmNode.Text)));
-        text.SetBinding(TextBlock.ForegroundProperty, new Binding(nameof(VmNode.Color)));
-        text.SetBinding(TextBlock.FontWeightProperty, new Binding(nameof(VmNode.Weight)));
-        var suffix = new FrameworkElementFactory(typeof(TextBlock));
-        suffix.SetValue(OpacityProperty, 0.6);
-        suffix.SetValue(MarginProperty, new Thickness(6, 0, 0, 0));
-        suffix.SetBinding(TextBlock.TextProperty, new Binding(nameof(VmNode.Suffix)));
-        row.AppendChild(glyph);
-        row.AppendChild(text);
-        row.AppendChild(suffix);
-        // Two-way, so the node keeps the state the user gives it; a jump target sets the flags and binds the tree anew.
-        var item = new Style(typeof(TreeViewItem));
-        item.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new Binding(nameof(VmNode.IsExpanded)) { Mode = BindingMode.TwoWay }));
-        item.Setters.Add(new Setter(TreeViewItem.IsSelectedProperty, new Binding(nameof(VmNode.IsSelected)) { Mode = BindingMode.TwoWay }));
-        _tree.ItemTemplate = new HierarchicalDataTemplate { ItemsSource = new Binding(nameof(VmNode.Children)), VisualTree = row, ItemContainerStyle = item };
-        _tree.ItemContainerStyle = item;
+        ListUi.NodeTree(_tree, new Binding(nameof(VmNode.Kind)) { Converter = IconConverter.Instance });
         _tree.SelectedItemChanged += async (_, e) => { if (e.NewValue is VmNode n) await ShowDetail(n); };
-        _tree.AddHandler(TreeViewItem.SelectedEvent, new RoutedEventHandler((_, e) => (e.OriginalSource as TreeViewItem)?.BringIntoView()));
 
         _dTitle.Text = Lang.T("Kein Objekt gewählt");
         _dSub.Text = Lang.T("Links einen Eintrag auswählen.");

@@ -117,6 +117,62 @@ internal static class ListUi
 
     }
 
+    /// <summary>Baum links, Trenner, rechts Titel, Untertitel und Details des gewählten Knotens (AD-Browser, Virtualisierung).</summary>
+    public static Grid TreeDetail(UIElement tree, TextBlock title, TextBlock sub, UIElement detail)
+    {
+        var split = new Grid();
+        split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(360), MinWidth = 220 });
+        split.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 340 });
+        split.Children.Add(tree);
+        var gsp = new GridSplitter { Width = 6, HorizontalAlignment = HorizontalAlignment.Stretch, Background = Brushes.Transparent };
+        Grid.SetColumn(gsp, 1);
+        split.Children.Add(gsp);
+        var right = new DockPanel { Margin = new Thickness(10, 0, 0, 0) };
+        var head = new StackPanel();
+        head.Children.Add(title);
+        head.Children.Add(sub);
+        DockPanel.SetDock(head, Dock.Top);
+        right.Children.Add(head);
+        right.Children.Add(detail);
+        Grid.SetColumn(right, 2);
+        split.Children.Add(right);
+        return split;
+    }
+
+    /// <summary>
+    /// Knotenvorlage eines Baums: Symbol, Name (Farbe/Gewicht vom Knoten), gedämpfter Zusatz. Auf- und
+    /// Anwahl sind zweiseitig gebunden, so setzt ein Sprungziel sie über die Flags des Knotens.
+    /// </summary>
+    public static void NodeTree(TreeView tree, System.Windows.Data.Binding glyphBinding)
+    {
+        var row = new FrameworkElementFactory(typeof(StackPanel));
+        row.SetValue(StackPanel.OrientationProperty, System.Windows.Controls.Orientation.Horizontal);
+        var glyph = new FrameworkElementFactory(typeof(TextBlock));
+        glyph.SetValue(TextBlock.FontFamilyProperty, Icons.Font);
+        glyph.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 6, 0));
+        glyph.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        glyph.SetBinding(TextBlock.TextProperty, glyphBinding);
+        var text = new FrameworkElementFactory(typeof(TextBlock));
+        text.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Text"));
+        text.SetBinding(TextBlock.ForegroundProperty, new System.Windows.Data.Binding("Color"));
+        text.SetBinding(TextBlock.FontWeightProperty, new System.Windows.Data.Binding("Weight"));
+        var suffix = new FrameworkElementFactory(typeof(TextBlock));
+        suffix.SetValue(UIElement.OpacityProperty, 0.6);
+        suffix.SetValue(FrameworkElement.MarginProperty, new Thickness(6, 0, 0, 0));
+        suffix.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Suffix"));
+        row.AppendChild(glyph);
+        row.AppendChild(text);
+        row.AppendChild(suffix);
+        var item = new Style(typeof(TreeViewItem));
+        item.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new System.Windows.Data.Binding("IsExpanded") { Mode = System.Windows.Data.BindingMode.TwoWay }));
+        item.Setters.Add(new Setter(TreeViewItem.IsSelectedProperty, new System.Windows.Data.Binding("IsSelected") { Mode = System.Windows.Data.BindingMode.TwoWay }));
+        tree.ItemTemplate = new HierarchicalDataTemplate { ItemsSource = new System.Windows.Data.Binding("Children"), VisualTree = row, ItemContainerStyle = item };
+        tree.ItemContainerStyle = item;
+        // A node selected by a jump target gets its container only once its branch opens; it is scrolled to then.
+        tree.AddHandler(TreeViewItem.SelectedEvent, new RoutedEventHandler((_, e) => (e.OriginalSource as TreeViewItem)?.BringIntoView()));
+    }
+
     public static TextBlock Empty(string text) => new() { Text = text, Opacity = 0.6,
         Margin = new Thickness(0, 4, 0, 4), TextWrapping = TextWrapping.Wrap };
 
