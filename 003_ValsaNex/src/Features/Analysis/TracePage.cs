@@ -45,7 +45,7 @@ public sealed class TracePage : UserControl, IPage, ISmokePage
         _query.Submitted += q => _ = Run(q);
     }
 
-    public void Invalidate() => _dirty = true;
+    public void Invalidate() { _dirty = true; QueryBox.Invalidate(); }
 
     /// <summary>Smoke: der Name des ersten Systems der Liste.</summary>
     public IEnumerable<object> SmokeArgs()

@@ -74,7 +74,16 @@ public sealed class FindingsPage : UserControl, IPage, ISmokePage
         string arg = _arg ?? "";
         bool resolved = string.Equals(arg, "zustand:behoben", StringComparison.OrdinalIgnoreCase);
         var all = UiSection.From(_data?[resolved ? "resolved" : "table"]);
-        var shown = new UiSection { Title = all.Title, Note = all.Note, Columns = all.Columns, Rows = resolved ? all.Rows : Match(all, arg) };
+        var rows = resolved ? all.Rows : Match(all, arg);
+        // A search hit may name a resolved finding: a title no active finding has is looked up there.
+        if (rows.Count == 0 && !resolved && arg.Length > 0)
+        {
+            var res = UiSection.From(_data?["resolved"]);
+            int prob = res.IndexOf("Problem");
+            var hit = prob < 0 ? rows : res.Rows.Where(r => string.Equals(UiSection.CellText(r[prob]), arg, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (hit.Count > 0) (all, rows) = (res, hit);
+        }
+        var shown = new UiSection { Title = all.Title, Note = all.Note, Columns = all.Columns, Rows = rows };
         _filter.Text = Lang.F("{0} Probleme", shown.Rows.Count) + (arg.Length > 0 ? " · " + arg : "");
         _reset.Visibility = arg.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         _listHost.Content = shown.Rows.Count > 0 ? Grids.Create(shown)
