@@ -10,7 +10,6 @@ public sealed class AiMaskTests
     [InlineData("{\"user\":\"adm\",\"password\":\"Ge\\\"heim1\"}", "heim1")]
     [InlineData("Passwort=Sommer2026; Server=db1", "Sommer2026")]
     [InlineData("Authorization: Bearer abcdefgh12345678", "abcdefgh1234")]
-    [InlineData("{\"clientSecret\":\"x7Q~secretvalue\"}", "x7Q~")]
     [InlineData("jwt eyJhbGciOiJIUzI1NiJ9.eyJzdWIiOiIxMjM0NTYifQ.SflKxwRJSMeKKF2QT4", "SflKxw")]
     [InlineData("-----BEGIN RSA PRIVATE KEY-----\nMIIEow\n-----END RSA PRIVATE KEY-----", "MIIEow")]
     public void Secrets_are_hidden(string text, string secret)

@@ -32,7 +32,7 @@ public class DeviceImageFetchTests
     [InlineData("Aruba JL256A 2930F", "hpe-aruba")]
     [InlineData("HP Switch 5406Rzl2", "hpe-aruba")]
     [InlineData("USW-Pro-24-PoE", "unifi")]
-    [InlineData("Ubiquiti UniFi UALR6v2", "unifi")]
+    [InlineData("US48PRO2", "unifi")]
     [InlineData("FortiGate 60F", "")]
     public void VendorOf_NamesTheImageSource(string text, string vendor) => Assert.Equal(vendor, DeviceImageFetch.VendorOf(text));
 

@@ -22,13 +22,10 @@ public class DashboardTests
         Assert.Equal(("13", 12.6, "#0a0"), (c.Text, c.Total, c.Parts.Single().Color));
     }
 
-    [Theory]
-    [InlineData(null)]
-    [InlineData("""{"label":"x"}""")]
-    public void NoArrayGivesNoBars(string? json)
+    [Fact]
+    public void NoArrayGivesNoBars()
     {
-        var n = json == null ? null : JsonNode.Parse(json);
-        Assert.Empty(BarItem.FromBars(n));
-        Assert.Empty(BarItem.FromCols(n));
+        Assert.Empty(BarItem.FromBars(null));
+        Assert.Empty(BarItem.FromCols(null));
     }
 }

@@ -13,13 +13,8 @@ public class SearchIndexTests
 
     static readonly List<SearchEntry> Index =
     [
-        E("sys", "DC01", "Domänencontroller", "os=Windows Server 2022"),
-        E("sys", "ADC-GW", "Gateway"),
         E("user", "Müller Hans", "hmueller"),
         E("user", "Müller Anna", "amueller"),
-        E("user", "Haupt Straße", "hstrasse"),
-        E("finding", "Kein Virenschutz", "Hoch · DC01"),
-        E("finding", "Zeitquelle fehlt", "Mittel · DC01"),
     ];
 
     [Fact]

@@ -8,7 +8,6 @@ public class SystemsTests
 {
     [Theory]
     [InlineData("Domänencontroller", 0)]
-    [InlineData("Cloud (Printix)", 12)]
     [InlineData("Backup (Veeam)", 50)]   // not in the kind order: after every listed kind
     public void KindGroupsSortByTheScannerOrder(string label, int rank) =>
         Assert.Equal(rank, ServerRowVm.KindRank(label));

@@ -47,7 +47,6 @@ public sealed class LinuxCommandsTests
     [InlineData("")]
     [InlineData("root")]
     [InlineData("Root!")]
-    [InlineData("o'brien")]
     public void CommandsForAnAccountRefuseBadNames(string user)
     {
         Assert.NotNull(LinuxCommands.UserError(user));

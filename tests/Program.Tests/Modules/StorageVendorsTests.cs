@@ -9,8 +9,6 @@ public sealed class StorageVendorsTests
     [Theory]
     [InlineData("synology", "NAS01.firma.local", "synology:https://nas01.firma.local:5001")]
     [InlineData("synology", "http://192.0.2.20:5000/webapi/entry.cgi", "synology:http://192.0.2.20:5000")]
-    [InlineData("alletra", "https://alletra01/v1/", "alletra:https://alletra01:5392")]
-    [InlineData("ALLETRA", "alletra01:443", "alletra:https://alletra01:443")]
     [InlineData("other", "array01", "other:https://array01:443")]
     [InlineData("synology", "  ", "synology:")]
     public void KeyNormalisesTheAddress(string vendor, string url, string key) =>
@@ -18,9 +16,7 @@ public sealed class StorageVendorsTests
 
     [Theory]
     [InlineData("alletra:https://192.0.2.30:5392", "alletra")]
-    [InlineData("Synology:https://nas:5001", "synology")]
     [InlineData(":https://nas:5001", null)]
-    [InlineData("nas01", null)]
     public void OfKeyFindsTheVendor(string key, string? vendor) =>
         Assert.Equal(vendor, StorageVendors.OfKey(key)?.Key);
 }

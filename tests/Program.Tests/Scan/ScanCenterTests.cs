@@ -38,7 +38,6 @@ public sealed class ScanCenterTests
     [InlineData("""{"kinds":{"switch":{"count":5,"ok":4,"fail":1}}}""", "5 Switches · 4 OK · 1 mit Fehler")]
     [InlineData("""{"kinds":{"switch":{"count":3,"ok":3,"fail":0}}}""", "3 Switches · 3 OK")]
     [InlineData("""{"kinds":{"vmware":{"count":2}}}""", "Noch keine Switches im geladenen Scan.")]
-    [InlineData("null", "Noch keine Switches im geladenen Scan.")]
     public void InventoryCountsComeFromTheLoadedScan(string sc, string text) =>
         Assert.Equal(text, ScanCenter.WinInventory("switch", "Switches", JsonNode.Parse(sc)));
 

@@ -21,6 +21,8 @@ public class SearchTests
     [Theory]
     [InlineData("srv file", new[] { "SRV-FILE" })]                   // plain terms: every word must occur
     [InlineData("\"max muller\"", new[] { "Max Müller" })]            // quoted phrase, umlauts folded
+    [InlineData("mueller", new[] { "Max Müller" })]                    // ue folds to the umlaut
+    [InlineData("weiß", new[] { "Anna Weiss" })]                       // ß folds to ss
     [InlineData("srv -file", new[] { "SRV-DC01", "Anna Weiss" })]     // negation makes a filter, terms then only rank
     [InlineData("ip:10.1.*", new[] { "SRV-DC01" })]                    // field glob
     [InlineData("vlan>=100", new[] { "SRV-DC01" })]                    // numeric field comparison

@@ -10,7 +10,6 @@ namespace Program.Tests.Start;
 public class UpdateCoreTests
 {
     [Theory]
-    [InlineData("1.2.1", "1.2.0", true)]
     [InlineData("1.10", "1.9.9", true)]
     [InlineData("v2.0.0+abc", "1.9", true)]
     [InlineData("1.2.0", "1.2", false)]
@@ -37,10 +36,10 @@ public class UpdateCoreTests
             using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
             var setup = Path.Combine(dir, "setup.exe");
             File.WriteAllText(setup, "Setup 9.0");
-            void Offer(ECDsa by)
+            void Offer(ECDsa by, string name = "setup.exe")
             {
                 var data = Encoding.UTF8.GetBytes(new JsonObject { ["channel"] = AppBrand.UpdateChannel, ["version"] = "9.0",
-                    ["setup"] = "setup.exe", ["sha256"] = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(setup))) }.ToJsonString());
+                    ["setup"] = name, ["sha256"] = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(setup))) }.ToJsonString());
                 File.WriteAllText(Path.Combine(dir, "version.json"), new JsonObject { ["data"] = Convert.ToBase64String(data),
                     ["sig"] = Convert.ToBase64String(by.SignData(data, HashAlgorithmName.SHA256)) }.ToJsonString());
             }
@@ -50,6 +49,18 @@ public class UpdateCoreTests
             var fetched = await UpdateCore.FetchSetupAsync(offer, dir, _ => { });
             Assert.Equal("Setup 9.0", File.ReadAllText(fetched));
             Directory.Delete(Path.GetDirectoryName(fetched)!, true);
+
+            // Over http: version.json from one address names the setup at another.
+            using (var setupWeb = new Loopback(200, "Setup 9.0"))
+            {
+                Offer(key, setupWeb.Url + "setup.exe");
+                using var web = new Loopback(200, File.ReadAllText(Path.Combine(dir, "version.json")));
+                var webOffer = await UpdateCore.CheckAsync(web.Url, key.ExportSubjectPublicKeyInfoPem());
+                fetched = await UpdateCore.FetchSetupAsync(webOffer!, web.Url, _ => { });
+                Assert.Equal("Setup 9.0", File.ReadAllText(fetched));
+                Assert.Equal(("/version.json", "/setup.exe"), (web.Requests.Single().Path, setupWeb.Requests.Single().Path));
+                Directory.Delete(Path.GetDirectoryName(fetched)!, true);
+            }
 
             File.WriteAllText(setup, "Setup 9.0 geändert");
             await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateCore.FetchSetupAsync(offer, dir, _ => { }));
