@@ -360,14 +360,14 @@ namespace ElreZo {
                 var psi = new ProcessStartInfo(ps, "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command \"" + cmd.Replace("\"", "\\\"") + "\"")
                 { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
                 using (var p = Process.Start(psi)) {
-                    // stderr is read asynchronously while stdout is read to the end, so a full
-                    // pipe on either stream cannot block the child process.
+                    // stdout and stderr are both read asynchronously, so a full pipe on either
+                    // stream cannot block the child process.
                     var err = p.StandardError.ReadToEndAsync();
-                    string output = p.StandardOutput.ReadToEnd();
+                    var output = p.StandardOutput.ReadToEndAsync();
                     // The install may take up to 20 minutes; after that the process is killed and
                     // setup carries on.
                     if (!p.WaitForExit(20 * 60 * 1000)) { try { p.Kill(); } catch { } Log.Write("PowerCLI: Zeitüberschreitung."); return; }
-                    Log.Write("PowerCLI: Exitcode " + p.ExitCode + " " + output.Trim() + " " + err.Result.Trim());
+                    Log.Write("PowerCLI: Exitcode " + p.ExitCode + " " + output.Result.Trim() + " " + err.Result.Trim());
                 }
             } catch (Exception ex) { Log.Write("PowerCLI-Installation fehlgeschlagen: " + ex.Message); }
         }
