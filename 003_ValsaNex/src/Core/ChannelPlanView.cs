@@ -70,11 +70,10 @@ public sealed class ChannelPlanView : FrameworkElement
 
             // Own radios get unlimited lanes so none is ever hidden; the discarded count is always
             // zero.
-            bi.OwnLanes = Assign(bi.Own, int.MaxValue, out _);
-            // Foreign APs are ranked evil, then rogue, then ordinary before lane assignment, but
-            // Assign re-sorts by start channel, so this ranking only decides ties between equal
-            // starts.
-            bi.ForeignLanes = Assign(bi.Foreign.OrderBy(x => x.Art == "evil" ? 0 : x.Art == "rogue" ? 1 : 2).ToList(),
+            bi.OwnLanes = Assign(bi.Own.OrderBy(x => x.From).ToList(), int.MaxValue, out _);
+            // Foreign APs are ranked evil, then rogue, then ordinary before lane assignment, and
+            // by start channel within each rank; Assign keeps this order, so suspects get lanes first.
+            bi.ForeignLanes = Assign(bi.Foreign.OrderBy(x => x.Art == "evil" ? 0 : x.Art == "rogue" ? 1 : 2).ThenBy(x => x.From).ToList(),
                 (int)MaxForeignLanes, out bi.Hidden);
             _bands.Add(bi);
         }
@@ -113,12 +112,12 @@ public sealed class ChannelPlanView : FrameworkElement
     /// </summary>
     static int BandOrder(string b) => b.StartsWith("2") ? 0 : b.StartsWith("5") ? 1 : b.StartsWith("6") ? 2 : 3;
 
-    /// <summary>Verteilt die Blöcke nach Startkanal auf Spuren; was über <paramref name="maxLanes"/> hinausginge, wird ausgeblendet.</summary>
+    /// <summary>Verteilt die Blöcke in der übergebenen Reihenfolge auf Spuren; was über <paramref name="maxLanes"/> hinausginge, wird ausgeblendet.</summary>
     static int Assign(List<Blk> blocks, int maxLanes, out int hidden)
     {
         var laneEnd = new List<double>();
         hidden = 0;
-        foreach (var b in blocks.OrderBy(b => b.From))
+        foreach (var b in blocks)
         {
             // A lane is reusable only if its last block ended strictly before this one starts; the
             // 0.01 tolerance absorbs rounding in parsed channel numbers.
