@@ -195,7 +195,7 @@ public sealed class CommandPalette : Grid
                         Group = "Prüfberichte", Run = () => Nav.Go("overviews", "cat:" + key) });
                 }
             }
-            _loadedGen = gen;
+            if (fertig) _loadedGen = gen;
         }
         finally { _loading = false; }
 
