@@ -109,7 +109,12 @@ public static class Profiles
                 }
             }
         }
-        catch (Exception ex) { Log.Write("profiles.json nicht lesbar: " + ex.Message); }
+        catch (Exception ex)
+        {
+            Log.Write("profiles.json nicht lesbar: " + ex.Message);
+            // The unreadable registry is kept as profiles.json.bak, since the next Save replaces it.
+            try { File.Copy(RegistryFile, RegistryFile + ".bak", true); } catch { }
+        }
         // Runs even after a read error, so Standard is always present, and always first if it was
         // not stored.
         if (!_all.Any(p => p.Id == StandardId))
