@@ -125,7 +125,7 @@ public class RevealPasswordBox : UserControl
         // Copies edits made while revealed back before the plain text box is cleared.
         if (_tb.Visibility == Visibility.Visible) { _sync = true; _pb.Password = _tb.Text; _sync = false; }
         // Clearing the text box leaves the plain copy only in the PasswordBox.
-        _tb.Text = string.Empty;
+        _sync = true; _tb.Text = string.Empty; _sync = false;
         _tb.Visibility = Visibility.Collapsed;
         _pb.Visibility = Visibility.Visible;
         _glyph.Text = "\uE890";
