@@ -109,9 +109,9 @@ public sealed class IpMap : FrameworkElement
         int col = (int)(p.X / (W + Gap)), row = (int)(p.Y / (H + Gap));
         if (col < 0 || col >= Cols || row < 0) return -1;
         // This is a grid index, and it is treated as an O value in the tooltip lookup and in
-        // CellClicked. That only matches when O values count from 0 in grid order.
+        // CellClicked. It only counts as a hit when a cell with that O exists.
         int i = row * Cols + col;
-        return i < _cells.Count ? i : -1;
+        return _cells.Any(x => x.O == i) ? i : -1;
     }
 
     protected override void OnMouseMove(System.Windows.Input.MouseEventArgs e)
