@@ -21,10 +21,10 @@ public sealed class MermaidGraph
     public double Width, Height;
 
     private static readonly Regex NodeRx = new(
-        @"^([A-Za-z0-9_\-\.äöüÄÖÜ]+)\s*(\[\[(.+?)\]\]|\[\((.+?)\)\]|\(\((.+?)\)\)|\(\[(.+?)\]\)|\[(.+?)\]|\((.+?)\)|\{\{(.+?)\}\}|\{(.+?)\}|>(.+?)\])?");
+        @"^([A-Za-z0-9_äöüÄÖÜ]+(?:[\-\.][A-Za-z0-9_äöüÄÖÜ]+)*)\s*(\[\[(.+?)\]\]|\[\((.+?)\)\]|\(\((.+?)\)\)|\(\[(.+?)\]\)|\[(.+?)\]|\((.+?)\)|\{\{(.+?)\}\}|\{(.+?)\}|>(.+?)\])?");
 
     private static readonly Regex LinkRx = new(
-        @"^\s*(<?(?:-{2,}|={2,}|-\.+-?)(?:>|o|x)?)\s*(?:\|([^|]*)\|)?\s*|^\s*(?:--|==|-\.)\s*([^>\-=|]+?)\s*(-{2,}>|={2,}>|\.->|---)\s*");
+        @"^\s*(?!(?:--|==|-\.)(?![ox]\s)\s*[^>\-=|]+?\s*(?:-{2,}>|={2,}>|\.->|---))(<?(?:-{2,}|={2,}|-\.+-?)(?:>|o|x)?)\s*(?:\|([^|]*)\|)?\s*|^\s*(?:--|==|-\.)\s*([^>\-=|]+?)\s*(-{2,}>|={2,}>|\.->|---)\s*");
     // Segoe UI for both layout and drawing, so both measure identical strings.
     private static readonly FontFamily Font = new("Segoe UI");
     private static readonly Typeface Face = new(Font, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
