@@ -471,7 +471,8 @@ public sealed class DeviceImageWindow : Window
         // Only the key, model, pixel size and calibration are written, never the image. The width
         // lets ImportCal rescale for a differently sized image.
         var copy = new DeviceImageInfo { Key = _info.Key, Model = _info.Model, Width = _bmp!.PixelWidth, Height = _bmp.PixelHeight, Calibration = _cal };
-        File.WriteAllText(file, DeviceImages.SerializeCalibration(copy));
+        try { File.WriteAllText(file, DeviceImages.SerializeCalibration(copy)); }
+        catch (Exception ex) { ScanUi.ShowError(_err, "Export: " + ex.Message); return; }
         Status(Lang.F("Kalibrierung exportiert: {0}", file));
     }
 
