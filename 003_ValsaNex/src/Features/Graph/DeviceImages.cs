@@ -236,10 +236,12 @@ public static class DeviceImages
         if (info.Bundled)
         {
             var png = File.ReadAllBytes(info.FullPath);
+            var rearPath = string.IsNullOrEmpty(info.RearFile) ? "" : Path.Combine(info.Dir, info.RearFile);
+            byte[]? rear = rearPath.Length > 0 && File.Exists(rearPath) ? File.ReadAllBytes(rearPath) : null;
             // The JSON round trip does not carry members marked JsonIgnore, such as Dir.
             var copy = Clone(info);
             copy.Bundled = false;
-            SaveUser(copy, png);
+            SaveUser(copy, png, rear);
             return;
         }
         WriteUserManifest(info);
