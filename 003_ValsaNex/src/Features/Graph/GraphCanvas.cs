@@ -86,7 +86,7 @@ public sealed class GraphCanvas : System.Windows.FrameworkElement
 
     public void SetModel(GraphModel? m, bool keepView = false)
     {
-        _m = m; _hover = null; _hl = null; _tip.Hide();
+        _m = m; _hover = null; _hl = null; _markN = null; _markE = null; _tip.Hide();
         // The initial selection is the first node flagged Focus, or none.
         _selected = m?.Nodes.FirstOrDefault(n => n.Focus);
         _dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip;
