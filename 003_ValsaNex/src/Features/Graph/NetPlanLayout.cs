@@ -127,7 +127,9 @@ public sealed class NetPlanLayout
         // Blatt-Wurzeln bilden den Endgeräte-Block rechts neben den Bäumen
         foreach (var n in vis) n.W = Measure(n);
         var layers = vis.Select(n => n.Leaf ? 50 : n.Layer).Distinct().OrderBy(x => x).ToList();
-        double endX = 20; var blockHosts = roots.Where(r => r.Leaf).ToList();
+        double endX = 20; var blockHosts = new List<NpNode>(); var blockDepth = new Dictionary<NpNode, int>();
+        void AddHost(NpNode h, int hd) { blockHosts.Add(h); blockDepth[h] = hd; foreach (var c in kids[h]) if (c.Leaf) AddHost(c, hd + 1); }
+        foreach (var r in roots.Where(r => r.Leaf).ToList()) AddHost(r, 0);
         var attached = new Dictionary<NpNode, List<NpNode>>();
         // Childless internet nodes with an anchor are moved next to the root of their anchor's
         // tree. This happens only if that root is still a separate root and is not the internet
@@ -152,7 +154,7 @@ public sealed class NetPlanLayout
                 endX = System.Math.Max(endX, ax - Gap + RootGap);
             }
         }
-        foreach (var r in blockHosts) { r.Stack = []; r.X = endX + r.W / 2; }
+        foreach (var r in blockHosts) { r.Stack = []; r.X = endX + Indent * blockDepth[r] + r.W / 2; }
 
         int stackMax = System.Math.Max(blockHosts.Count, vis.Where(n => !n.Leaf && n.Stack != null).Select(n => n.Stack!.Count).DefaultIfEmpty(0).Max());
         var bandOf = new Dictionary<int, double>();
@@ -218,7 +220,7 @@ public sealed class NetPlanLayout
         }
         // The width covers the end-device block plus the widest end device and a 20-pixel margin,
         // with a minimum of 600.
-        model.Width = System.Math.Max(600, endX + (blockHosts.Count > 0 ? blockHosts.Max(b => b.W) + 20 : 0));
+        model.Width = System.Math.Max(600, endX + (blockHosts.Count > 0 ? blockHosts.Max(b => b.W + Indent * blockDepth[b]) + 20 : 0));
         model.Height = y + 10;
         model.Message = vis.Count == 0 ? Lang.T("Keine Geräte für diese Auswahl.") : "";
         model.Finish();
