@@ -27,6 +27,10 @@ public class SwitchModelsTests
         => Assert.Null(SwitchModels.Build("J9850A", null, new[] { "1", "2" }));
 
     [Fact]
+    public void FindChassis_SixCharacterCxSku()
+        => Assert.Equal("Aruba CX 6405", SwitchModels.FindChassis("R0X26A")?.Name);
+
+    [Fact]
     public void Build_Chassis_KnownModuleGuessedAndEmptySlots()
     {
         var mods = new Dictionary<string, string> { ["A"] = "J9990A 20p 1G PoE+ / 4p SFP+ v3 zl2", ["MM1"] = "J9827A", ["MM2"] = "J9827A" };

@@ -26,7 +26,7 @@ public static class SwitchModels
     /// Matches the SKU shapes used in the catalogue, e.g. "J9850A", "JL253A", "R0X26A"; results are
     /// upper-cased so dictionary lookups need no further normalising.
     /// </summary>
-    private static readonly Regex SkuRx = new(@"\b(J[A-Z0-9]\d{3}[A-Z]|JL\d{3}[A-Z]|JH\d{3}[A-Z]|JG\d{3}[A-Z]|JQ\d{3}[A-Z]|R\d[A-Z0-9]{2}\d{2}[A-Z])\b",
+    private static readonly Regex SkuRx = new(@"\b(J[A-Z0-9]\d{3}[A-Z]|JL\d{3}[A-Z]|JH\d{3}[A-Z]|JG\d{3}[A-Z]|JQ\d{3}[A-Z]|R\d[A-Z0-9]\d{2}[A-Z])\b",
         RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
     public sealed record ChassisPhotoLayout(string ImageKey, IReadOnlyDictionary<string, (double x, double y, double w, double h)> Slots,
