@@ -210,6 +210,7 @@ public sealed class CertsPage : UserControl, IPage, ISmokePage
         }
         _dTitle.Text = Lang.T("Kein Zertifikat gewählt");
         _dSub.Text = Lang.T("Links ein Zertifikat auswählen.");
+        _shownKey = null;
         SelectPending();
     }
 
