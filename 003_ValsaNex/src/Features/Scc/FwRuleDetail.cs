@@ -17,6 +17,7 @@ internal sealed class FwRuleDetail : Border
     private readonly Action<string> _openRule;
     private readonly StackPanel _sp = new();
     private int _tok;
+    private SizeChangedEventHandler _resize;
 
     /// <summary>
     /// This is static, so it is shared by all instances. Every completed load overwrites it.
@@ -123,7 +124,9 @@ internal sealed class FwRuleDetail : Border
         }
         // Below 820 px wide the sides stack in one column. Otherwise there is one column per side,
         // between 1 and 3.
-        SizeChanged += (_, e) => { if (e.WidthChanged) grid.Columns = e.NewSize.Width < 820 ? 1 : Math.Max(1, Math.Min(sides.Count, 3)); };
+        if (_resize != null) SizeChanged -= _resize;
+        _resize = (_, e) => { if (e.WidthChanged) grid.Columns = e.NewSize.Width < 820 ? 1 : Math.Max(1, Math.Min(sides.Count, 3)); };
+        SizeChanged += _resize;
         // ActualWidth is 0 before the first layout pass. In that case the column count set from
         // the sides is kept.
         if (ActualWidth > 0 && ActualWidth < 820) grid.Columns = 1;
