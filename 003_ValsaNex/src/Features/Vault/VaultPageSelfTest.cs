@@ -33,7 +33,7 @@ internal static class VaultPageSelfTest
         var rep = new List<string>(); int fail = 0;
         void T(string name, bool ok, string info = "")
         {
-            rep.Add((ok ? "OK    " : "FEHLER") + " " + name + (info.Length > 0 ? " – " + info : ""));
+            rep.Add((ok ? "OK    " : "FEHLER") + " " + name + (!string.IsNullOrEmpty(info) ? " – " + info : ""));
             if (!ok) fail++; L($"TRESOR {(ok ? "OK" : "FEHLER")} {name} {info}");
         }
         var log = new List<string>();
