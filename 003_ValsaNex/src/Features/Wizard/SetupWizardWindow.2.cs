@@ -53,11 +53,11 @@ public sealed partial class SetupWizardWindow : Window
             _busyWhat = "Storage " + url;
             try
             {
-                var (state, msg, tested) = await StTestOneAsync(J.S(s, "vendor", ""), url, J.S(s, "user", ""),
+                var (state, msg, _) = await StTestOneAsync(J.S(s, "vendor", ""), url, J.S(s, "user", ""),
                     J.B(s, "ignoreCert", false), fromForm: false);
-                // Results are keyed by the address the engine returned and fall back to the stored
-                // address, so the summary row can look them up by url.
-                _stResults[tested.Length > 0 ? tested : url] = (state, msg);
+                // Results are keyed by the stored address, so the summary row can look them up by
+                // url.
+                _stResults[url] = (state, msg);
             }
             catch (Exception ex) { _stResults[url] = (St.Fail, ex.Message); }
         }
