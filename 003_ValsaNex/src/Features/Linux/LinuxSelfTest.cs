@@ -37,7 +37,7 @@ namespace ValsaNex.Features.Linux
             // run continues past failures and every result reaches the report.
             void T(string name, bool ok, string info = "")
             {
-                rep.Add((ok ? "OK    " : "FEHLER") + " " + name + (info.Length > 0 ? " – " + info : ""));
+                rep.Add((ok ? "OK    " : "FEHLER") + " " + name + (!string.IsNullOrEmpty(info) ? " – " + info : ""));
                 if (!ok) fail++;
                 L("LINUX " + (ok ? "OK" : "FEHLER") + " " + name + " " + info);
             }
