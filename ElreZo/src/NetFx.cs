@@ -1,4 +1,4 @@
-// The app's language files (linked from 003_ValsaNex/src/Core) are written for .NET 10; these few
+// The app's language files (linked from ValsaNex/src/Core) are written for .NET 10; these few
 // members let them compile unchanged for .NET Framework 4.8, with the same results.
 using System;
 using System.Diagnostics;
