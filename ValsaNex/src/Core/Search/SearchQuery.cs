@@ -1,199 +1,231 @@
-using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace ValsaNex.Core.Search;
 
-// Die Abfrage: was der Nutzer in den Kasten geschrieben hat.
-
-/// <summary>Ausdrucksbaum. Wurzel ist immer ein QAnd der Oberbegriffe.</summary>
-public abstract class QNode
+/// <summary>Suchanfrage-Sprache, Google-Stil (Datensatz-Filterung; Term-Modus unberührt).
+/// Terme, "Name mit Leerzeichen", OR (|/ODER), UND (&amp;/LEERZEICHEN/UND), NOT
+/// (-/!/NICHT), Gruppen ( ), Feld:wert mit : = &lt; &gt; &lt;= &gt;= ~ . "" = Phrase.
+/// typ:-Werte = beide Sprachen + Synonyme (SearchGroups). Nur bekannte Felder
+/// werden zu Filtern; Tippfehler wie "name:..." bleiben Textterme.</summary>
+public static class SearchQuery
 {
-    public abstract bool Eval(SearchEntry e);
-    /// <summary>Begriffe für die Hervorhebung sammeln; negierte bleiben aussen vor.</summary>
-    public virtual void Terms(List<string> into, bool neg) { }
-    /// <summary>Enthält der Ausdruck einen Feld-, Typ-, Negations- oder Oder-Filter?</summary>
-    public virtual bool HasFieldFilter => false;
-}
-
-sealed class QTerm(string raw) : QNode
-{
-    public readonly string Raw = raw, N = SearchText.Norm(raw);
-    /// <summary>
-    /// Glob terms match unanchored against NAll, so "srv*01" finds text anywhere in the entry.
-    /// </summary>
-    readonly Regex? _glob = raw.IndexOfAny(['*', '?']) >= 0 ? new(QField.GlobToRegex(SearchText.Norm(raw), false), RegexOptions.CultureInvariant) : null;
-    public override bool Eval(SearchEntry e)
-        => N.Length == 0 || (_glob is null ? e.NAll.Contains(N, StringComparison.Ordinal) : _glob.IsMatch(e.NAll));
-    /// <summary>
-    /// Globs are not highlighted because their text is not literal.
-    /// </summary>
-    public override void Terms(List<string> into, bool neg) { if (!neg && _glob is null && Raw.Length > 0) into.Add(Raw); }
-}
-sealed class QNot(QNode x) : QNode
-{
-    public readonly QNode X = x;
-    public override bool Eval(SearchEntry e) => !X.Eval(e);
-    public override void Terms(List<string> into, bool neg) => X.Terms(into, !neg);
-    /// <summary>
-    /// Any negation counts as a filter, even around a plain term.
-    /// </summary>
-    public override bool HasFieldFilter => true;
-}
-sealed class QAnd : QNode
-{
-    public readonly List<QNode> Xs = [];
-    public override bool Eval(SearchEntry e) { foreach (var x in Xs) if (!x.Eval(e)) return false; return true; }
-    public override void Terms(List<string> into, bool neg) { foreach (var x in Xs) x.Terms(into, neg); }
-    public override bool HasFieldFilter => Xs.Any(x => x.HasFieldFilter);
-}
-sealed class QOr : QNode
-{
-    public readonly List<QNode> Xs = [];
-    public override bool Eval(SearchEntry e) { foreach (var x in Xs) if (x.Eval(e)) return true; return false; }
-    public override void Terms(List<string> into, bool neg) { foreach (var x in Xs) x.Terms(into, neg); }
-    public override bool HasFieldFilter => true;
-}
-/// <summary>Typfilter: Gruppe oder Typfeld, optional mit innerem Ausdruck.</summary>
-sealed class QType(IEnumerable<string> groups, string? typText, QNode? inner) : QNode
-{
-    public readonly HashSet<string> Groups = [..groups];
-    readonly string? _typText = typText is null ? null : SearchText.Norm(typText);
-    public readonly QNode? Inner = inner;
-    /// <summary>
-    /// Matches either by group or by the "typ" field containing the type text, and then the inner
-    /// expression must hold as well.
-    /// </summary>
-    public override bool Eval(SearchEntry e) => (Groups.Contains(e.Group)
-        || (_typText is { Length: > 0 } t && SearchText.Norm(e.Field("typ")).Contains(t, StringComparison.Ordinal)))
-        && (Inner is null || Inner.Eval(e));
-    public override void Terms(List<string> into, bool neg) => Inner?.Terms(into, neg);
-    public override bool HasFieldFilter => true;
-}
-
-/// <summary>zustand:unsicher, ip:10.1.*, vlan>=120 oder status:="Neu" — ein einzelner Trefferwert gegen Vergleich/Text/Regex/CIDR.</summary>
-public sealed class QField : QNode
-{
-    public readonly string Name, Op, Value;
-    // Glob: '*' = beliebige Zeichen, '?' = genau eines, z.B. ip:10.*.0.?
-    readonly string _nv;
-    readonly double? _num;
-    readonly Regex? _rx;
-    readonly (uint Net, uint Mask)? _cidr;
-    readonly bool _bool;
-
-    public QField(string name, string op, string value)
+    public sealed class Result
     {
-        Name = name; Op = op; Value = value ?? "";
-        _nv = SearchText.Norm(Value);
-        // Comma decimals are accepted, so "1,5" parses as 1.5.
-        if (double.TryParse(Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double n)) _num = n;
-        if (Op == "~") _rx = SafeRegex(Value);
-        else if (Op == ":" && Value.Length > 2 && Value.StartsWith('/') && Value.EndsWith('/')) _rx = SafeRegex(Value[1..^1]);
-        else if ((Op == ":" || Op == "=") && _nv.IndexOfAny(['*', '?']) >= 0) _rx = new(GlobToRegex(_nv, true), RegexOptions.CultureInvariant);
-        if (TryCidr(Value, out var c)) _cidr = c;
-        _bool = _nv is "ja" or "nein" or "true" or "false" or "yes" or "no";
+        public QNode Root;
+        public bool HasFilter;
+        public List<string> Terms = new(); // Freitext (normalisiert), für Rang-Suche
+        public string Error = "";
     }
 
-    static Regex SafeRegex(string p)
-    { try { return new(p, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(50)); }
-      catch { return new(Regex.Escape(p), RegexOptions.IgnoreCase); } }
+    enum T { Word, LParen, RParen, Or, And, Not }
+    sealed record Tok(T Kind, string Text, bool Quoted, bool Neg);
 
-    // Geteilt mit QTerm, damit beide dieselben Globs meinen.
-    internal static string GlobToRegex(string g, bool anchored)
+    static readonly Regex FieldRx = new(
+        @"^([A-Za-zÄÖÜäöüß_][\wÄÖÜäöüß\-]*)(<=|>=|!=|:|<|>|=|~)(.*)$",
+        RegexOptions.Singleline | RegexOptions.CultureInvariant);
+
+    public static Func<string, bool> KnownField = _ => true;
+
+    /// <summary>
+    /// Never throws: a lexer or parser exception turns the whole input into one text term and sets
+    /// Error, so callers always get a Root.
+    /// </summary>
+    public static Result Parse(string q)
     {
-        // Regex.Escape escapes '*' and '?' into "\*" and "\?", which are then swapped for
-        // wildcards.
-        var body = Regex.Escape(g).Replace("\\*", ".*").Replace("\\?", ".");
-        return anchored ? $"^{body}$" : body;
-    }
-
-    public override bool HasFieldFilter => true;
-
-    public override bool Eval(SearchEntry e)
-    {
-        if (Name == "text") return MatchText(e.NAll);
-        // Fields lookup ignores case only for dictionaries from ParseFields, not the shared Empty
-        // default.
-        if (!e.Fields.TryGetValue(Name, out var raw))
+        var r = new Result();
+        try
         {
-            if (Name == "name") raw = e.Title;       // name: fällt auf den Titel zurück
-            else return Op == "!=";
+            var t = Lex(q ?? "");
+            int p = 0;
+            // An empty or operator-only query yields an empty QAnd, so Root is never null.
+            r.Root = ParseOr(t, ref p) ?? new QAnd();
+            // ParseOr stops at a stray ')', so the remaining tokens are ANDed onto the root.
+            // Skipping a token that parses to nothing keeps the loop moving.
+            while (p < t.Count)
+            {
+                var x = ParseOr(t, ref p);
+                if (x != null) r.Root = new QAnd { Xs = { r.Root, x } };
+                else p++; // defensiv: nie endlos
+            }
         }
-        return Match(raw);
+        catch (Exception ex) { r.Error = ex.Message; r.Root = new QTerm(q ?? ""); }
+        r.Root.Terms(r.Terms, false);
+        r.HasFilter = r.Root.HasFieldFilter;
+        return r;
     }
 
-    bool MatchText(string nall) => _rx is null ? nall.Contains(_nv, StringComparison.Ordinal) : _rx.IsMatch(nall);
-    bool Match(string? raw)
+    static List<Tok> Lex(string s)
     {
-        string a = SearchText.Norm(raw);
-        switch (Op)
+        var t = new List<Tok>();
+        int i = 0;
+        while (i < s.Length)
         {
-            case "<" or "<=" or ">" or ">=":
-                // Both sides need a number; "Port 50" > 40 is true because LeadNumber takes 50.
-                if (_num is null || !LeadNumber(raw, out double v)) return false;
-                return Op switch { "<" => v < _num, "<=" => v <= _num, ">" => v > _num, _ => v >= _num! };
-            case "~":
-                // "~" runs against the raw value, not the normalised one.
-                return _rx != null && _rx.IsMatch(raw);
-            case "=":
-                // A value holding a list matches if any part matches, e.g. "a, b" with "=b".
-                if (_rx != null) return Parts(a).Any(p => _rx.IsMatch(p)) || _rx.IsMatch(a);
-                return a == _nv || Parts(a).Contains(_nv) || (_num != null && LeadNumber(raw, out double x) && x == _num);
-            case "!=":
-                return a != _nv && !Parts(a).Contains(_nv);
-            default:
-                if (_rx is not null) return Value.StartsWith('/') ? _rx.IsMatch(raw) : (Parts(a).Any(p => _rx.IsMatch(p)) || _rx.IsMatch(a));
-                if (_cidr is { } c) return InCidr(raw, c);
-                if (_bool) return a == _nv || (_nv is "ja" or "true" or "yes" ? a is "ja" or "true" : a is "nein" or "false");
-                // Numeric fields match whole parts only, so vlan:12 does not hit 120.
-                if (_num != null && Name is "vlan" or "krit" or "hoch" or "mittel" or "port" or "nr" or "mitglieder") return Parts(a).Any(p => p == _nv) || a == _nv;
-                // Known severity words match exactly, so "hoch" does not also find "sehr hoch".
-                if (Name == "schweregrad" && SevWords.Contains(_nv)) return a == _nv;
-                return a.Contains(_nv, StringComparison.Ordinal);
+            char c = s[i];
+            if (char.IsWhiteSpace(c)) { i++; continue; }
+            if (c == '(') { t.Add(new Tok(T.LParen, "(", false, false)); i++; continue; }
+            if (c == ')') { t.Add(new Tok(T.RParen, ")", false, false)); i++; continue; }
+            if (c == '|') { t.Add(new Tok(T.Or, "|", false, false)); i++; if (i < s.Length && s[i] == '|') i++; continue; }
+            if (c == '&') { t.Add(new Tok(T.And, "&", false, false)); i++; if (i < s.Length && s[i] == '&') i++; continue; }
+            // Minus/Ausrufezeichen am Wortanfang (nach Leerzeichen/(, direkt vor
+            // Zeichen) = NOT. Direkt vor '(' wird daraus ein eigenes NOT-Token.
+            bool neg = false;
+            // '-' or '!' means NOT only at word start and only when something follows directly, so
+            // "a-b", "x!" and a lone "-" stay text.
+            if ((c == '-' || c == '!') && i + 1 < s.Length && !char.IsWhiteSpace(s[i + 1])
+                && (i == 0 || char.IsWhiteSpace(s[i - 1]) || s[i - 1] == '('))
+                if (s[i + 1] == '(') { t.Add(new Tok(T.Not, "-", false, false)); i++; continue; }
+                else { neg = true; i++; }
+            var b = new System.Text.StringBuilder();
+            bool quoted = false;
+            // A '(' ends the word only before any character is read; inside a word, as in
+            // "foo(bar", it is kept as text.
+            while (i < s.Length && !char.IsWhiteSpace(s[i])
+                   && s[i] != ')' && !(s[i] == '(' && b.Length == 0))
+            {
+                // A quote switches to phrase mode until the closing quote. Without one, the rest
+                // of the input belongs to the phrase. Text on either side of the quotes joins the
+                // same word.
+                if (s[i] == '"')
+                {
+                    quoted = true; i++;
+                    while (i < s.Length && s[i] != '"') b.Append(s[i++]);
+                    if (i < s.Length) i++;
+                    continue;
+                }
+                // Wertegruppe (..) direkt nach einem Operator : oder =
+                if (s[i] == '(' && b.Length > 0 && (b[^1] == ':' || b[^1] == '='))
+                {
+                    // Depth counting keeps nested groups such as typ:(a|(b)) in one word; an
+                    // unclosed group runs to the end of the input.
+                    int d = 0;
+                    while (i < s.Length)
+                    {
+                        if (s[i] == '(') d++; if (s[i] == ')') d--;
+                        b.Append(s[i++]);
+                        if (d == 0) break;
+                    }
+                    continue;
+                }
+                b.Append(s[i++]);
+            }
+            var w = b.ToString();
+            // Keywords match only in exact upper case and only when not quoted or negated, so "or"
+            // and "\"OR\"" are search terms.
+            if (!quoted && !neg)
+            {
+                if (w.Equals("OR", StringComparison.Ordinal) || w.Equals("ODER", StringComparison.Ordinal))
+                { t.Add(new Tok(T.Or, w, false, false)); continue; }
+                if (w.Equals("AND", StringComparison.Ordinal) || w.Equals("UND", StringComparison.Ordinal))
+                { t.Add(new Tok(T.And, w, false, false)); continue; }
+                if (w.Equals("NOT", StringComparison.Ordinal) || w.Equals("NICHT", StringComparison.Ordinal))
+                { t.Add(new Tok(T.Not, w, false, false)); continue; }
+            }
+            // An empty phrase "" still becomes a token, while an empty word (e.g. a lone '-'
+            // before whitespace) does not.
+            if (w.Length > 0 | quoted) t.Add(new Tok(T.Word, w, quoted, neg));
         }
+        return t;
     }
-    static readonly string[] SevWords = ["kritisch", "hoch", "mittel", "info"];
-    static IEnumerable<string> Parts(string n) => n.Split(Seps, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-    static readonly char[] Seps = [',', ';', ' ', '|'];
-    /// <summary>Die erste Zahl im Wert, z.B. 50 in "Port 50".</summary>
-    static bool LeadNumber(string? s, out double v)
+
+    static QNode ParseOr(List<Tok> t, ref int p)
     {
-        v = 0;
-        var m = Regex.Match(s ?? "", @"-?\d+([.,]\d+)?");
-        return m.Success && double.TryParse(m.Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v);
-    }
-    static bool TryIp(string s, out uint v)
-    {
-        v = 0;
-        var p = s.Split('.');
-        if (p.Length != 4) return false;
-        // byte.TryParse rejects parts above 255; the four bytes are packed big-endian into v.
-        foreach (var b in p) { if (!byte.TryParse(b, out var x)) return false; v = (v << 8) | x; }
-        return true;
-    }
-    internal static bool TryCidr(string? s, out (uint Net, uint Mask) c)
-    {
-        c = default;
-        var m = Regex.Match(s ?? "", @"^\s*(\d{1,3}(?:\.\d{1,3}){3})\s*/\s*(\d{1,2})\s*$");
-        if (!m.Success || !TryIp(m.Groups[1].Value, out uint ip)) return false;
-        int bits = int.Parse(m.Groups[2].Value);
-        if (bits > 32) return false;
-        // Shifting a uint by 32 leaves it unchanged in C#, so /0 needs its own case to get mask 0.
-        uint mask = bits == 0 ? 0 : uint.MaxValue << (32 - bits);
-        c = (ip & mask, mask);
-        return true;
-    }
-    /// <summary>Liegt eine IP oder ein Subnetz aus dem Wert im gesuchten Netz?</summary>
-    static bool InCidr(string? raw, (uint Net, uint Mask) c)
-    {
-        // Eine Zelle kann mehrere IPs tragen — eine davon im Subnetz reicht.
-        foreach (Match m in Regex.Matches(raw ?? "", @"\d{1,3}(?:\.\d{1,3}){3}(?:/\d{1,2})?"))
+        var a = ParseAnd(t, ref p);
+        if (a == null) return null;
+        var o = new QOr { Xs = { a } };
+        while (p < t.Count && t[p].Kind == T.Or)
         {
-            string t = m.Value;
-            if (t.Contains('/'))  // "10.0.0.0/24" in der Zelle ist ein Subnetz, kein Host in .0
-            { if (TryCidr(t, out var n) && (n.Net & c.Mask) == c.Net && n.Mask >= c.Mask) return true; }
-            else if (TryIp(t, out uint ip) && (ip & c.Mask) == c.Net) return true;
+            p++;
+            var b = ParseAnd(t, ref p);
+            if (b != null) o.Xs.Add(b);
         }
-        return false;
+        return o.Xs.Count == 1 ? a : o;
+    }
+
+    static QNode ParseAnd(List<Tok> t, ref int p)
+    {
+        var a = new QAnd();
+        while (p < t.Count && t[p].Kind is not (T.Or or T.RParen))
+        {
+            if (t[p].Kind == T.And) { p++; continue; }
+            var x = ParseUnary(t, ref p);
+            if (x != null) a.Xs.Add(x);
+        }
+        if (a.Xs.Count == 0) return null;
+        return a.Xs.Count == 1 ? a.Xs[0] : a;
+    }
+
+    static QNode ParseUnary(List<Tok> t, ref int p)
+    {
+        // A trailing NOT with no operand is dropped rather than failing.
+        if (t[p].Kind == T.Not) { p++; if (p < t.Count) { var x = ParseUnary(t, ref p); if (x != null) return new QNot(x); } return null; }
+        if (t[p].Kind == T.LParen)
+        {
+            p++;
+            var x = ParseOr(t, ref p);
+            // A missing ')' is tolerated; the group simply ends at the end of the input.
+            if (p < t.Count && t[p].Kind == T.RParen) p++;
+            return x;
+        }
+        var tok = t[p++];
+        var term = Word(tok.Text, tok.Quoted);
+        return tok.Neg ? new QNot(term) : term;
+    }
+
+    static QNode Word(string w, bool quoted)
+    {
+        // A quoted word with no operator character stays a phrase; a quoted "a:b" is still parsed
+        // as a field.
+        if (quoted && !w.Contains(':') && !Regex.IsMatch(w, "[<>=~]"))
+            return new QTerm(w);
+        var m = FieldRx.Match(w);
+        if (!m.Success) return new QTerm(w);
+        var key = m.Groups[1].Value;
+        var op = m.Groups[2].Value;
+        var val = m.Groups[3].Value;
+        // Field names map through FieldAlias first; otherwise the lowercased key is used as given.
+        var fld = SearchGroups.FieldAlias.TryGetValue(key, out var f) ? f : key.ToLowerInvariant();
+        if (fld == "typ" && (op == ":" || op == "="))
+        {   // typ:a,b,c bzw. typ:(a|b) (ODER)
+            var kinds = new List<string>(); string bad = null;
+            // Parentheses, commas, '|' and spaces all separate alternatives; the normalized form
+            // is tried before the raw text. If several parts are unknown, only the last is kept in
+            // bad.
+            foreach (var part in val.Trim('(', ')').Split(new[] { ',', '|', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (part is "OR" or "ODER") continue;
+                if (SearchGroups.TypeAlias.TryGetValue(SearchText.Norm(part), out var ks)
+                    || SearchGroups.TypeAlias.TryGetValue(part, out ks)) kinds.AddRange(ks);
+                else if (SearchGroups.All.Any(g => g.Key == part)) kinds.Add(part);
+                else bad = part;
+            }
+            return new QType(kinds, bad, null);
+        }
+        // Shortcut form "<type>:value" where the key is itself a type name: the value is a known
+        // field filter, a severity or state word, or otherwise plain text.
+        if (SearchGroups.TypeFields.Contains(key) && op == ":" && SearchGroups.TypeAlias.TryGetValue(key, out var kindList))
+        {
+            QNode sub = null;
+            var v = val.Trim();
+            if (v.Length > 0)
+            {
+                var sm = FieldRx.Match(v);
+                if (sm.Success && KnownField(SearchGroups.FieldAlias.TryGetValue(sm.Groups[1].Value, out var sf)
+                    ? sf : sm.Groups[1].Value.ToLowerInvariant()))
+                    sub = Word(v, false);
+                else if (kindList.Contains("finding") || kindList.Contains("plan"))
+                {   // Kurzform: Schweregrad oder Zustand ohne Feldnamen
+                    var nv = SearchText.Norm(v);
+                    if (nv is "kritisch" or "hoch" or "mittel" or "info") sub = new QField("schweregrad", ":", v);
+                    else if (nv is "aktiv" or "behoben" or "neu" or "erledigt" or "offen") sub = new QField("zustand", ":", v);
+                    else sub = new QTerm(v);
+                }
+                else sub = new QTerm(v);
+            }
+            return new QType(kindList, null, sub);
+        }
+        // Unknown field names stay text terms, so a mistyped "name:x" searches for the literal
+        // text.
+        if (!KnownField(fld)) return new QTerm(w);
+        return new QField(fld, op, val);
     }
 }
