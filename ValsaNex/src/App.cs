@@ -48,7 +48,7 @@ public partial class App : Application
             RunDeviceImages(e.Args, di, dt);
             return;
         }
-        ThemeMode = ThemePref.ToMode(ThemePref.Load());   // aktueller Mode, bevor Fenster entstehen (VD-036)
+        ThemeMode = ThemePref.ToMode(ThemePref.Load());   // aktueller Mode, bevor Fenster entstehen
         // Later flags override earlier ones, and --light or --dark overrides the saved theme.
         for (int i = 0; i < e.Args.Length; i++)
         {
@@ -83,7 +83,7 @@ public partial class App : Application
             // Null when the flag is missing or is the last argument.
             return i >= 0 && i + 1 < e.Args.Length ? e.Args[i + 1] : null;
         }
-        CopyText.Register();   // "Ausgabe kopieren" in jedem TextBoxBase (Phase 3)
+        CopyText.Register();   // "Ausgabe kopieren" in jedem TextBoxBase
         Features.License.LicenseCore.Load();   // a saved activation spares the gate after a restart
         if (SmokeDir == null)
         {
@@ -141,7 +141,7 @@ public partial class App : Application
             MessageBox.Show(e.Exception.Message, "ALNOLIA System Health Checker", MessageBoxButton.OK, MessageBoxImage.Error);
     }
 
-    // Beim Beenden alle Engines schließen – sie haben Kind-Prozesse (VD-030).
+    // Beim Beenden alle Engines schließen – sie haben Kind-Prozesse.
     protected override void OnExit(ExitEventArgs e)
     {
         try { CopyText.Shutdown(); } catch { }   // Event-Handler vor der Engine
