@@ -35,9 +35,9 @@ internal static class MixedSelfTest
         ProfileUnlock.TestLog.Clear();
         try
         {
-            // 6b) Die echte Anmeldung (testAuth) legt auch das zugehoerige Profil an:
+            // Die echte Anmeldung (testAuth) legt auch das zugehoerige Profil an:
             //     ein gespeicherter Zugang zu einem anderen Bereich, ein UniFi-Zugang
-            //     im Profilordner – beide muessen mit umziehen (v1.2.6).
+            //     im Profilordner – beide muessen mit umziehen.
             const string dom = "firma-b.test";
             // Creates the test vault only on first run; an existing one is reused with its
             // password.
@@ -113,7 +113,7 @@ internal static class MixedSelfTest
             await Task.Delay(400);
             main.TestShot(Path.Combine(dir, "mix_empty.png"));
 
-            // Geführtes Profil-Zurücksetzen (v1.2.2 Schritt 7): vorbelegt, echt
+            // Geführtes Profil-Zurücksetzen: vorbelegt, echt
             // ausgeführt - mit Sicherung, nur beim Ziel-Profil
             int otherFiles = other == null ? 0 : Directory.EnumerateFiles(Profiles.DirOf(other), "*", SearchOption.AllDirectories).Count();
             var rw = new ProfileResetWindow { Owner = main };

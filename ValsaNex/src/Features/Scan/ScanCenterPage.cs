@@ -152,7 +152,7 @@ _summary.Foreground=!ScanCenter.RunAllActive&&ScanCenter.RunAllOk!=true?(ScanCen
 /// </summary>
 static string Sig()=>string.Join(",",ScanCenter.Keys.Where(ScanCenter.IsRunning))+"|"+ScanCenter.RunAllActive;
 // Bereiche, die in diesem Setup keine Rolle spielen, stehen kompakt im Einrichtungsteil -
-// nicht als Liste mit "nicht verwendet" am Kopf (#69.1).
+// nicht als Liste mit "nicht verwendet" am Kopf.
 static bool Used(ScanCenter.Area a)=>a.Configured||a.Last.Length>0||ScanCenter.IsRunning(a.Key)||a.Key is"ad"or"scan";
 /// <summary>
 /// A running area never needs action. An idle used area needs action when it is not ready or its
@@ -164,7 +164,7 @@ static bool IsReady(ScanCenter.Area a)=>Used(a)&&!NeedsAction(a);
 /// Unknown filter values show everything.
 /// </summary>
 bool Visible(ScanCenter.Area a)=>_filter switch{"action"=>NeedsAction(a),"ready"=>IsReady(a),"off"=>!Used(a),_=>true};
-/// <summary>Baut die Liste auf und zeigt an, was Handlung braucht oder bereit ist (#69.1).</summary>
+/// <summary>Baut die Liste auf und zeigt an, was Handlung braucht oder bereit ist.</summary>
 void Build(){
 _sig=Sig();UpdateHeader();
 _list.Children.Clear();_anchors.Clear();
@@ -173,7 +173,7 @@ var owner=Window.GetWindow(this);
 foreach(var a in _areas)if(ScanCenter.IsRunning(a.Key))_open.Add(a.Key);
 // AD und Scan zählen auch als eingerichtet, wenn noch nichts gelesen wurde.
 // Anbietergruppen (z.B. mehrere Firewall-Marken): immer nur EIN Teil zählen -
-// zeigt eine Gruppe gar nichts, bleibt ein Platzhalter stehen (#57.12).
+// zeigt eine Gruppe gar nichts, bleibt ein Platzhalter stehen.
 var all=new List<ScanCenter.Area>();
 var grouped=new HashSet<string>();
 foreach(var a in _areas){
@@ -207,7 +207,7 @@ b.Margin=new Thickness(0,0,8,4);b.Padding=new Thickness(12,3,12,3);
 b.Click+=(_,_)=>{_filter=key;Build();};
 _filters.Children.Add(b);
 }
-// Zuerst das, was gerade zählt: eingerichtete Bereiche je Themenfeld gruppiert (#69.1).
+// Zuerst das, was gerade zählt: eingerichtete Bereiche je Themenfeld gruppiert.
 // Themenfelder in fester Reihenfolge.
 foreach(var(title,keys)in Sections){
 // The sections follow the fixed order in Sections. Areas whose key is in no section never get a
@@ -220,7 +220,7 @@ var groupsHere=VendorGroups.All.Where(g=>keys.Any(g.Has)&&_areas.Any(a=>g.Has(a.
 if(inSec.Count==0)continue;
 var sec=new StackPanel{Margin=new Thickness(0,12,0,0)};
 var head=new DockPanel{Margin=new Thickness(2,0,0,6)};
-// Aktionsknöpfe gehören zum Thema (#69.3) - rechts im Feldkopf, nicht im Fuß.
+// Aktionsknöpfe gehören zum Thema - rechts im Feldkopf, nicht im Fuß.
 var secActs=new StackPanel{Orientation=Orientation.Horizontal};
 foreach(var g in groupsHere){
 var fws=_areas.Where(a=>g.Has(a.Key)).ToList();
@@ -260,7 +260,7 @@ _list.Children.Add(sec);
 // Placeholders for areas that are not set up appear only under the "all" and "off" filters.
 if(_filter is"all"or"off"){
 var rest=new WrapPanel();
-// Anbieter einer Gruppe ergänzen sich nicht - je Gruppe höchstens ein Platzhalter (#69.3).
+// Anbieter einer Gruppe ergänzen sich nicht - je Gruppe höchstens ein Platzhalter.
 var shownGroups=new HashSet<string>();
 // Themen-Reihenfolge wie im Hauptteil - Platzhalter folgen der Feldordnung.
 foreach(var(_,keys)in Sections)foreach(var ak in keys){
@@ -378,7 +378,7 @@ sub.Inlines.Add(new Run(a.Reason)
 // Trim removes the leading or trailing line breaks left when Inventory or Last is empty.
 sub.ToolTip=(a.Inventory+"\n"+a.Last+(a.Reason.Length>0?"\n"+a.Reason:"")).Trim();
 if(sub.Inlines.Count>0)text.Children.Add(sub);
-// Nur in der Zeile, die gerade läuft (#69.15 P3 Fortschrittsstreifen); der aufgeklappte Bereich trägt darüber hinaus.
+// Nur in der Zeile, die gerade läuft (Fortschrittsstreifen); der aufgeklappte Bereich trägt darüber hinaus.
 if(running&&!open)text.Children.Add(new ProgressBar{Height=3,IsIndeterminate=true,Margin=new Thickness(0,5,0,0)});
 Grid.SetColumn(text,1);grid.Children.Add(text);
 // While running, a synthetic "läuft" chip replaces the area's own chip.
@@ -390,7 +390,7 @@ primary.Margin=new Thickness(12,0,0,0);
 primary.Padding=new Thickness(12,3,12,3);primary.MinWidth=120;primary.VerticalAlignment=VerticalAlignment.Center;
 Grid.SetColumn(primary,3);grid.Children.Add(primary);
 }
-// Pfeil sichert die Fläche rechts als Klickziel (#69.15 P1).
+// Pfeil sichert die Fläche rechts als Klickziel.
 var chev=new TextBlock{Text=open?"\uE70E":"\uE70D",FontFamily=ICO.Font,FontSize=12,Foreground=Theme.ForeMuted,
 Margin=new Thickness(12,0,2,0),VerticalAlignment=VerticalAlignment.Center,
 ToolTip=open?Lang.T("Details zuklappen"):Lang.T("Details: Zugänge, Auswahl, alle Knöpfe")};
@@ -465,7 +465,7 @@ case"scan":if(st!=null)await st.ScanAllAsync();break;
 default:await Jobs.OpenAsync(a.Key);break;
 }
 }
-/// <summary>Anbieter einer Gruppe hinzufügen oder öffnen (#57.12).</summary>
+/// <summary>Anbieter einer Gruppe hinzufügen oder öffnen.</summary>
 ContextMenu AddMenu(VendorGroup g,FrameworkElement target,List<ScanCenter.Area> fws,Window owner){
 var menu=new ContextMenu{PlacementTarget=target,Placement=PlacementMode.Bottom};
 foreach(var v in g.Vendors){
@@ -484,7 +484,7 @@ menu.Items.Add(item);
 }
 return menu;
 }
-/// <summary>Aufgeklappter Bereich einer Zeile (#69.15 P4): Zugänge, Hinweis, Laufstatus,
+/// <summary>Aufgeklappter Bereich einer Zeile: Zugänge, Hinweis, Laufstatus,
 /// Auswahl und alle Knöpfe.</summary>
 StackPanel Details(ScanCenter.Area a,Window owner,bool running){
 var outer=new StackPanel();
