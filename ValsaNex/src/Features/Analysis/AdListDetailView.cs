@@ -17,8 +17,8 @@ using WpfTextBox = System.Windows.Controls.TextBox;
 using WpfDataGrid = System.Windows.Controls.DataGrid;
 using WpfUserControl = System.Windows.Controls.UserControl;
 using SystemPath = System.IO.Path;
-using ConvertApi = System.Convert;
-using JsonString = System.Text.Json.Nodes.JsonNode;
+using Convert = System.Convert;
+using JsonNode = System.Text.Json.Nodes.JsonNode;
 using JsonArray = System.Text.Json.Nodes.JsonArray;
 using JsonObject = System.Text.Json.Nodes.JsonObject;
 

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using WpfPanel = System.Windows.Controls.Panel;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using JsonString = System.Text.Json.Nodes.JsonNode;
+using JsonNode = System.Text.Json.Nodes.JsonNode;
 using JsonArray = System.Text.Json.Nodes.JsonArray;
 using JsonObject = System.Text.Json.Nodes.JsonObject;
 
