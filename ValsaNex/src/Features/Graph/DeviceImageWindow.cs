@@ -248,7 +248,7 @@ public sealed class DeviceImageWindow : Window
             s += (s.Length > 0 ? " " : "")
                  + (_cal.Confirmed ? Lang.F("Kalibrierung bestätigt ({0}).", _cal.Method)
                     : Lang.F("Kalibrierung {0} {1:P0}{2}", _cal.Method, _cal.Confidence,
-                        _cal.Confidence >= 0.9 ? Lang.T(" – wird automatisch verwendet.") : Lang.T(" – unsicher, bitte prüfen und bestätigen bzw. Ports anklicken.")));
+                        _cal.Confidence >= DeviceImages.AutoConfidence ? Lang.T(" – wird automatisch verwendet.") : Lang.T(" – unsicher, bitte prüfen und bestätigen bzw. Ports anklicken.")));
         Status(s);
     }
 

@@ -165,20 +165,20 @@ public sealed class NetPlanLayout
             // Leaves all share layer 50 (see the layers list above). Their band height grows with
             // the longest stack, for example 38 + 3 × 46 = 176 for three stacked leaves. Every
             // other band is a fixed 92.
-            double bandH = layer >= 50 ? 38 + System.Math.Max(1, stackMax) * 46 : 92; // Blatt-Band wächst mit dem höchsten Stapel
+            double bandH = layer >= 50 ? 38 + System.Math.Max(1, stackMax) * StackStep : InfraBand; // Blatt-Band wächst mit dem höchsten Stapel
             bandOf[layer] = y;
             model.Bands.Add((BandTitles.TryGetValue(layer, out var t) ? t : layer >= 50 ? Lang.T("Access Points · Hosts & Server · Endgeräte") : $"Ebene {layer}", y, bandH));
             y += bandH + 8;
         }
         // The node centre sits below the band header (26), the icon strip (20) and a margin (6).
         // That is y = band top + 52.
-        foreach (var n in vis) if (!n.Leaf) n.Y = bandOf[n.Layer] + 26 + 20 + 6; // Kopfzeile+Icon-Band
+        foreach (var n in vis) if (!n.Leaf) n.Y = bandOf[n.Layer] + BandHead + 20 + 6; // Kopfzeile+Icon-Band
         if (bandOf.TryGetValue(50, out var koerbeY))                        // Stack-Leaves bzw. Endgeräte-Reihe (identische Y)
         {
             // Stack leaves use the same rows as the end-device block, one 46-pixel step per stack
             // index. Row i of every stack therefore lines up across the whole diagram.
-            foreach (var n in vis.Where(n => !n.Leaf && n.Stack != null)) for (int i = 0; i < n.Stack!.Count; i++) n.Stack[i].node.Y = koerbeY + 26 + 20 + 6 + i * 46;
-            for (int i = 0; i < blockHosts.Count; i++) blockHosts[i].Y = koerbeY + 26 + 20 + 6 + i * 46;
+            foreach (var n in vis.Where(n => !n.Leaf && n.Stack != null)) for (int i = 0; i < n.Stack!.Count; i++) n.Stack[i].node.Y = koerbeY + BandHead + 20 + 6 + i * StackStep;
+            for (int i = 0; i < blockHosts.Count; i++) blockHosts[i].Y = koerbeY + BandHead + 20 + 6 + i * StackStep;
         }
 
         foreach (var n in vis)
