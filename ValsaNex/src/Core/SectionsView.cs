@@ -404,8 +404,7 @@ public class SectionsView : ContentControl
         string text = copy.ToString();
         var copyItem = new MenuItem { Header = Lang.T("In Zwischenablage kopieren") };
         copyItem.Click += (_, _) => { try { Clipboard.SetText(text); } catch { } };
-        var ctx = new ContextMenu { Items = { copyItem } };
-        grid.ContextMenu = ctx;
+        grid.ContextMenu = new ContextMenu { Items = { copyItem } };
         grid.Background = Brushes.Transparent;              // treffbar für den Rechtsklick
         return grid;
     }

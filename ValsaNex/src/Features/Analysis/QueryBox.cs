@@ -47,7 +47,7 @@ namespace ValsaNex.Features.Analysis
             {
                 BorderBrush = Theme.Line, BorderThickness = new Thickness(1),
                 Background = Theme.Card is SolidColorBrush scb && scb.Color.A == 255
-                    ? (System.Windows.Media.Brush)Theme.Card
+                    ? Theme.Card
                     : (Theme.IsDark ? Theme.Brush("#2B2B2B") : Brushes.White),
                 Child = _list
             };

@@ -273,10 +273,9 @@ public sealed class AiAgent(IAiProvider provider, EngineCall engine,
             // cancelled, Repair fills this same message instead of inserting a second one.
             history.Add(results);
 
-            string? stop = turn.StopReason;
             // If the reply hit its length limit, none of the tool calls are run. Each one gets an
             // error telling the model to call again in a shorter form.
-            bool truncated = stop is "max_tokens" or "length";
+            bool truncated = turn.StopReason is "max_tokens" or "length";
 
             try
             {

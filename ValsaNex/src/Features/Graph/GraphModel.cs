@@ -24,7 +24,7 @@ public sealed class GNode
     public Brush Fill;
     public bool Ext, Focus, Root;
     // Rich-card fields (Active Directory objects) — all optional, empty = card omitted.
-    public string? Glyph;                 // segoe9 glyph in the header band
+    public string? Glyph;                 // Segoe Fluent glyph in the header band
     public string? Badge;                 // small text badge in the header band (e.g. "OU", "DIR")
     public bool Dashed;                   // dashed border (disabled objects)
     public object? Data;                  // caller payload for layout callbacks (e.g. expand kind)
@@ -93,7 +93,7 @@ public sealed class GraphModel
     /// <summary>Two-line cards: the label over the <c>GNode.Sub</c> subtitle.</summary>
     public bool TwoLine;   // spare GNode.Sub for the subtitle, not the badge
     public bool PathMode;  // Signal Path: dependency-driven staircase geometry
-    public bool PortLabels;   // PLAT rules: full target_display render, no 30-char cap
+    public bool PortLabels;   // full target_display render, no 30-char cap
     /// <summary>Hierarchy drawn TOP→BOTTOM with tiers left→right (the org chart): every
     /// directed edge must descend toward its SUBORDINATE (target Y &gt; source Y) or it is
     /// a backward violation rendered dashed/undirected. Written by EngineModule.</summary>
@@ -146,13 +146,12 @@ public sealed class GraphModel
         }
         foreach (var e in S.A(d, "edges"))
         {
-            var edge = new GEdge
+            m.Edges.Add(new GEdge
             {
                 From = S.S(e, "from"), To = S.S(e, "to"), Cat = S.S(e, "cat"), Tip = S.S(e, "tip"),
                 Stroke = Core.Theme.Brush(S.S(e, "color", "#90A4AE")), Count = S.I(e, "count", 1),
                 Directed = S.B(e, "directed"),
-            };
-            m.Edges.Add(edge);
+            });
         }
         m.Link();
         return m;

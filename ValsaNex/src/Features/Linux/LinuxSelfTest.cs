@@ -202,8 +202,7 @@ namespace ValsaNex.Features.Linux
                     scanw.Show();
                     await Task.Delay(500);
                     await ScanSelfTest.Snap(scanw, Path.Combine(dir, "dlg_linux_scan.png"));
-                    var btn = scanw.SelfTestRunAsync(dir);
-                    string res = await btn;
+                    string res = await scanw.SelfTestRunAsync(dir);
                     T("Scan-Dialog: Test + Scan mit Laufanzeige",
                         res.Contains("Fertig") || res.Contains("fertig"), res.Length > 300 ? res.Substring(0, 300) : res);
                     scanw.Close();

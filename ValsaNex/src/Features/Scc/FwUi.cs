@@ -81,7 +81,7 @@ internal static class FwUi
 
     public static Border Badge(string text, Brush bg)
     {
-        var b = new Border
+        return new Border
         {
             Background = bg, CornerRadius = new CornerRadius(9),
             Padding = new Thickness(8, 1, 8, 2), Margin = new Thickness(0, 0, 6, 0),
@@ -89,7 +89,6 @@ internal static class FwUi
             Child = new TextBlock { Text = text, Foreground = Graph.GfxUi.TextOn(bg),
                                     FontSize = 11.5, FontWeight = FontWeights.SemiBold }
         };
-        return b;
     }
 
     public static string Cell(UiSection s, DataRowView v, string col)

@@ -473,8 +473,7 @@ public sealed class UniFiPage : UserControl, IPage, ISmokePage
         foreach (var rb in _pillByKey.Values)
         {
             var on = rb.IsChecked == true;
-            var bg = on ? Theme.Accent : rb.IsMouseOver ? Tint(Theme.Accent, 38) : Theme.Card;
-            rb.Background = bg;
+            rb.Background = on ? Theme.Accent : rb.IsMouseOver ? Tint(Theme.Accent, 38) : Theme.Card;
             rb.BorderBrush = on || rb.IsMouseOver ? Theme.Accent : Theme.Line;
             rb.Foreground = on ? Brushes.White : Theme.Fore;
         }

@@ -165,8 +165,7 @@ public sealed partial class SetupWizardWindow : Window
 
     private async Task LoadProxmoxInfoAsync()
     {
-        JsonNode? res;
-        try { res = (await AppState.Engine.Call("proxmoxScanInfo")); _pxInfo = res as JsonObject; }
+        try { _pxInfo = (await AppState.Engine.Call("proxmoxScanInfo")) as JsonObject; }
         catch (Exception ex) { Log.Write($"Proxmox-Einstellungen: {ex.Message}"); return; }
         _pxUrl.Items.Clear();
         foreach (var s in J.A(_pxInfo?["settings"], "servers"))
@@ -289,8 +288,7 @@ public sealed partial class SetupWizardWindow : Window
         }
         else
         {   // nichts eingetragen: erkannte Hosts aus dem letzten Windows-Scan übernehmen, wenn vorhanden
-            var det = await AppState.Engine.Call("hypervScanInfo");
-            _hvInfo = det as JsonObject;
+            _hvInfo = (await AppState.Engine.Call("hypervScanInfo")) as JsonObject;
         }
         var targets = J.Strings(_hvInfo, "targets").ToList();
         // Only the first host is probed. A typed host takes precedence over a detected target, and
