@@ -16,7 +16,7 @@ public sealed class ScanCenterTests
     public void LastRunComesFromTheSavedHistory(string entry, bool? ok, string text)
     {
         var a = Area("net");
-        ScanCenter.ApplyApproval("net", a, new JsonObject { ["net"] = JsonNode.Parse(entry) });
+        ScanCenter.ApplyHistory("net", a, new JsonObject { ["net"] = JsonNode.Parse(entry) });
         Assert.Equal(ok, a.LastOk);
         Assert.StartsWith("Zuletzt ", a.Last);
         Assert.EndsWith(text, a.Last);
@@ -26,10 +26,10 @@ public sealed class ScanCenterTests
     public void LongResultIsCutAndMissingHistoryLeavesTheAreaAlone()
     {
         var a = Area("vm");
-        ScanCenter.ApplyApproval("vm", a, new JsonObject { ["vm"] = new JsonObject { ["ok"] = true, ["result"] = new string('x', 200) } });
+        ScanCenter.ApplyHistory("vm", a, new JsonObject { ["vm"] = new JsonObject { ["ok"] = true, ["result"] = new string('x', 200) } });
         Assert.EndsWith(new string('x', 160) + " …", a.Last);
         var b = Area("vm");
-        ScanCenter.ApplyApproval("vm", b, new JsonObject { ["net"] = new JsonObject { ["ok"] = false } });
+        ScanCenter.ApplyHistory("vm", b, new JsonObject { ["net"] = new JsonObject { ["ok"] = false } });
         Assert.Null(b.LastOk);
         Assert.Equal("", b.Last);
     }
@@ -39,12 +39,12 @@ public sealed class ScanCenterTests
     [InlineData("""{"kinds":{"switch":{"count":3,"ok":3,"fail":0}}}""", "3 Switches · 3 OK")]
     [InlineData("""{"kinds":{"vmware":{"count":2}}}""", "Noch keine Switches im geladenen Scan.")]
     public void InventoryCountsComeFromTheLoadedScan(string sc, string text) =>
-        Assert.Equal(text, ScanCenter.WinInventory("switch", "Switches", JsonNode.Parse(sc)));
+        Assert.Equal(text, ScanCenter.InventoryText("switch", "Switches", JsonNode.Parse(sc)));
 
     [Fact]
     public void InventoryNamesTheLastScanTime() =>
         Assert.EndsWith(" · zuletzt gescannt 01.03.2024 10:15",
-            ScanCenter.WinInventory("bmc", "BMC(s)", JsonNode.Parse("""{"kinds":{"bmc":{"count":1,"ok":1,"last":"01.03.2024 10:15"}}}""")));
+            ScanCenter.InventoryText("bmc", "BMC(s)", JsonNode.Parse("""{"kinds":{"bmc":{"count":1,"ok":1,"last":"01.03.2024 10:15"}}}""")));
 
     [Theory]
     [InlineData("", "")]

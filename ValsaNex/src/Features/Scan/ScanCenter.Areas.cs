@@ -111,7 +111,7 @@ internal static partial class ScanCenter
             ? Lang.F("{0} Server-Computerkonten im AD{1}", J.I(sc, "adServers"),
                 When(J.S(sc, "adRead")).Length > 0 ? Lang.F(" · gelesen {0}", When(J.S(sc, "adRead"))) : "")
             : Lang.T("AD noch nicht gelesen.");
-        ApplyApproval("ad", ad, hist);
+        ApplyHistory("ad", ad, hist);
         areas.Add(ad);
 
         // Taken right after the AD area is added, so index 0 is always the AD area. The Windows
@@ -188,8 +188,8 @@ internal static partial class ScanCenter
             "marked" => Lang.F("Auswahl: auf „Systeme“ markierte Server ({0})", ScanCenter.MarkedWindows().Count),
             _ => Lang.F("Auswahl: nur aktive Server (AD-Anmeldung ≤ {0} Tage)", activeDays)
         });
-        scan.Inventory = WinInventory("windows", "Windows-Server", sc);
-        ApplyApproval("scan", scan, hist);
+        scan.Inventory = InventoryText("windows", "Windows-Server", sc);
+        ApplyHistory("scan", scan, hist);
         areas.Add(scan);
 
         var linux = new Area
@@ -264,8 +264,8 @@ internal static partial class ScanCenter
             linux.Action = "settings";
             linux.Reason = Lang.T("Kein Scan-Schlüssel im Tresor – „Zugang einrichten …“ erzeugt einen und zeigt die Befehle für den Server.");
         }
-        linux.Inventory = WinInventory("linux", "Linux-Server", sc);
-        ApplyApproval("linux", linux, hist);
+        linux.Inventory = InventoryText("linux", "Linux-Server", sc);
+        ApplyHistory("linux", linux, hist);
         areas.Add(linux);
 
         var lan = new Area
@@ -379,8 +379,8 @@ internal static partial class ScanCenter
                 ["maxAttempts"] = J.I(nset, "maxAttempts", 5)
             });
         }
-        lan.Inventory = WinInventory("switch", "Switches", sc);
-        ApplyApproval("net", lan, hist);
+        lan.Inventory = InventoryText("switch", "Switches", sc);
+        ApplyHistory("net", lan, hist);
         areas.Add(lan);
 
         var vm = new Area
@@ -461,8 +461,8 @@ internal static partial class ScanCenter
                 ["ignoreCert"] = J.B(vset, "ignoreCert", true)
             });
         }
-        vm.Inventory = WinInventory("vmware", "vCenter/ESXi", sc);
-        ApplyApproval("vm", vm, hist);
+        vm.Inventory = InventoryText("vmware", "vCenter/ESXi", sc);
+        ApplyHistory("vm", vm, hist);
         areas.Add(vm);
 
         // Proxmox VE: API-Token aus dem Tresor.
@@ -566,8 +566,8 @@ internal static partial class ScanCenter
             pve.Action = "setup";
             pve.Reason = Lang.T("API-Token mit Rolle PVEAuditor anlegen und eintragen (Hilfe: Proxmox-Einrichtung).");
         }
-        pve.Inventory = WinInventory("proxmox", Lang.T("Proxmox-Knoten"), sc);
-        ApplyApproval("proxmox", pve, hist);
+        pve.Inventory = InventoryText("proxmox", Lang.T("Proxmox-Knoten"), sc);
+        ApplyHistory("proxmox", pve, hist);
         areas.Add(pve);
 
         // Hyper-V: die Hosts werden per WinRM mit dem AD-Konto gelesen.
@@ -619,8 +619,8 @@ internal static partial class ScanCenter
             hv.Action = adArea.Action;
             hv.Reason = Lang.T("Hyper-V-Hosts werden per WinRM mit dem AD-Konto gelesen – zuerst anmelden.");
         }
-        hv.Inventory = WinInventory("hyperv", Lang.T("Hyper-V-Host(s) mit Hyper-V-Daten"), sc);
-        ApplyApproval("hyperv", hv, hist);
+        hv.Inventory = InventoryText("hyperv", Lang.T("Hyper-V-Host(s) mit Hyper-V-Daten"), sc);
+        ApplyHistory("hyperv", hv, hist);
         areas.Add(hv);
 
         // UniFi: lokale Konsolen und Cloud (Site Manager).
@@ -676,14 +676,13 @@ internal static partial class ScanCenter
             unifi.Uses.Add(Lang.F("lokal {0} als {1} · {2} Site(s): {3}{4}",
                 url, userU.Length > 0 ? userU : uvault?.User, sites.Count,
                 string.Join(", ", sites.Take(5)), sites.Count > 5 ? " …" : ""));
-            var obj = new JsonObject
+            unifi.Starts.Add(new JsonObject
             {
                 ["url"] = url,
                 ["user"] = userU.Length > 0 ? userU : uvault?.User ?? "",
                 ["ignoreCert"] = J.B(uc, "ignoreCert"),
                 ["sites"] = new JsonArray(sites.Select(x => (JsonNode)x).ToArray())
-            };
-            unifi.Starts.Add(obj);
+            });
         }
         var cloudSites = J.Strings(uis?["cloud"], "sites").Where(x => x.Length > 0).ToList();
         // The cloud key is available in test mode, when the backend reports any key, or when the
@@ -764,8 +763,8 @@ internal static partial class ScanCenter
         {
             unifi.Reason = Lang.T("Nur Cloud: Geräteliste, Firmware, Status – Konfiguration und Ports nur mit lokalem Zugang.");
         }
-        unifi.Inventory = WinInventory("unifi", "UniFi-Site(s)", sc);
-        ApplyApproval("unifi", unifi, hist);
+        unifi.Inventory = InventoryText("unifi", "UniFi-Site(s)", sc);
+        ApplyHistory("unifi", unifi, hist);
         areas.Add(unifi);
 
         // Security Cloud Control (cdFMC): API-Token aus dem Tresor.
@@ -844,8 +843,8 @@ internal static partial class ScanCenter
             scc.Action = "setup";
             scc.Reason = Lang.T("Security Cloud Control (cdFMC) im Assistenten einrichten.");
         }
-        scc.Inventory = WinInventory("firewall", Lang.T("Firewall(s)/HA-Paar(e)"), sc);
-        ApplyApproval("scc", scc, hist);
+        scc.Inventory = InventoryText("firewall", Lang.T("Firewall(s)/HA-Paar(e)"), sc);
+        ApplyHistory("scc", scc, hist);
         areas.Add(scc);
 
         // Sophos Firewall: API-Zugang, Benutzer und Kennwort aus dem Tresor.
@@ -858,9 +857,7 @@ internal static partial class ScanCenter
         };
         bool fwTest = J.B(sus, "testMode");
         var fwKeys = new HashSet<string>(J.Strings(sus, "vaultUrls").Select(Norm), StringComparer.OrdinalIgnoreCase);
-        // Counter names are swapped compared with the other areas: fwMiss counts the locked vault
-        // and fwNone counts missing access. The branches below use them in that sense.
-        int fwMiss = 0, fwNone = 0, fwSet = 0;
+        int fwNone = 0, fwMiss = 0, fwSet = 0;
         foreach (JsonNode sf in J.A(sus?["settings"], "consoles"))
         {
             string url = J.S(sf, "url");
@@ -876,11 +873,11 @@ internal static partial class ScanCenter
             {
                 if (CredentialVault.Exists && !CredentialVault.IsUnlocked)
                 {
-                    fwMiss++;
+                    fwNone++;
                 }
                 else
                 {
-                    fwNone++;
+                    fwMiss++;
                 }
                 fw.Uses.Add(url + " – " + (CredentialVault.Exists && !CredentialVault.IsUnlocked ? Lang.T("Tresor gesperrt") : Lang.T("Zugang nicht im Tresor")));
                 continue;
@@ -903,7 +900,7 @@ internal static partial class ScanCenter
             fw.ChipKind = "ok";
             fw.Reason = Lang.T("Neu und noch ungetestet an echten Geräten – Ergebnisse bitte gegenprüfen.");
         }
-        else if (fwMiss > 0)
+        else if (fwNone > 0)
         {
             fw.Configured = true;
             fw.Chip = Lang.T("Tresor gesperrt");
@@ -926,8 +923,8 @@ internal static partial class ScanCenter
             fw.Action = "setup";
             fw.Reason = Lang.T("Sophos Firewall (SFOS v19–v21) mit API-Zugang und nur lesendem Administrator einrichten (Hilfe: Sophos-Einrichtung).");
         }
-        fw.Inventory = WinInventory("sophos", "Sophos Firewall(s)", sc);
-        ApplyApproval("sophos", fw, hist);
+        fw.Inventory = InventoryText("sophos", "Sophos Firewall(s)", sc);
+        ApplyHistory("sophos", fw, hist);
         areas.Add(fw);
 
         // pfSense: eingelesene config.xml bzw. SSH-Schlüssel aus dem Tresor.
@@ -1023,8 +1020,8 @@ internal static partial class ScanCenter
             pfA.Action = "settings";
             pfA.Reason = Lang.T("config.xml einlesen (Diagnostics → Backup & Restore) bzw. pfSense per SSH-Schlüssel eintragen – unter „Einstellungen …“ (Hilfe: pfSense-Einrichtung).");
         }
-        pfA.Inventory = WinInventory("pfsense", "pfSense-Firewall(s)", sc);
-        ApplyApproval("pfsense", pfA, hist);
+        pfA.Inventory = InventoryText("pfsense", "pfSense-Firewall(s)", sc);
+        ApplyHistory("pfsense", pfA, hist);
         areas.Add(pfA);
 
         // Veeam Backup & Replication: REST-API, Zugang aus dem Tresor.
@@ -1118,8 +1115,8 @@ internal static partial class ScanCenter
             vr.Action = "setup";
             vr.Reason = Lang.T("Veeam Backup & Replication v12/v13 (auch Software Appliance) mit eigenem Konto über die REST-API (Port 9419) einrichten (Hilfe: Veeam-Einrichtung).");
         }
-        vr.Inventory = WinInventory("veeamrest", "Veeam-Backup-Server", sc);
-        ApplyApproval("veeamrest", vr, hist);
+        vr.Inventory = InventoryText("veeamrest", "Veeam-Backup-Server", sc);
+        ApplyHistory("veeamrest", vr, hist);
         areas.Add(vr);
 
         // BMC per Redfish, nur lesend.
@@ -1207,8 +1204,8 @@ internal static partial class ScanCenter
             bmc.Action = "settings";
             bmc.Reason = Lang.T("Kein BMC-Zugang gespeichert – unter „Einstellungen …“ hinzufügen und testen.");
         }
-        bmc.Inventory = WinInventory("bmc", "BMC(s)", sc);
-        ApplyApproval("bmc", bmc, hist);
+        bmc.Inventory = InventoryText("bmc", "BMC(s)", sc);
+        ApplyHistory("bmc", bmc, hist);
         areas.Add(bmc);
 
         // Storage-Systeme: Synology-NAS und HPE Alletra (5000/6000, 9000/MP).
@@ -1313,8 +1310,8 @@ internal static partial class ScanCenter
             stA.Action = "setup";
             stA.Reason = Lang.T("Synology-NAS bzw. HPE Alletra (5000/6000, 9000/MP) mit nur lesendem Konto einrichten – „+ Storage hinzufügen …“ (Hilfe: Synology-/Alletra-Einrichtung).");
         }
-        stA.Inventory = WinInventory("storage", "Storage-System(e)", sc);
-        ApplyApproval("storage", stA, hist);
+        stA.Inventory = InventoryText("storage", "Storage-System(e)", sc);
+        ApplyHistory("storage", stA, hist);
         areas.Add(stA);
 
         // Entra ID: eigene, nur lesende App oder Microsoft-App; angemeldet wird beim Start des Scans.
@@ -1360,8 +1357,8 @@ internal static partial class ScanCenter
         }
         // A start entry is added even when the area is not set up. The tenant may then be empty.
         entra.Starts.Add(new JsonObject { ["tenant"] = entraTenant });
-        entra.Inventory = WinInventory("entra", "Tenant(s)", sc);
-        ApplyApproval("entra", entra, hist);
+        entra.Inventory = InventoryText("entra", "Tenant(s)", sc);
+        ApplyHistory("entra", entra, hist);
         areas.Add(entra);
 
         // Duo per Admin-API: Integrations- und geheimer Schlüssel im Tresor.
@@ -1439,8 +1436,8 @@ internal static partial class ScanCenter
             duoA.Action = "setup";
             duoA.Reason = Lang.T("Eigene Admin-API-Anwendung mit Leserechten im Duo Admin Panel anlegen (Hilfe: Duo-Einrichtung).");
         }
-        duoA.Inventory = WinInventory("duo", Lang.T("Duo-Konto/-Konten"), sc);
-        ApplyApproval("duo", duoA, hist);
+        duoA.Inventory = InventoryText("duo", Lang.T("Duo-Konto/-Konten"), sc);
+        ApplyHistory("duo", duoA, hist);
         areas.Add(duoA);
 
         // Printix per „Cloud Print API“, daneben Printix Analytics (Datenbank).
@@ -1540,8 +1537,8 @@ internal static partial class ScanCenter
             pxA.Action = "setup";
             pxA.Reason = Lang.T("API-Anwendung „Cloud Print API“ im Printix Administrator anlegen (Hilfe: Printix-Einrichtung).");
         }
-        pxA.Inventory = WinInventory("printix", "Printix-Tenant(s)", sc);
-        ApplyApproval("printix", pxA, hist);
+        pxA.Inventory = InventoryText("printix", "Printix-Tenant(s)", sc);
+        ApplyHistory("printix", pxA, hist);
         areas.Add(pxA);
 
         return areas;

@@ -73,14 +73,14 @@ internal static partial class ScanCenter
     }
 
     /// <summary>Letzter Lauf eines Bereichs aus dem gespeicherten Verlauf.</summary>
-    internal static void ApplyApproval(string key, Area a, JsonNode? hist)
+    internal static void ApplyHistory(string key, Area a, JsonNode? hist)
     {
         var st = new AreaState { hist = hist };
         ApplyHist(a, key, ref st);
     }
 
     /// <summary>Bestand einer Art im geladenen Scan als Text.</summary>
-    internal static string WinInventory(string kind, string what, JsonNode? sc)
+    internal static string InventoryText(string kind, string what, JsonNode? sc)
     {
         var st = new AreaState { sc = sc };
         return CountText(kind, what, ref st);
