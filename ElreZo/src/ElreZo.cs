@@ -70,8 +70,8 @@ namespace ElreZo
                 // "/render=" is 8 characters long, so Substring(8) leaves only the value;
                 // surrounding quotes are stripped. When the switch is present, the window is
                 // passed to SetupWindow.Render instead of being run.
-                string rnd = args.FirstOrDefault(a => a.StartsWith("/render=", StringComparison.OrdinalIgnoreCase))?.Substring(8).Trim('"');
-                if (rnd != null) return SetupWindow.Render(new SetupWindow(o), rnd);
+                string renderPath = args.FirstOrDefault(a => a.StartsWith("/render=", StringComparison.OrdinalIgnoreCase))?.Substring(8).Trim('"');
+                if (renderPath != null) return SetupWindow.Render(new SetupWindow(o), renderPath);
                 return app.Run(new SetupWindow(o));
             }
             catch (Exception ex)

@@ -200,8 +200,8 @@ public static partial class BrandIcons
             var grid = new Grid { Width = size, Height = size };
             // Gap is size/16 with a floor of one unit: 1 at 16, 2 at 32; each tile is then (16 -
             // 1) / 2 = 7.5 wide.
-            var half = Math.Max(1.0, size / 16.0);   // gap between tiles, scales with the mark
-            double edge = (size - half) / 2.0;
+            var gap = Math.Max(1.0, size / 16.0);    // gap between tiles, scales with the mark
+            double edge = (size - gap) / 2.0;
             for (int i = 0; i < 4; i++)
             {
                 // Tiles fill in reading order: 0 top-left, 1 top-right, 2 bottom-left, 3

@@ -224,16 +224,16 @@ public sealed class ChannelPlanView : FrameworkElement
             double yLo = yHi - 2;
             // Must match the lane part of the height in MeasureOverride, otherwise the DFS shading
             // and its caption drift off the band.
-            double tabS = (Math.Max(1, b.OwnLanes) + b.ForeignLanes) * (LaneH + LaneGap) + (b.ForeignLanes > 0 ? 8 : 0);
+            double lanesHeight = (Math.Max(1, b.OwnLanes) + b.ForeignLanes) * (LaneH + LaneGap) + (b.ForeignLanes > 0 ? 8 : 0);
             if (b.Band.StartsWith("5"))
             {
                 // The DFS shading runs from the start of channel 52 to the end of 144, covering
                 // the gap slot before 100 as well.
                 var r0 = X(Pos(b.Band, 52, false));
                 var r1 = X(Pos(b.Band, 144, true));
-                dc.DrawRectangle(Alpha(Theme.Med, 22), null, new Rect(r0, axY, r1 - r0, AxisH + tabS));
+                dc.DrawRectangle(Alpha(Theme.Med, 22), null, new Rect(r0, axY, r1 - r0, AxisH + lanesHeight));
                 var rt = TX(Lang.T("DFS-Kanäle"), 10, Theme.ForeMuted);
-                dc.DrawText(rt, new Point(r1 - rt.Width - 4, axY + AxisH + tabS - rt.Height - 2));
+                dc.DrawText(rt, new Point(r1 - rt.Width - 4, axY + AxisH + lanesHeight - rt.Height - 2));
             }
 
             dc.DrawLine(line, new Point(LeftPad + 2, yLo), new Point(x1, yLo));
@@ -241,14 +241,14 @@ public sealed class ChannelPlanView : FrameworkElement
                 var cs = b.Band.StartsWith("2") ? Enumerable.Range(1, 13).ToArray()
                        : b.Band.StartsWith("5") ? Ch5 : Ch6;
                 var labY = axY + 2;
-                double maxW = 26, last = -1e9;          // Mindestabstand der Beschriftungen in px
+                double minGap = 26, last = -1e9;        // Mindestabstand der Beschriftungen in px
                 foreach (var c in cs)
                 {
                     var x = b.Band.StartsWith("2") ? X(c) : (X(Pos(b.Band, c, false)) + X(Pos(b.Band, c, true))) / 2;
                     // On 2.4 GHz only 1, 6 and 11 are emphasised and always labelled; other labels
                     // are dropped when closer than 26 px to the previous one.
                     var spar = !b.Band.StartsWith("2") || c == 1 || c == 6 || c == 11;
-                    if (x - last >= maxW || b.Band.StartsWith("2") && spar)
+                    if (x - last >= minGap || b.Band.StartsWith("2") && spar)
                     {
                         var ft = TX(c.ToString(), 10.5, spar ? Theme.Fore : Theme.ForeMuted, b.Band.StartsWith("2") && spar);
                         dc.DrawText(ft, new Point(x - ft.Width / 2, labY));

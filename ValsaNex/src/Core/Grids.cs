@@ -231,8 +231,8 @@ public static partial class Grids
             // v[0] is the _Tip_ column bound in TipStyle, v[1] is the cell's own text, so the
             // dedicated tip wins. Returning null rather than an empty string means no empty
             // tooltip pops up.
-            string cell = v.Length > 0 && v[0] is string s1 ? s1 : "", tip = v.Length > 1 && v[1] is string s2 ? s2 : "";
-            return cell.Length > 0 ? cell : tip.Length > 0 ? tip : null;
+            string tip = v.Length > 0 && v[0] is string s1 ? s1 : "", cell = v.Length > 1 && v[1] is string s2 ? s2 : "";
+            return tip.Length > 0 ? tip : cell.Length > 0 ? cell : null;
         }
         public object?[] ConvertBack(object? v, System.Type[] t, object? p, System.Globalization.CultureInfo c) => throw new NotSupportedException();
     }
@@ -303,7 +303,7 @@ public static partial class Grids
             // Textspalten "Kategorie"/"Bereich" erhalten davor eine Symbolspalte.
             if ((name == "Kategorie" || name == "Bereich") && table.Columns[i].DataType == typeof(string))
             {
-                var progCol = new System.Windows.Controls.DataGridTextColumn
+                g.Columns.Add(new System.Windows.Controls.DataGridTextColumn
                 {
                     Header = "",
                     Width = new DataGridLength(26),
@@ -311,8 +311,7 @@ public static partial class Grids
                     Binding = new Binding($"c{i}") { Converter = IconConverter.Instance, Mode = BindingMode.OneWay },
                     SortMemberPath = $"c{i}",
                     ElementStyle = IconCellStyle(),
-                };
-                g.Columns.Add(progCol);
+                });
             }
             DataColumn dc = table.Columns[i];
             // Belegung (Prozent) als farbiger Balken, Anteil als neutraler Balken.

@@ -176,9 +176,9 @@ public static partial class Lang
                 // unmapped product word stays as-is ("(secunet)" in the topology, "Asus
                 // P05A", "Network 6"), and both sides bare is no compound at all: dropping
                 // the parentheses there would mint a new split marker for nothing.
-                var headDe = th != head || !LooksGerman(head);
-                var innerDe = ti != inner || !LooksGerman(inner);
-                if ((th != head || ti != inner) && headDe && innerDe) return th + " (" + ti + ")";
+                var headOk = th != head || !LooksGerman(head);
+                var innerOk = ti != inner || !LooksGerman(inner);
+                if ((th != head || ti != inner) && headOk && innerOk) return th + " (" + ti + ")";
             }
         }
         foreach (var sep in _seps)
@@ -324,17 +324,17 @@ public static partial class Lang
         // Example: "{0} Urheber" gives literals "" and " Urheber", the pattern ^(.*?)\ Urheber$
         // and LitLen 8. With an empty head it is filed under its tail's last two characters, "er".
         var rx = new StringBuilder("^");
-        int lit2 = 0;
+        int litLen = 0;
         for (int j = 0; j < lits.Count; j++)
         {
             rx.Append(Regex.Escape(lits[j]));
-            lit2 += lits[j].Length;
+            litLen += lits[j].Length;
             if (j < idx.Count) rx.Append("(.*?)");
         }
         rx.Append('$');
         return new Tpl
         {
-            Key = key, Head = lits[0], Tail = lits[^1], LitLen = lit2,
+            Key = key, Head = lits[0], Tail = lits[^1], LitLen = litLen,
             Idx = idx.ToArray(), Lits = lits.ToArray(),
             // Lazy captures, anchored at both ends of the string.
             Rx = new Regex(rx.ToString(), RegexOptions.Singleline | RegexOptions.CultureInvariant)
@@ -372,11 +372,11 @@ public static partial class Lang
             for (int i = 0; i < t.Idx.Length && ok; i++)
             {
                 var cap = m.Groups[i + 1].Value;
-                var ta2 = cap.Length > 0 && Regex.IsMatch(cap, @"[\p{L}]") ? Translate(cap, depth + 1) : cap;
+                var tr = cap.Length > 0 && Regex.IsMatch(cap, @"[\p{L}]") ? Translate(cap, depth + 1) : cap;
                 // An untranslated German phrase in a capture means the template does not fit.
-                if (ta2 == cap && cap.IndexOf(' ') > 0 && LooksGerman(cap)) ok = false;
+                if (tr == cap && cap.IndexOf(' ') > 0 && LooksGerman(cap)) ok = false;
                 // When a key repeats an index, the later capture overwrites the earlier one.
-                args[t.Idx[i]] = ta2;
+                args[t.Idx[i]] = tr;
             }
             if (ok) return Fill(en, args);
         }

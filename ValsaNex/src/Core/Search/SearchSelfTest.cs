@@ -235,8 +235,8 @@ public static class SearchSelfTest
         string[] nn = { "Müller", "Meier", "Schmid", "Keller", "Weber", "Huber", "Schneider", "Steiner", "Fischer", "Brunner" };
         for (int i = 0; i < 5000; i++)
         {
-            var ip = $"u{i:D4}";
-            big.Add(E("user", $"{nn[i % 10]} Person{i}", ip, "aduser:" + ip, "sam", ip, "deaktiviert", i % 17 == 0 ? "ja" : "nein", "lastlogon", (i % 500).ToString(), "ou", "Firma/Abteilung" + (i % 30)));
+            var sam = $"u{i:D4}";
+            big.Add(E("user", $"{nn[i % 10]} Person{i}", sam, "aduser:" + sam, "sam", sam, "deaktiviert", i % 17 == 0 ? "ja" : "nein", "lastlogon", (i % 500).ToString(), "ou", "Firma/Abteilung" + (i % 30)));
         }
         for (int i = 0; i < 2000; i++)
         {

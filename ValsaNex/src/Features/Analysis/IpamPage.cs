@@ -309,9 +309,9 @@ public sealed class IpamPage : UserControl, IPage, ISmokePage
     private async Task GoIp(string ip)
     {
         _tabs.SelectedIndex = 0;
-        var id = await AppState.TryCall("ipamIp", new { ip });
-        if (id == null) return;
-        string netNav = J.S(id["nav"], "net");
+        var detail = await AppState.TryCall("ipamIp", new { ip });
+        if (detail == null) return;
+        string netNav = J.S(detail["nav"], "net");
         // The prefix "ipam:net:" is 9 characters long, and the rest is the CIDR.
         if (netNav.StartsWith("ipam:net:"))
         {
@@ -324,7 +324,7 @@ public sealed class IpamPage : UserControl, IPage, ISmokePage
             if (_cidr != cidr || !PageHas(ip)) await ShowNet(cidr, PageFor(ip));
             if (_netData != null && OffsetOf(ip) is { } o) _map.Selected = o;
         }
-        ShowIpCard(_netIp, id);
+        ShowIpCard(_netIp, detail);
     }
 
     private int PageFor(string ip)

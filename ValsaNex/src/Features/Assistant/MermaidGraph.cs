@@ -373,7 +373,7 @@ public sealed class MermaidGraph
         }
         // ---- 6) Edge label placement on the free gap, overlap avoided; maxima
         // include label boxes ----
-        var relax = Nodes.Values.Select(n => new Rect(n.X - 4, n.Y - 4, n.W + 8, n.H + 8)).ToList();
+        var occupied = Nodes.Values.Select(n => new Rect(n.X - 4, n.Y - 4, n.W + 8, n.H + 8)).ToList();
         foreach (var rt in Routes.Where(r => !string.IsNullOrWhiteSpace(r.Edge.Label)))
         {
             var szf = Measure(rt.Edge.Label!, LabelFont, 160);
@@ -393,7 +393,7 @@ public sealed class MermaidGraph
             }
             var box = new Rect(pc.X - sz.Width / 2, pc.Y - sz.Height / 2, sz.Width, sz.Height);
             // After a few vain shifts override: better to stand on an edge than in the air.
-            for (int guard = 1; guard < 12 && relax.Any(t => t.IntersectsWith(box)); guard++)
+            for (int guard = 1; guard < 12 && occupied.Any(t => t.IntersectsWith(box)); guard++)
             {
                 // (guard + 1) / 2 is integer division and the sign alternates. Guards 1, 2, 3, 4
                 // therefore shift by +1, -1, +2, -2 steps from the original centre, searching
@@ -403,7 +403,7 @@ public sealed class MermaidGraph
                                  : new Rect(pc.X - sz.Width / 2 + d, box.Y, sz.Width, sz.Height);
             }
             rt.LabelBox = box;
-            relax.Add(box);
+            occupied.Add(box);
             maxX = Math.Max(maxX, box.Right); maxY = Math.Max(maxY, box.Bottom);
         }
         // ---- 7) Labels must not leave the canvas on the left: shift

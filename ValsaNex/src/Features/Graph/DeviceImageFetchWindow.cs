@@ -69,7 +69,7 @@ Closed+=(_,_)=>{_cts?.Cancel();};
 /// Safe to call from any thread, because it queues the append on the dispatcher and does not wait
 /// for it.
 /// </summary>
-void Log2(string s)=>Dispatcher.BeginInvoke(()=>{_log.AppendText(s+Environment.NewLine);_log.ScrollToEnd();});
+void AppendLog(string s)=>Dispatcher.BeginInvoke(()=>{_log.AppendText(s+Environment.NewLine);_log.ScrollToEnd();});
 
 async Task RunAsync(){
 var wanted=_rows.Where(r=>r.cb.IsChecked==true).Select(r=>r.w).ToList();
@@ -82,12 +82,12 @@ try{
 var cache=Path.Combine(DeviceImages.UserFolder,"_Cache");
 // The save callback runs on worker threads, so it only queues results under a lock and always
 // returns true; files are written after the fetch has ended.
-var list=await Task.Run(()=>DeviceImageFetch.RunAsync(wanted,cache,(i,f,r)=>{lock(saves)saves.Add((i,f,r));return true;},Log2,_cts.Token,30));
+var list=await Task.Run(()=>DeviceImageFetch.RunAsync(wanted,cache,(i,f,r)=>{lock(saves)saves.Add((i,f,r));return true;},AppendLog,_cts.Token,30));
 // Saving happens back on the UI thread, one model at a time, in the order the results came in.
 foreach(var s in saves)DeviceImages.SaveUser(s.info,s.front,s.rear);
-Log2($"Fertig: {list.Count(r=>r.Ok)} von {list.Count} Modellen mit Bild.");
-foreach(var r in list.Where(r=>!r.Ok))Log2($"  {r.Key}: kein offizielles Frontbild gefunden ({r.Message})");
-}catch(OperationCanceledException){Log2("Abgebrochen.");}
+AppendLog($"Fertig: {list.Count(r=>r.Ok)} von {list.Count} Modellen mit Bild.");
+foreach(var r in list.Where(r=>!r.Ok))AppendLog($"  {r.Key}: kein offizielles Frontbild gefunden ({r.Message})");
+}catch(OperationCanceledException){AppendLog("Abgebrochen.");}
 catch(Exception ex){ScanUi.ShowError(_err,ex.Message);}
 finally{_go.IsEnabled=true;}
 }

@@ -402,13 +402,12 @@ public static class PortGrid
         double y1 = rows == 2 ? last.Y : first.Y;
         for (int i = 0; i < count; i++)
         {
-            int row = rows == 2 ? i / 2 : i;
-            int upper = rows == 2 ? i % 2 : 0;
-            // Row here is the column index. The integer division row / groupCols gives the number
-            // of gaps already passed.
-            double x = x0 + row * xg + (second is { } && groupCols > 0 ? row / groupCols * xr : 0.0);
+            int col = rows == 2 ? i / 2 : i;
+            int row = rows == 2 ? i % 2 : 0;
+            // The integer division col / groupCols gives the number of gaps already passed.
+            double x = x0 + col * xg + (second is { } && groupCols > 0 ? col / groupCols * xr : 0.0);
             // Every rectangle takes its size from the first port.
-            r.Add(new Rect(x, upper == 0 ? y0 : y1, first.Width, first.Height));
+            r.Add(new Rect(x, row == 0 ? y0 : y1, first.Width, first.Height));
         }
         return r;
     }

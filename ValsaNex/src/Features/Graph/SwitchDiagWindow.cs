@@ -79,7 +79,7 @@ public sealed class SwitchDiagWindow : Window
         _from = 1;
 
         // ── Kopf ──────────────────────────────────────────────────────────────
-        DockPanel head = new()
+        DockPanel root = new()
                {        Margin = new Thickness(18, 14, 18, 14) };
         StackPanel top = new();
 
@@ -100,7 +100,7 @@ public sealed class SwitchDiagWindow : Window
         top.Children.Add(searchRow);
         top.Children.Add(_err);
         DockPanel.SetDock(top, Dock.Top);
-        head.Children.Add(top);
+        root.Children.Add(top);
 
         // ── Fuß: Seitennavigation ─────────────────────────────────────────────
         DockPanel foot = new() { Margin = new Thickness(0, 6, 0, 0) };
@@ -111,7 +111,7 @@ public sealed class SwitchDiagWindow : Window
         foot.Children.Add(nav);
         foot.Children.Add(_range);
         DockPanel.SetDock(foot, Dock.Bottom);
-        head.Children.Add(foot);
+        root.Children.Add(foot);
 
         // ── links: Abschnitte / Treffer – rechts: der Text ────────────────────
         Grid body = new();
@@ -136,8 +136,8 @@ public sealed class SwitchDiagWindow : Window
         Grid.SetColumn(frame, 2);
         body.Children.Add(frame);
 
-        head.Children.Add(body);
-        Content = head;
+        root.Children.Add(body);
+        Content = root;
 
         // ── Verhalten ────────────────────────────────────────────────────────
         _sections.SelectionChanged += async (_, _) =>

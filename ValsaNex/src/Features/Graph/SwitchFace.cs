@@ -202,12 +202,12 @@ internal static class SwitchFace
     {
         dc.DrawRoundedRectangle(s.ShellBrush, s.ShellPen, r, 1.6, 1.6);
         var hole = JackHole(r, top);
-        var ant = s.ShellPen;
+        var tickPen = s.ShellPen;
         // The latch end is opposite the notch: top jacks notch upward, so their ticks go along the
         // bottom edge.
         double by = top ? r.Bottom - 1.4 : r.Y + 1.4;        // bend ticks at the latch end
-        dc.DrawLine(ant, new Point(r.X + r.Width * 0.22, by), new Point(r.X + r.Width * 0.34, by));
-        dc.DrawLine(ant, new Point(r.X + r.Width * 0.66, by), new Point(r.X + r.Width * 0.78, by));
+        dc.DrawLine(tickPen, new Point(r.X + r.Width * 0.22, by), new Point(r.X + r.Width * 0.34, by));
+        dc.DrawLine(tickPen, new Point(r.X + r.Width * 0.66, by), new Point(r.X + r.Width * 0.78, by));
         dc.DrawGeometry(s.HoleBrush, null, hole);
         var inner = Inner(r);
         double pinY = top ? inner.Bottom - 2.6 : inner.Y + 2.6;

@@ -375,10 +375,10 @@ public static class SwitchModels
         var ch = FindChassis(model);
         // A name counts as a chassis slot port only with a slot letter and no member prefix, e.g.
         // "A1"; "2/A1" is a stacked fixed switch and "1" has no slot.
-        bool stackNames = names.Any(n => { var m = PcRx.Match(n); return m.Success && m.Groups[2].Success && !m.Groups[1].Success; });
+        bool slotNames = names.Any(n => { var m = PcRx.Match(n); return m.Success && m.Groups[2].Success && !m.Groups[1].Success; });
         // The chassis plan is used only when the ports or module list show slots; a chassis SKU
         // with plain numbered ports falls through to the fixed-model lookup.
-        if (ch != null && (stackNames || names.Any(n => CxRx.IsMatch(n)) || mods.Count > 0))
+        if (ch != null && (slotNames || names.Any(n => CxRx.IsMatch(n)) || mods.Count > 0))
             return BuildChassis(ch, mods, names);
         var fm = FindFixed(model);
         if (fm == null) return null;

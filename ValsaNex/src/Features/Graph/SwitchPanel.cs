@@ -170,8 +170,8 @@ public sealed class SwitchPanel : FrameworkElement
 		double x = Pad, y = Pad, rowHeight = 0, panelWidth = 0;
 		// When any port has a group, every row reserves the 16 px label strip so bricks stay
 		// aligned across groups.
-		bool betas = _ports.Any(p => !string.IsNullOrEmpty(p.Group));   // group labels above the bricks
-		double copperH = 2 * (TH + Gap) + (betas ? 16 : 0);
+		bool hasGroups = _ports.Any(p => !string.IsNullOrEmpty(p.Group));   // group labels above the bricks
+		double copperH = 2 * (TH + Gap) + (hasGroups ? 16 : 0);
 
 		var byGi = _ports.GroupBy(p => p.Gi).OrderBy(g => g.Key);
 		foreach (var gi in byGi)
@@ -191,7 +191,7 @@ public sealed class SwitchPanel : FrameworkElement
 					y += rowHeight + Pad;
 					rowHeight = 0;
 				}
-				double rowTop = y + (betas ? 16 : 0);   // 16 px label area
+				double rowTop = y + (hasGroups ? 16 : 0);   // 16 px label area
 				if (i == 0 && !string.IsNullOrEmpty(brick[0].Group))
 					_groupLabels.Add((GroupTitle(brick[0].Group), new Point(x, y)));
 

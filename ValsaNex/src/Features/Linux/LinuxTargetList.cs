@@ -159,10 +159,10 @@ public sealed class LinuxTargetList : StackPanel
 
         // Änderungen an Adresse und Anmeldename wirken sich unmittelbar auf den darunter stehenden
         // Zugangsweg (Konto/Schlüssel) aus – daher nach jeder Eingabe neu auflösen und anzeigen.
-        void Changed4(object? _, TextChangedEventArgs __) { UpdateInfo(); Changed?.Invoke(); }
-        hostBox.TextChanged += Changed4;
+        void OnHostOrUserChanged(object? _, TextChangedEventArgs __) { UpdateInfo(); Changed?.Invoke(); }
+        hostBox.TextChanged += OnHostOrUserChanged;
         portBox.TextChanged += (_, __) => Changed?.Invoke();
-        userBox.TextChanged += Changed4;
+        userBox.TextChanged += OnHostOrUserChanged;
         keyBox.SelectionChanged += (_, __) =>
         {
             // FillKeys clears and refills the items, which raises SelectionChanged. Without this

@@ -190,11 +190,11 @@ public sealed class FirewallsPage : UserControl, IPage, ISmokePage
         // sorted list is used.
         string fwPick = Environment.GetEnvironmentVariable("VALSANEX_SMOKE_FW") is { Length: > 0 } want && fws.Contains(want)
             ? want : fws[^1];
-        string? cscArg = Environment.GetEnvironmentVariable("VALSANEX_SMOKE_FW_ARGS");
-        if (cscArg is { Length: > 0 })
+        string? fwArgs = Environment.GetEnvironmentVariable("VALSANEX_SMOKE_FW_ARGS");
+        if (fwArgs is { Length: > 0 })
         {
             // nur diese Rubriken; mit „@“ steht das Gerät mit im Argument
-            foreach (string fwArg in cscArg.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+            foreach (string fwArg in fwArgs.Split(';', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
                 yield return fwArg.Contains('@') ? fwArg.Replace('@', '|') : $"{fwPick}|{fwArg}";
             yield break;
         }
@@ -258,17 +258,17 @@ public sealed class FirewallsPage : UserControl, IPage, ISmokePage
         {
             // Split into at most three parts, so a row key after the second "|" may itself contain
             // "|". Example: "fw1|regel|p:12" gives name "fw1", area "regel", sub "p:12".
-            string[] cscp = code.Split('|', 3); string name = cscp[0]; string? area = cscp.Length > 1 ? cscp[1] : null;
-            string? cscSub = cscp.Length > 2 ? cscp[2] : null;
+            string[] parts = code.Split('|', 3); string name = parts[0]; string? area = parts.Length > 1 ? parts[1] : null;
+            string? sub = parts.Length > 2 ? parts[2] : null;
             // Rule targets go to the tab named by the key prefix: "p:" to prefilter, "n:" to nat,
             // anything else to access.
-            if (area is "regeln" or "regel" or "rule") area = cscSub?.StartsWith("p:") == true ? "prefilter" : cscSub?.StartsWith("n:") == true ? "nat" : "access";
+            if (area is "regeln" or "regel" or "rule") area = sub?.StartsWith("p:") == true ? "prefilter" : sub?.StartsWith("n:") == true ? "nat" : "access";
             else if (area is "objekt" or "object") area = "objects";
             else if (area is "grafik" or "regelgrafik") area = "graph";
             await ShowFirewall(name, area);
             // _tab is used instead of area because ShowFirewall may have resolved the area to a
             // different key or fallen back to the first tab.
-            if (cscSub != null) await SelectSubAsync(_tab, cscSub);   // bis in die Zeile darunter
+            if (sub != null) await SelectSubAsync(_tab, sub);   // bis in die Zeile darunter
         }
     }
 
@@ -493,13 +493,13 @@ public sealed class FirewallsPage : UserControl, IPage, ISmokePage
         if (_fw == null) return;
         // An unknown key falls back to the first tab. The key of the tab actually found is then
         // stored, so _tab never holds a key this device does not have.
-        JsonNode? iFw = J.A(_fw, "tabs").FirstOrDefault(x => J.S(x, "key", "") == key) ?? J.A(_fw, "tabs").FirstOrDefault();
-        if (iFw == null) return;
-        key = J.S(iFw, "key", ""); _tab = key; _shownKey = key;
+        JsonNode? tab = J.A(_fw, "tabs").FirstOrDefault(x => J.S(x, "key", "") == key) ?? J.A(_fw, "tabs").FirstOrDefault();
+        if (tab == null) return;
+        key = J.S(tab, "key", ""); _tab = key; _shownKey = key;
         if (_pillByKey.TryGetValue(key, out RadioButton? p) && p.IsChecked != true) p.IsChecked = true;
-        _desc.Text = J.S(iFw, "desc", "");
+        _desc.Text = J.S(tab, "desc", "");
         // einmal gebaute Rubriken bleiben bis zum nächsten Laden erhalten
-        if (!_built.TryGetValue(key, out FrameworkElement? view)) _built[key] = view = BuildArea(key, iFw);
+        if (!_built.TryGetValue(key, out FrameworkElement? view)) _built[key] = view = BuildArea(key, tab);
         _host.Content = view;
         PaintPills();
     }

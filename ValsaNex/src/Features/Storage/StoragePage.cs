@@ -101,7 +101,7 @@ namespace ValsaNex.Features.Storage
                 // stays.
                 txt.Children.Add(new TextBlock { Text = $"{J.S(sys, "product")} {J.S(sys, "model")} · {J.S(sys, "version")}".Trim(), FontSize = 11.5, Opacity = 0.75 });
                 sp.Children.Add(txt);
-                var tb = new Button
+                var btn = new Button
                 {
                     Content = sp,
                     Padding = new Thickness(10, 5, 12, 5),
@@ -110,8 +110,8 @@ namespace ValsaNex.Features.Storage
                 };
                 // The system name is the only key passed to the systems page, so two systems with
                 // the same name open the same details.
-                tb.Click += (_, _) => Nav.Go("systems", name);        // Systemdetails: Reiter „Storage“
-                _systems.Children.Add(tb);
+                btn.Click += (_, _) => Nav.Go("systems", name);        // Systemdetails: Reiter „Storage“
+                _systems.Children.Add(btn);
             }
             _tables.Content = SectionsView.BuildScroll(UiSection.ListFrom(data["sections"]), 480);
         }

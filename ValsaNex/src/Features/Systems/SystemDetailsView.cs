@@ -758,7 +758,7 @@ public sealed class SystemDetailsView : DockPanel
 
     /// <summary>Wichtigste Fakten aus den Überblick-Feldern: Schlüssel, Beschriftung, Symbol.
     /// Was das Skript hier nennt, wird gezeigt; was es nicht nennt, bleibt leer.</summary>
-    private static readonly (string Key, string Label, string Glyph)[] _facts2 =
+    private static readonly (string Key, string Label, string Glyph)[] _glanceFacts =
     {
         ("Letzter Start", "Letzter Start", "\uE7E8"), ("Neustart ausstehend", "Neustart ausstehend", "\uE72C"),
         ("Letztes Update", "Letztes Update", "\uE896"), ("Virenschutz", "Virenschutz", "\uEA18"),
@@ -772,7 +772,7 @@ public sealed class SystemDetailsView : DockPanel
         StackPanel stack = new();
         WrapPanel facts = new() { Orientation = Orientation.Horizontal };
         int n = 0;
-        foreach (var (key, label, glyph) in _facts2)
+        foreach (var (key, label, glyph) in _glanceFacts)
         {
             string? v = KvValue(key);
             if (v == null) continue;
@@ -866,7 +866,6 @@ public sealed class SystemDetailsView : DockPanel
         _showEmpty = !_showEmpty;
         // Keeps the current section across the rebuild; if it disappears with hidden empty tabs,
         // Rebuild falls back to the overview.
-        string current = _nav!.Current;
-        Rebuild(current, true);
+        Rebuild(_nav!.Current, true);
     }
 }

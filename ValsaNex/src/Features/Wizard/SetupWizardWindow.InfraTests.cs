@@ -126,7 +126,7 @@ public sealed partial class SetupWizardWindow : Window
         // the scan.
         _swCreds.MarkUsed(results.Where(x => J.B(x, "ok")).Select(x => J.S(x, "key")), false);
         var ok = results.Count(x => J.B(x, "ok"));
-        var detail = string.Join("\n", results.Select(UfTestLine));
+        var detail = string.Join("\n", results.Select(SshTestLine));
         var order = Lang.F(
             "\nReihenfolge beim Scan: genau gebunden („Gilt für“ = IP/Name) → Bereich/Muster → " +
             "zuletzt erfolgreich → übrige, ohne die genau gebundenen höchstens {0} Versuche je Switch. Zugänge: {1}",
@@ -304,12 +304,12 @@ public sealed partial class SetupWizardWindow : Window
                 names.Add(J.S(s, "desc"));
                 // Cloud sites are keyed as "console id|site id", so equal site ids on two consoles
                 // stay apart; remembered selections are matched on this combined key.
-                var key2 = J.S(c, "id") + "|" + J.S(s, "id");
-                if (remembered.Contains(key2)) found++;
+                var siteKey = J.S(c, "id") + "|" + J.S(s, "id");
+                if (remembered.Contains(siteKey)) found++;
                 _ufSites.Children.Add(new CheckBox
                 {
                     Content = Lang.F("{0}  ({1} Geräte)", J.S(s, "desc"), J.I(s, "devices")),
-                    Tag = key2, IsChecked = remembered.Contains(key2),
+                    Tag = siteKey, IsChecked = remembered.Contains(siteKey),
                     Margin = new Thickness(14, 2, 0, 2)
                 });
             }

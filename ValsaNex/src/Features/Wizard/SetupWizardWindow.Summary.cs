@@ -67,11 +67,11 @@ public sealed partial class SetupWizardWindow : Window
             edit.Click += delegate { if (!_busyFlag) Go(idx); };
             Grid.SetColumn(edit, 3);
             row.Children.Add(edit);
-            // flagged says whether the stored configuration alone is enough to scan; flag is the
+            // flagged says whether the stored configuration alone is enough to scan; info is the
             // text describing it, empty when nothing is configured.
-            var (flagged, flag) = ConfigInfo(step.Key);
-            var (g2, gbrush) = StateGlyph(step.State);
-            row.Children.Add(Icons.Glyph(g2, 16, gbrush));
+            var (flagged, info) = ConfigInfo(step.Key);
+            var (glyph, gbrush) = StateGlyph(step.State);
+            row.Children.Add(Icons.Glyph(glyph, 16, gbrush));
             TextBlock title = new TextBlock
             {
                 Text = step.Title,
@@ -85,15 +85,15 @@ public sealed partial class SetupWizardWindow : Window
                 St.Ok => ValsaNex.Core.Lang.F("bereit – {0}", step.Result),
                 St.Warn => ValsaNex.Core.Lang.F("eingeschränkt – {0}", step.Result),
                 St.Fail => ValsaNex.Core.Lang.F("nicht verfügbar – {0}", step.Result),
-                St.Skipped => ((flag.Length > 0) ? ValsaNex.Core.Lang.F("übersprungen – gespeichert: {0}", flag) : ValsaNex.Core.Lang.T("übersprungen")),
-                _ => ((flag.Length > 0) ? ValsaNex.Core.Lang.F("eingerichtet – {0}", flag) : ValsaNex.Core.Lang.T("nicht eingerichtet")),
+                St.Skipped => ((info.Length > 0) ? ValsaNex.Core.Lang.F("übersprungen – gespeichert: {0}", info) : ValsaNex.Core.Lang.T("übersprungen")),
+                _ => ((info.Length > 0) ? ValsaNex.Core.Lang.F("eingerichtet – {0}", info) : ValsaNex.Core.Lang.T("nicht eingerichtet")),
             };
             string use = VaultUse(step.Key);
             // The vault usage line is appended only when the config text does not already say the
             // data is in the vault, checked in the current UI language, so the same fact is not
             // shown twice.
             if (use.Length > 0 && !(ValsaNex.Core.Lang.IsEn
-                ? flag.Contains("vault", StringComparison.OrdinalIgnoreCase) : flag.Contains("im Tresor")))
+                ? info.Contains("vault", StringComparison.OrdinalIgnoreCase) : info.Contains("im Tresor")))
                 txt += "\n" + use;
             TextBlock state = new TextBlock
             {
@@ -179,10 +179,10 @@ public sealed partial class SetupWizardWindow : Window
                 }
             case "vmware":
                 {
-                    JsonNode vmNet = _info?["vm"];
-                    string srv = string.Join(", ", J.Strings(vmNet, "servers"));
+                    JsonNode vm = _info?["vm"];
+                    string srv = string.Join(", ", J.Strings(vm, "servers"));
                     string vmPass = J.S(vs, "vm");
-                    string vmUser = J.S(vmNet, "user");
+                    string vmUser = J.S(vm, "user");
                     // The entry picked in the step wins over the suggested one; it supplies server
                     // and user only when the settings list no server.
                     VaultEntry selected = _vmPick?.Selected ?? _vmPick?.Suggested;
@@ -210,15 +210,15 @@ public sealed partial class SetupWizardWindow : Window
                 }
             case "scc":
                 {
-                    VaultEntry cEntry = CredentialVault.Entries.FirstOrDefault(x => x.Key.StartsWith("scc:", StringComparison.OrdinalIgnoreCase));
-                    return cEntry == null ? (false, "")
-                                          : (false, ValsaNex.Core.Lang.F("Token für {0} im Tresor – Domänen über „Testen“ wählen", cEntry.Target));
+                    VaultEntry scEntry = CredentialVault.Entries.FirstOrDefault(x => x.Key.StartsWith("scc:", StringComparison.OrdinalIgnoreCase));
+                    return scEntry == null ? (false, "")
+                                           : (false, ValsaNex.Core.Lang.F("Token für {0} im Tresor – Domänen über „Testen“ wählen", scEntry.Target));
                 }
             case "sophos":
                 {
-                    VaultEntry xEntry = CredentialVault.Entries.FirstOrDefault(x => x.Key.StartsWith("sophos:", StringComparison.OrdinalIgnoreCase));
-                    return xEntry == null ? (false, "")
-                                          : (false, ValsaNex.Core.Lang.F("{0} an {1} (Kennwort im Tresor – über „Testen“ prüfen)", xEntry.User, xEntry.Target));
+                    VaultEntry soEntry = CredentialVault.Entries.FirstOrDefault(x => x.Key.StartsWith("sophos:", StringComparison.OrdinalIgnoreCase));
+                    return soEntry == null ? (false, "")
+                                           : (false, ValsaNex.Core.Lang.F("{0} an {1} (Kennwort im Tresor – über „Testen“ prüfen)", soEntry.User, soEntry.Target));
                 }
             case "pfsense":
                 {
@@ -251,10 +251,10 @@ public sealed partial class SetupWizardWindow : Window
                 }
             case "veeamrest":
                 {
-                    VaultEntry vmEntry = CredentialVault.Entries.FirstOrDefault(x => x.Key.StartsWith("veeam:", StringComparison.OrdinalIgnoreCase));
-                    return vmEntry == null ? (false, "")
+                    VaultEntry vrEntry = CredentialVault.Entries.FirstOrDefault(x => x.Key.StartsWith("veeam:", StringComparison.OrdinalIgnoreCase));
+                    return vrEntry == null ? (false, "")
                                            : (false, ValsaNex.Core.Lang.F("{0} an {1} (Kennwort im Tresor – über „Testen“ prüfen)",
-                                                           vmEntry.User, vmEntry.Target));
+                                                           vrEntry.User, vrEntry.Target));
                 }
             case "proxmox":
                 {
@@ -284,9 +284,9 @@ public sealed partial class SetupWizardWindow : Window
                 }
             case "printix":
                 {
-                    VaultEntry psEntry = CredentialVault.Entries.FirstOrDefault(x => x.Key.StartsWith("printix:", StringComparison.OrdinalIgnoreCase));
-                    return psEntry == null ? (false, "")
-                                           : (false, ValsaNex.Core.Lang.F("Tenant {0} (Client Secret im Tresor – über „Testen“ prüfen)", psEntry.Target));
+                    VaultEntry ptEntry = CredentialVault.Entries.FirstOrDefault(x => x.Key.StartsWith("printix:", StringComparison.OrdinalIgnoreCase));
+                    return ptEntry == null ? (false, "")
+                                           : (false, ValsaNex.Core.Lang.F("Tenant {0} (Client Secret im Tresor – über „Testen“ prüfen)", ptEntry.Target));
                 }
             case "duo":
                 {

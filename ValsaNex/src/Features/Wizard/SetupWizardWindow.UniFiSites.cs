@@ -45,7 +45,7 @@ public sealed partial class SetupWizardWindow : Window {
 
     /// Eine Zeile je Testergebnis: Host und Detail, bei Erfolg die vorher abgelehnten Hosts dahinter.
     /// Als statische Funktion, damit sie testbar ist.
-    internal static string UfTestLine(JsonNode x) {
+    internal static string SshTestLine(JsonNode x) {
         // Keeps only rejected attempts, so "hostA ✗" becomes "hostA" and entries without the mark
         // are dropped.
         var tried = Strings(x, "tried").Where(t => t.EndsWith("✗"))
