@@ -19,7 +19,7 @@ public sealed class AiAgent(IAiProvider provider, EngineCall engine,
                             Func<string, JsonObject?, CancellationToken, Task<string>>? execution = null,
                             bool agentTools = false)
 {
-    private readonly IAiProvider _p = provider;
+    private readonly IAiProvider _provider = provider;
     private readonly EngineCall _engine = engine;
 
     // Ausführung der Health-Agent-Werkzeuge; ohne sie stehen nur die lesenden Werkzeuge zur Verfügung.
@@ -197,9 +197,9 @@ public sealed class AiAgent(IAiProvider provider, EngineCall engine,
                     // 2,000·15)/1,000,000 = 0.06 USD.
                     var req = new AiConsentRequest
                     {
-                        Provider = _p.Name, Model = _p.Model, Endpoint = endpoint, Round = round,
+                        Provider = _provider.Name, Model = _provider.Model, Endpoint = endpoint, Round = round,
                         SystemPrompt = system, NewItems = [.. pending],
-                        TotalChars = chars, EstCostUsd = (chars / 3.0 * _p.Price.In + 2000 * _p.Price.Out) / 1_000_000.0,
+                        TotalChars = chars, EstCostUsd = (chars / 3.0 * _provider.Price.In + 2000 * _provider.Price.Out) / 1_000_000.0,
                         ToolCount = _tools.Count, AgentTools = _agentTools
                     };
                     var decision = await _consent(req);
@@ -221,13 +221,13 @@ public sealed class AiAgent(IAiProvider provider, EngineCall engine,
             int resultCount = pending.Count(x => x.Label.StartsWith("Werkzeug"));
             pending.Clear();
             Progress?.Invoke(round == 1
-                ? Lang.F("Frage an {0} ({1}) …", _p.Name, _p.Model)
-                : Lang.F("Runde {0}: Ergebnisse an {1} …", round, _p.Name));
-            Step("send", round == 1 ? Lang.F("Frage an {0} ({1}) gesendet", _p.Name, _p.Model)
+                ? Lang.F("Frage an {0} ({1}) …", _provider.Name, _provider.Model)
+                : Lang.F("Runde {0}: Ergebnisse an {1} …", round, _provider.Name));
+            Step("send", round == 1 ? Lang.F("Frage an {0} ({1}) gesendet", _provider.Name, _provider.Model)
                                     : Lang.F("Runde {0}: {1} Ergebnis(se) an {2} gesendet{3}",
-                                             round, resultCount, _p.Name, last ? Lang.T(" – letzte Runde, jetzt ohne weitere Werkzeuge antworten") : ""));
+                                             round, resultCount, _provider.Name, last ? Lang.T(" – letzte Runde, jetzt ohne weitere Werkzeuge antworten") : ""));
             var sw = Stopwatch.StartNew();
-            turn = await _p.SendAsync(system, history, _tools, allowTools: !last, ct);
+            turn = await _provider.SendAsync(system, history, _tools, allowTools: !last, ct);
             Step("recv", Lang.F("Antwort nach {0:0.0} s · {1:N0} Tokens ein{2} · {3:N0} aus",
                                 sw.Elapsed.TotalSeconds, turn.InputTokens + turn.CacheReadTokens + turn.CacheWriteTokens,
                                 turn.CacheReadTokens > 0 ? Lang.F(" (davon {0:N0} aus dem Cache)", turn.CacheReadTokens) : "", turn.OutputTokens));
@@ -238,8 +238,8 @@ public sealed class AiAgent(IAiProvider provider, EngineCall engine,
             OutputTokens += turn.OutputTokens;
             // Cache writes are priced at 1.25 times the input price. Cache reads use their own
             // CacheRead price.
-            CostUsd += (turn.InputTokens * _p.Price.In + turn.CacheWriteTokens * _p.Price.In * 1.25
-                        + turn.CacheReadTokens * _p.Price.CacheRead + turn.OutputTokens * _p.Price.Out) / 1_000_000.0;
+            CostUsd += (turn.InputTokens * _provider.Price.In + turn.CacheWriteTokens * _provider.Price.In * 1.25
+                        + turn.CacheReadTokens * _provider.Price.CacheRead + turn.OutputTokens * _provider.Price.Out) / 1_000_000.0;
             // The assistant reply goes into the history before any checks. This lets Repair find
             // and close its tool_use blocks on every exit path below.
             history.Add(new AiMessage { Role = "assistant", Parts = [.. turn.Parts] });
