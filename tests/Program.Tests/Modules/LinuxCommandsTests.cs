@@ -1,8 +1,10 @@
+using ValsaNex.Core;
 using ValsaNex.Features.Linux;
 using Xunit;
 
 namespace Program.Tests.Modules;
 
+[Collection("core")] // switches Lang.Code like LangTests
 public sealed class LinuxCommandsTests
 {
     const string Pub = "ssh-ed25519 AAAAC3NzaC1lZDI1NTE5AAAAIOMqqnkVzrm0SdG6UOoqKLsabgH5C9okWi0dh2l9GKJl hc@test";
@@ -41,6 +43,10 @@ public sealed class LinuxCommandsTests
         Assert.Contains("grep -qF \"" + B64 + "\"", c);
         Assert.Contains("chown \"$u\": ", c);
         Assert.Equal("'it'\\''s'", LinuxCommands.Q("it's"));
+        // The English script keeps the shell's single braces.
+        Lang.Code = "en";
+        try { Assert.Contains("[ -n \"$h\" ] || { echo \"User $u not found\" >&2; exit 1; }; umask", LinuxCommands.ViaSudo("healthcheck", Pub, "")); }
+        finally { Lang.Code = "de"; }
     }
 
     [Theory]
